@@ -511,5 +511,389 @@ namespace VismaIntegration {
 
             return counter;
         }
+
+        public static int getCustomers(string GUID, string PathToVismaCommonFiles, string PathToVismaCompany, string BridgeVersion) {
+            int counter = 0;
+            string response;
+            try {
+                response = openVisma(PathToVismaCommonFiles, PathToVismaCompany);
+            } catch (Exception e) {
+                System.Diagnostics.EventLog.WriteEntry(sSource, "getCustomers() openVisma failed. " +  e, System.Diagnostics.EventLogEntryType.Error, 0);
+            }
+
+            Api.ADKERROR err;
+            int iCustomers = Api.AdkCreateData((int)ADK_SYSDEF.ADK_CUSTOMER);
+            err = Api.AdkFirst(iCustomers);
+
+            // Hämta customer.NUMBER
+            string str_customer_number = (new string(' ', 16));
+            err = Api.AdkGetStr(iCustomers, (int)ADK_FIELDDEF.ADK_CUSTOMER_NUMBER, ref str_customer_number, 16);
+            if (err.lRc != (int)STDDEF.ADKE_OK) {
+                string sBuffer = new string(' ', 200);
+                int iReserved = 0;
+                Api.AdkGetErrorText(ref err, iReserved, ref sBuffer, 200);
+                System.Diagnostics.EventLog.WriteEntry(sSource, "getCustomers() ADK_CUSTOMER_NUMBER error: " + sBuffer, System.Diagnostics.EventLogEntryType.Error, 0);
+            }
+
+            // Hämta customer.NAME
+            string str_customer_name = (new string(' ', 50));
+            err = Api.AdkGetStr(iCustomers, (int)ADK_FIELDDEF.ADK_CUSTOMER_NAME, ref str_customer_name, 50);
+            if (err.lRc != (int)STDDEF.ADKE_OK) {
+                string sBuffer = new string(' ', 200);
+                int iReserved = 0;
+                Api.AdkGetErrorText(ref err, iReserved, ref sBuffer, 200);
+                System.Diagnostics.EventLog.WriteEntry(sSource, "getCustomers() ADK_CUSTOMER_NAME error: " + sBuffer, System.Diagnostics.EventLogEntryType.Error, 0);
+            }
+
+            string VismaXML = "";
+            VismaXML += "<ArrayOfCustomer xmlns='https://api.ledgerhub.example/api.svc/' xmlns:i='http://www.w3.org/2001/XMLSchema-instance'>";
+
+            VismaXML += "    <Customer>";
+            VismaXML += "        <Number>" + str_customer_number.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Number>";
+            VismaXML += "        <Name>" + str_customer_name.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Name>";
+            VismaXML += "    </Customer>";
+
+            string old_str_customer_number = str_customer_number;
+            counter++;
+            bool complete = false;
+            do {
+                err = Api.AdkNext(iCustomers);
+
+                // Hämta customer.NUMBER
+                str_customer_number = (new string(' ', 16));
+                err = Api.AdkGetStr(iCustomers, (int)ADK_FIELDDEF.ADK_CUSTOMER_NUMBER, ref str_customer_number, 16);
+                if (err.lRc != (int)STDDEF.ADKE_OK) {
+                    string sBuffer = new string(' ', 200);
+                    int iReserved = 0;
+                    Api.AdkGetErrorText(ref err, iReserved, ref sBuffer, 200);
+                    System.Diagnostics.EventLog.WriteEntry(sSource, "getCustomers() Loop ADK_CUSTOMER_NUMBER error: " + sBuffer, System.Diagnostics.EventLogEntryType.Error, 0);
+                }
+
+                // Hämta customer.NAME
+                str_customer_name = (new string(' ', 50));
+                err = Api.AdkGetStr(iCustomers, (int)ADK_FIELDDEF.ADK_CUSTOMER_NAME, ref str_customer_name, 50);
+                if (err.lRc != (int)STDDEF.ADKE_OK) {
+                    string sBuffer = new string(' ', 200);
+                    int iReserved = 0;
+                    Api.AdkGetErrorText(ref err, iReserved, ref sBuffer, 200);
+                    System.Diagnostics.EventLog.WriteEntry(sSource, "getCustomers() Loop ADK_CUSTOMER_NAME error: " + sBuffer, System.Diagnostics.EventLogEntryType.Error, 0);
+                }
+
+                if (str_customer_number == old_str_customer_number) {
+                    complete = true;
+                } else {
+                    VismaXML += "    <Customer>";
+                    VismaXML += "        <Number>" + str_customer_number.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Number>";
+                    VismaXML += "        <Name>" + str_customer_name.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Name>";
+                    VismaXML += "    </Customer>";
+
+                    counter++;
+                }
+                old_str_customer_number = str_customer_number;
+            } while (!complete);
+
+            VismaXML += "</ArrayOfCustomer>";
+
+            err = Api.AdkDeleteStruct(iCustomers);
+            if (err.lRc != (int)STDDEF.ADKE_OK) {
+                string sBuffer = new string(' ', 200);
+                int iReserved = 0;
+                Api.AdkGetErrorText(ref err, iReserved, ref sBuffer, 200);
+                System.Diagnostics.EventLog.WriteEntry(sSource, "getCustomers() Loop AdkDeleteStruct error: " + sBuffer, System.Diagnostics.EventLogEntryType.Error, 0);
+            }
+
+            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; //TLS 1.2
+
+            System.Net.ServicePointManager.Expect100Continue = true;
+
+            byte[] byteArray = Encoding.UTF8.GetBytes(VismaXML);
+            HttpWebRequest requestCustomers = (HttpWebRequest)WebRequest.Create("https://api.ledgerhub.example/api.svc/client/addCustomers/" + GUID);
+            requestCustomers.Credentials = new NetworkCredential(un, pw);
+            requestCustomers.Method = "POST";
+            requestCustomers.ContentLength = byteArray.Length;
+            requestCustomers.ContentType = "application/x-www-form-urlencoded";
+            // get a reference to the request stream
+            Stream dataStreamCustomers = requestCustomers.GetRequestStream();
+            // send the data
+            dataStreamCustomers.Write(byteArray, 0, byteArray.Length);
+            // close the stream
+            dataStreamCustomers.Close();
+            // get the response
+            WebResponse responseCustomers = requestCustomers.GetResponse();
+            // close the response
+            responseCustomers.Close();
+            responseCustomers.Dispose();
+
+            try {
+                Api.AdkClose();
+            } catch (Exception closeE) {
+                System.Diagnostics.EventLog.WriteEntry(sSource, "getCustomers() AdkClose error (002): " + closeE, System.Diagnostics.EventLogEntryType.Error, 0);
+            }
+
+            try {
+                logSync(GUID, "Visma", "Customers", BridgeVersion);
+            } catch (Exception logE) {
+                System.Diagnostics.EventLog.WriteEntry(sSource, "getCustomers() logSync error: " + logE, System.Diagnostics.EventLogEntryType.Error, 0);
+            }
+
+
+            return counter;
+        }
+
+        public static int getArticles(string GUID, string PathToVismaCommonFiles, string PathToVismaCompany, string BridgeVersion) {
+            int counter = 0;
+            string response;
+            try {
+                response = openVisma(PathToVismaCommonFiles, PathToVismaCompany);
+            } catch (Exception e) {
+                System.Diagnostics.EventLog.WriteEntry(sSource, "getArticles() openVisma failed. " +  e, System.Diagnostics.EventLogEntryType.Error, 0);
+            }
+
+            Api.ADKERROR err;
+            int iArticles = Api.AdkCreateData((int)ADK_SYSDEF.ADK_ARTICLE);
+            err = Api.AdkFirst(iArticles);
+
+            // Hämta article.NUMBER
+            string str_article_number = (new string(' ', 16));
+            err = Api.AdkGetStr(iArticles, (int)ADK_FIELDDEF.ADK_ARTICLE_NUMBER, ref str_article_number, 16);
+            if (err.lRc != (int)STDDEF.ADKE_OK) {
+                string sBuffer = new string(' ', 200);
+                int iReserved = 0;
+                Api.AdkGetErrorText(ref err, iReserved, ref sBuffer, 200);
+                System.Diagnostics.EventLog.WriteEntry(sSource, "getArticles() ADK_ARTICLE_NUMBER error: " + sBuffer, System.Diagnostics.EventLogEntryType.Error, 0);
+            }
+
+            // Hämta article.NAME
+            string str_article_name = (new string(' ', 50));
+            err = Api.AdkGetStr(iArticles, (int)ADK_FIELDDEF.ADK_ARTICLE_NAME, ref str_article_name, 50);
+            if (err.lRc != (int)STDDEF.ADKE_OK) {
+                string sBuffer = new string(' ', 200);
+                int iReserved = 0;
+                Api.AdkGetErrorText(ref err, iReserved, ref sBuffer, 200);
+                System.Diagnostics.EventLog.WriteEntry(sSource, "getArticles() ADK_ARTICLE_NAME error: " + sBuffer, System.Diagnostics.EventLogEntryType.Error, 0);
+            }
+
+            string VismaXML = "";
+            VismaXML += "<ArrayOfArticle xmlns='https://api.ledgerhub.example/api.svc/' xmlns:i='http://www.w3.org/2001/XMLSchema-instance'>";
+
+            VismaXML += "    <Article>";
+            VismaXML += "        <Number>" + str_article_number.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Number>";
+            VismaXML += "        <Name>" + str_article_name.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Name>";
+            VismaXML += "    </Article>";
+
+            string old_str_article_number = str_article_number;
+            counter++;
+            bool complete = false;
+            do {
+                err = Api.AdkNext(iArticles);
+
+                // Hämta article.NUMBER
+                str_article_number = (new string(' ', 16));
+                err = Api.AdkGetStr(iArticles, (int)ADK_FIELDDEF.ADK_ARTICLE_NUMBER, ref str_article_number, 16);
+                if (err.lRc != (int)STDDEF.ADKE_OK) {
+                    string sBuffer = new string(' ', 200);
+                    int iReserved = 0;
+                    Api.AdkGetErrorText(ref err, iReserved, ref sBuffer, 200);
+                    System.Diagnostics.EventLog.WriteEntry(sSource, "getArticles() Loop ADK_ARTICLE_NUMBER error: " + sBuffer, System.Diagnostics.EventLogEntryType.Error, 0);
+                }
+
+                // Hämta article.NAME
+                str_article_name = (new string(' ', 50));
+                err = Api.AdkGetStr(iArticles, (int)ADK_FIELDDEF.ADK_ARTICLE_NAME, ref str_article_name, 50);
+                if (err.lRc != (int)STDDEF.ADKE_OK) {
+                    string sBuffer = new string(' ', 200);
+                    int iReserved = 0;
+                    Api.AdkGetErrorText(ref err, iReserved, ref sBuffer, 200);
+                    System.Diagnostics.EventLog.WriteEntry(sSource, "getArticles() Loop ADK_ARTICLE_NAME error: " + sBuffer, System.Diagnostics.EventLogEntryType.Error, 0);
+                }
+
+                if (str_article_number == old_str_article_number) {
+                    complete = true;
+                } else {
+                    VismaXML += "    <Article>";
+                    VismaXML += "        <Number>" + str_article_number.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Number>";
+                    VismaXML += "        <Name>" + str_article_name.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Name>";
+                    VismaXML += "    </Article>";
+
+                    counter++;
+                }
+                old_str_article_number = str_article_number;
+            } while (!complete);
+
+            VismaXML += "</ArrayOfArticle>";
+
+            err = Api.AdkDeleteStruct(iArticles);
+            if (err.lRc != (int)STDDEF.ADKE_OK) {
+                string sBuffer = new string(' ', 200);
+                int iReserved = 0;
+                Api.AdkGetErrorText(ref err, iReserved, ref sBuffer, 200);
+                System.Diagnostics.EventLog.WriteEntry(sSource, "getArticles() Loop AdkDeleteStruct error: " + sBuffer, System.Diagnostics.EventLogEntryType.Error, 0);
+            }
+
+            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; //TLS 1.2
+
+            System.Net.ServicePointManager.Expect100Continue = true;
+
+            byte[] byteArray = Encoding.UTF8.GetBytes(VismaXML);
+            HttpWebRequest requestArticles = (HttpWebRequest)WebRequest.Create("https://api.ledgerhub.example/api.svc/client/addArticles/" + GUID);
+            requestArticles.Credentials = new NetworkCredential(un, pw);
+            requestArticles.Method = "POST";
+            requestArticles.ContentLength = byteArray.Length;
+            requestArticles.ContentType = "application/x-www-form-urlencoded";
+            // get a reference to the request stream
+            Stream dataStreamArticles = requestArticles.GetRequestStream();
+            // send the data
+            dataStreamArticles.Write(byteArray, 0, byteArray.Length);
+            // close the stream
+            dataStreamArticles.Close();
+            // get the response
+            WebResponse responseArticles = requestArticles.GetResponse();
+            // close the response
+            responseArticles.Close();
+            responseArticles.Dispose();
+
+            try {
+                Api.AdkClose();
+            } catch (Exception closeE) {
+                System.Diagnostics.EventLog.WriteEntry(sSource, "getArticles() AdkClose error (003): " + closeE, System.Diagnostics.EventLogEntryType.Error, 0);
+            }
+
+            try {
+                logSync(GUID, "Visma", "Articles", BridgeVersion);
+            } catch (Exception logE) {
+                System.Diagnostics.EventLog.WriteEntry(sSource, "getArticles() logSync error: " + logE, System.Diagnostics.EventLogEntryType.Error, 0);
+            }
+
+
+            return counter;
+        }
+
+        public static int getChartOfAccounts(string GUID, string PathToVismaCommonFiles, string PathToVismaCompany, string BridgeVersion) {
+            int counter = 0;
+            string response;
+            try {
+                response = openVisma(PathToVismaCommonFiles, PathToVismaCompany);
+            } catch (Exception e) {
+                System.Diagnostics.EventLog.WriteEntry(sSource, "getChartOfAccounts() openVisma failed. " +  e, System.Diagnostics.EventLogEntryType.Error, 0);
+            }
+
+            Api.ADKERROR err;
+            int iAccounts = Api.AdkCreateData((int)ADK_SYSDEF.ADK_ACCOUNT);
+            err = Api.AdkFirst(iAccounts);
+
+            // Hämta account.NUMBER
+            string str_account_number = (new string(' ', 6));
+            err = Api.AdkGetStr(iAccounts, (int)ADK_FIELDDEF.ADK_ACCOUNT_NUMBER, ref str_account_number, 6);
+            if (err.lRc != (int)STDDEF.ADKE_OK) {
+                string sBuffer = new string(' ', 200);
+                int iReserved = 0;
+                Api.AdkGetErrorText(ref err, iReserved, ref sBuffer, 200);
+                System.Diagnostics.EventLog.WriteEntry(sSource, "getChartOfAccounts() ADK_ACCOUNT_NUMBER error: " + sBuffer, System.Diagnostics.EventLogEntryType.Error, 0);
+            }
+
+            // Hämta account.NAME
+            string str_account_name = (new string(' ', 50));
+            err = Api.AdkGetStr(iAccounts, (int)ADK_FIELDDEF.ADK_ACCOUNT_TEXT, ref str_account_name, 50);
+            if (err.lRc != (int)STDDEF.ADKE_OK) {
+                string sBuffer = new string(' ', 200);
+                int iReserved = 0;
+                Api.AdkGetErrorText(ref err, iReserved, ref sBuffer, 200);
+                System.Diagnostics.EventLog.WriteEntry(sSource, "getChartOfAccounts() ADK_ACCOUNT_TEXT error: " + sBuffer, System.Diagnostics.EventLogEntryType.Error, 0);
+            }
+
+            string VismaXML = "";
+            VismaXML += "<ArrayOfAccount xmlns='https://api.ledgerhub.example/api.svc/' xmlns:i='http://www.w3.org/2001/XMLSchema-instance'>";
+
+            VismaXML += "    <Account>";
+            VismaXML += "        <Number>" + str_account_number.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Number>";
+            VismaXML += "        <Name>" + str_account_name.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Name>";
+            VismaXML += "    </Account>";
+
+            string old_str_account_number = str_account_number;
+            counter++;
+            bool complete = false;
+            do {
+                err = Api.AdkNext(iAccounts);
+
+                // Hämta account.NUMBER
+                str_account_number = (new string(' ', 6));
+                err = Api.AdkGetStr(iAccounts, (int)ADK_FIELDDEF.ADK_ACCOUNT_NUMBER, ref str_account_number, 6);
+                if (err.lRc != (int)STDDEF.ADKE_OK) {
+                    string sBuffer = new string(' ', 200);
+                    int iReserved = 0;
+                    Api.AdkGetErrorText(ref err, iReserved, ref sBuffer, 200);
+                    System.Diagnostics.EventLog.WriteEntry(sSource, "getChartOfAccounts() Loop ADK_ACCOUNT_NUMBER error: " + sBuffer, System.Diagnostics.EventLogEntryType.Error, 0);
+                }
+
+                // Hämta account.NAME
+                str_account_name = (new string(' ', 50));
+                err = Api.AdkGetStr(iAccounts, (int)ADK_FIELDDEF.ADK_ACCOUNT_TEXT, ref str_account_name, 50);
+                if (err.lRc != (int)STDDEF.ADKE_OK) {
+                    string sBuffer = new string(' ', 200);
+                    int iReserved = 0;
+                    Api.AdkGetErrorText(ref err, iReserved, ref sBuffer, 200);
+                    System.Diagnostics.EventLog.WriteEntry(sSource, "getChartOfAccounts() Loop ADK_ACCOUNT_TEXT error: " + sBuffer, System.Diagnostics.EventLogEntryType.Error, 0);
+                }
+
+                if (str_account_number == old_str_account_number) {
+                    complete = true;
+                } else {
+                    VismaXML += "    <Account>";
+                    VismaXML += "        <Number>" + str_account_number.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Number>";
+                    VismaXML += "        <Name>" + str_account_name.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Name>";
+                    VismaXML += "    </Account>";
+
+                    counter++;
+                }
+                old_str_account_number = str_account_number;
+            } while (!complete);
+
+            VismaXML += "</ArrayOfAccount>";
+
+            err = Api.AdkDeleteStruct(iAccounts);
+            if (err.lRc != (int)STDDEF.ADKE_OK) {
+                string sBuffer = new string(' ', 200);
+                int iReserved = 0;
+                Api.AdkGetErrorText(ref err, iReserved, ref sBuffer, 200);
+                System.Diagnostics.EventLog.WriteEntry(sSource, "getChartOfAccounts() Loop AdkDeleteStruct error: " + sBuffer, System.Diagnostics.EventLogEntryType.Error, 0);
+            }
+
+            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; //TLS 1.2
+
+            System.Net.ServicePointManager.Expect100Continue = true;
+
+            byte[] byteArray = Encoding.UTF8.GetBytes(VismaXML);
+            HttpWebRequest requestAccounts = (HttpWebRequest)WebRequest.Create("https://api.ledgerhub.example/api.svc/client/addChartOfAccounts/" + GUID);
+            requestAccounts.Credentials = new NetworkCredential(un, pw);
+            requestAccounts.Method = "POST";
+            requestAccounts.ContentLength = byteArray.Length;
+            requestAccounts.ContentType = "application/x-www-form-urlencoded";
+            // get a reference to the request stream
+            Stream dataStreamAccounts = requestAccounts.GetRequestStream();
+            // send the data
+            dataStreamAccounts.Write(byteArray, 0, byteArray.Length);
+            // close the stream
+            dataStreamAccounts.Close();
+            // get the response
+            WebResponse responseAccounts = requestAccounts.GetResponse();
+            // close the response
+            responseAccounts.Close();
+            responseAccounts.Dispose();
+
+            try {
+                Api.AdkClose();
+            } catch (Exception closeE) {
+                System.Diagnostics.EventLog.WriteEntry(sSource, "getChartOfAccounts() AdkClose error (004): " + closeE, System.Diagnostics.EventLogEntryType.Error, 0);
+            }
+
+            try {
+                logSync(GUID, "Visma", "ChartOfAccounts", BridgeVersion);
+            } catch (Exception logE) {
+                System.Diagnostics.EventLog.WriteEntry(sSource, "getChartOfAccounts() logSync error: " + logE, System.Diagnostics.EventLogEntryType.Error, 0);
+            }
+
+
+            return counter;
+        }
     }
 }
