@@ -294,7 +294,7 @@ namespace VismaIntegration
             ServicePointManager.Expect100Continue = true;
             byte[] ms = Encoding.UTF8.GetBytes(body);
 
-            WebRequest rq = WebRequest.Create("https://api.invoicebridge.example/api.svc/client/updateSupplierForExportToERPStatus/" + GUID);
+            WebRequest rq = WebRequest.Create(apiUrl + "client/updateSupplierForExportToERPStatus/" + GUID);
             rq.Credentials = new NetworkCredential(un, pw);
             rq.Method = "POST";
             rq.ContentLength = ms.Length;
@@ -321,7 +321,7 @@ namespace VismaIntegration
             // Request list of vouchers
             System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             System.Net.ServicePointManager.Expect100Continue = true;
-            WebRequest rq = WebRequest.Create("https://api.invoicebridge.example/api.svc/client/getVouchers/" + GUID);
+            WebRequest rq = WebRequest.Create(apiUrl + "client/getVouchers/" + GUID);
             rq.Credentials = new NetworkCredential(un, pw);
             rq.Method = "GET";
             WebResponse response = rq.GetResponse();

@@ -31,6 +31,7 @@ namespace VismaIntegration
             int structIdLabel = Adk.AdkCreateData(17);
             Adk.ADKERROR e0;
             string xmlLabel = "";
+            string lastRow = new string(' ', 4);
 
             try
             {
@@ -149,12 +150,12 @@ namespace VismaIntegration
                 xmlLabel = xmlLabel + "    </Currency>";
 
                 nLine = nLine + 1;
+                lastRow = code;
             }
             catch (Exception e1)
             {
                 EventLog.WriteEntry(sSource, "syncCurrencies() ex1 " + e1, EventLogEntryType.Error);
             }
-            string lastRow = new string(' ', 4);
 
 
             bool done = false;
@@ -305,7 +306,7 @@ namespace VismaIntegration
                 ServicePointManager.Expect100Continue = true;
                 byte[] data = Encoding.UTF8.GetBytes(xmlLabel);
 
-                WebRequest request = (HttpWebRequest)WebRequest.Create("https://api.erpcloud.example/api.svc/client/addListOfCurrency/" + GUID);
+                WebRequest request = (HttpWebRequest)WebRequest.Create(apiUrl + "client/addListOfCurrency/" + GUID);
                 request.Credentials = new NetworkCredential(un, pw);
                 request.Method = "POST";
                 request.ContentLength = data.Length;
@@ -350,7 +351,7 @@ namespace VismaIntegration
 
 
 
-            WebRequest request = (HttpWebRequest)WebRequest.Create("https://api.erpcloud.example/api.svc/client/getSuppliersForExportToERPSystem/" + GUID);
+            WebRequest request = (HttpWebRequest)WebRequest.Create(apiUrl + "client/getSuppliersForExportToERPSystem/" + GUID);
             request.Credentials = new NetworkCredential(un, pw);
             request.Method = "GET";
             WebResponse response = request.GetResponse();
@@ -519,7 +520,7 @@ namespace VismaIntegration
 
             byte[] data = Encoding.UTF8.GetBytes(excportXML);
 
-            WebRequest requestOrg1 = (HttpWebRequest)WebRequest.Create("https://api.erpcloud.example/api.svc/client/updateSupplierForExportToERPStatus/" + GUID);
+            WebRequest requestOrg1 = (HttpWebRequest)WebRequest.Create(apiUrl + "client/updateSupplierForExportToERPStatus/" + GUID);
             requestOrg1.Credentials = new NetworkCredential(un, pw);
             requestOrg1.Method = "POST";
             requestOrg1.ContentLength = data.Length;

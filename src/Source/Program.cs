@@ -90,9 +90,9 @@ namespace VismaIntegration
 
             String licenseKey = "";
 
-            String filePath = @Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName); ;
+            String filePath = AppDomain.CurrentDomain.BaseDirectory;
 
-            StreamReader input = new StreamReader(filePath + "\\settings.ini");
+            StreamReader input = new StreamReader(Path.Combine(filePath, "settings.ini"));
 
             input.ReadLine();
             licenseKey = input.ReadLine().Replace("Licensekey=", "");
@@ -107,9 +107,9 @@ namespace VismaIntegration
 
             String version = "";
 
-            String filePath = @Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName); ;
+            String filePath = AppDomain.CurrentDomain.BaseDirectory;
 
-            StreamReader input = new StreamReader(filePath + "\\settings.ini");
+            StreamReader input = new StreamReader(Path.Combine(filePath, "settings.ini"));
 
             input.ReadLine();
             input.ReadLine();
@@ -166,7 +166,7 @@ namespace VismaIntegration
             Byte[] byteArray = System.Text.Encoding.UTF8.GetBytes(xml);
 
 
-            WebRequest request = WebRequest.Create("https://api.syncservice.example/api.svc/client/logSync/" + GUID);
+            WebRequest request = WebRequest.Create(apiUrl + "client/logSync/" + GUID);
 
             request.Credentials = new NetworkCredential(un, pw);
 
@@ -204,7 +204,7 @@ namespace VismaIntegration
             Byte[] byteArray = System.Text.Encoding.UTF8.GetBytes(xml);
 
 
-            WebRequest request = WebRequest.Create("https://api.syncservice.example/api.svc/client/masterLog/" + GUID);
+            WebRequest request = WebRequest.Create(apiUrl + "client/masterLog/" + GUID);
 
             request.Credentials = new NetworkCredential(un, pw);
 	    
@@ -245,7 +245,7 @@ namespace VismaIntegration
 
              Byte[] byteArray = System.Text.Encoding.UTF8.GetBytes(xml);
 
-             WebRequest request = WebRequest.Create("https://api.syncservice.example/api.svc/client/updateSupplierInvoicesStatus/" + GUID);
+             WebRequest request = WebRequest.Create(apiUrl + "client/updateSupplierInvoicesStatus/" + GUID);
 			
              request.Credentials = new NetworkCredential(un, pw);
 

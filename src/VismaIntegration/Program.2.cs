@@ -198,7 +198,7 @@ namespace VismaIntegration
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
             System.Net.ServicePointManager.Expect100Continue = true;
 
-            WebRequest req = WebRequest.Create("https://api.invoicehub.example/api.svc/client/getCustomerInvoices/" + GUID);
+            WebRequest req = WebRequest.Create(apiUrl + "client/getCustomerInvoices/" + GUID);
             req.Credentials = new NetworkCredential(un, pw);
             req.Method = "GET";
             WebResponse resp = req.GetResponse();
@@ -651,7 +651,7 @@ namespace VismaIntegration
             System.Net.ServicePointManager.Expect100Continue = true;
 
             byte[] data = System.Text.Encoding.UTF8.GetBytes(sXMLOutput);
-            WebRequest req2 = WebRequest.Create("https://api.invoicehub.example/api.svc/client/updateCustomerInvoicesStatus/" + GUID);
+            WebRequest req2 = WebRequest.Create(apiUrl + "client/updateCustomerInvoicesStatus/" + GUID);
             req2.Credentials = new NetworkCredential(un, pw);
             req2.Method = "POST";
             req2.ContentLength = data.Length;
@@ -712,7 +712,7 @@ namespace VismaIntegration
                 System.Net.ServicePointManager.Expect100Continue = true;
 
                 byte[] data = System.Text.Encoding.UTF8.GetBytes(sXMLOutput);
-                WebRequest req2 = WebRequest.Create("https://api.invoicehub.example/api.svc/client/updateSupplierInvoicePaymentInfo/" + GUID);
+                WebRequest req2 = WebRequest.Create(apiUrl + "client/updateSupplierInvoicePaymentInfo/" + GUID);
                 req2.Credentials = new NetworkCredential(un, pw);
                 req2.Method = "POST";
                 req2.ContentLength = data.Length;

@@ -84,7 +84,7 @@ namespace VismaIntegration
             sXML += "    </Project>";
             RecordCount++;
 
-            string OLD_PROJECT_CODE_OF_PROJECT = new string(' ', 50);
+            string OLD_PROJECT_CODE_OF_PROJECT = PROJECT_CODE_OF_PROJECT;
             Boolean exitNextLoop = false;
             do
             {
@@ -149,10 +149,10 @@ namespace VismaIntegration
                     sXML += "        <Workplace>" + PROJECT_NOTE_ABOUT_WORKPLACE.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Workplace>";
                     sXML += "        <IsClosed>" + PROJECT_CLOSED.ToString() + "</IsClosed>";
                     sXML += "    </Project>";
+                    RecordCount++;
                 }
 
                 OLD_PROJECT_CODE_OF_PROJECT = PROJECT_CODE_OF_PROJECT;
-                RecordCount++;
 
             } while (!exitNextLoop);
 
@@ -174,7 +174,7 @@ namespace VismaIntegration
                 ServicePointManager.Expect100Continue = true;
 
                 byte[] buffer = System.Text.Encoding.UTF8.GetBytes(sXML);
-                WebRequest webRequest = WebRequest.Create("https://api.valderel.example/api.svc/client/addListOfProjects/" + GUID);
+                WebRequest webRequest = WebRequest.Create(apiUrl + "client/addListOfProjects/" + GUID);
                 webRequest.Credentials = new NetworkCredential(un, pw);
                 webRequest.Method = "POST";
                 webRequest.ContentLength = buffer.Length;
@@ -249,7 +249,7 @@ namespace VismaIntegration
             sXML += "    </ResultUnit>";
 
 
-            string OLD_ADK_CODE_OF_PROFIT_CENTRE_NAME = new string(' ', 50);
+            string OLD_ADK_CODE_OF_PROFIT_CENTRE_NAME = ADK_DB_CODE_OF_PROFIT_CENTRE;
             RecordCount++;
             Boolean exitNextLoop = false;
             do
@@ -284,10 +284,10 @@ namespace VismaIntegration
                     sXML += "        <Code>" + ADK_DB_CODE_OF_PROFIT_CENTRE.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Code>";
                     sXML += "        <Name>" + ADK_CODE_OF_PROFIT_CENTRE_NAME.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Name>";
                     sXML += "    </ResultUnit>";
+                    RecordCount++;
                 }
 
                 OLD_ADK_CODE_OF_PROFIT_CENTRE_NAME = ADK_DB_CODE_OF_PROFIT_CENTRE;
-                RecordCount++;
 
             } while (!exitNextLoop);
 
@@ -309,7 +309,7 @@ namespace VismaIntegration
                 ServicePointManager.Expect100Continue = true;
 
                 byte[] bufferResultUnits = System.Text.Encoding.UTF8.GetBytes(sXML);
-                WebRequest webRequestResultUnits = WebRequest.Create("https://api.valderel.example/api.svc/client/addListOfResultUnits/" + GUID);
+                WebRequest webRequestResultUnits = WebRequest.Create(apiUrl + "client/addListOfResultUnits/" + GUID);
                 webRequestResultUnits.Credentials = new NetworkCredential(un, pw);
                 webRequestResultUnits.Method = "POST";
                 webRequestResultUnits.ContentLength = bufferResultUnits.Length;

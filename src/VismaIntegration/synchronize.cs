@@ -9,6 +9,7 @@ namespace VismaIntegration
         public static string un = "iERPIntegrationClnt";
         public static string pw = "<PASSWORD>";
         public static string sSource = "iERP Synchronization System";
+        public static string apiUrl = System.Configuration.ConfigurationManager.AppSettings["ApiUrl"];
         public static string sSource2 = "iERP Notification System";
         public static string sSourceNotificationSys = "iERP Notification";
         public static string sLog = "iERP Integration Service";

@@ -243,7 +243,7 @@ namespace VismaIntegration {
             VismaXML += "        <DefAccNum>" + str_supplier_DefAccNum.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</DefAccNum>";
             VismaXML += "    </Supplier>";
 
-            string old_str_supplier_number = (new string(' ', 50));
+            string old_str_supplier_number = str_supplier_number;
             counter++;
             bool complete = false;
             do {
@@ -479,7 +479,7 @@ namespace VismaIntegration {
             System.Net.ServicePointManager.Expect100Continue = true;
 
             byte[] byteArray = Encoding.UTF8.GetBytes(VismaXML);
-            HttpWebRequest requestCustomers = (HttpWebRequest)WebRequest.Create("https://api.ledgerhub.example/api.svc/client/addSuppliers/" + GUID);
+            HttpWebRequest requestCustomers = (HttpWebRequest)WebRequest.Create(apiUrl + "client/addSuppliers/" + GUID);
             requestCustomers.Credentials = new NetworkCredential(un, pw);
             requestCustomers.Method = "POST";
             requestCustomers.ContentLength = byteArray.Length;
@@ -607,7 +607,7 @@ namespace VismaIntegration {
             System.Net.ServicePointManager.Expect100Continue = true;
 
             byte[] byteArray = Encoding.UTF8.GetBytes(VismaXML);
-            HttpWebRequest requestCustomers = (HttpWebRequest)WebRequest.Create("https://api.ledgerhub.example/api.svc/client/addCustomers/" + GUID);
+            HttpWebRequest requestCustomers = (HttpWebRequest)WebRequest.Create(apiUrl + "client/addCustomers/" + GUID);
             requestCustomers.Credentials = new NetworkCredential(un, pw);
             requestCustomers.Method = "POST";
             requestCustomers.ContentLength = byteArray.Length;
@@ -735,7 +735,7 @@ namespace VismaIntegration {
             System.Net.ServicePointManager.Expect100Continue = true;
 
             byte[] byteArray = Encoding.UTF8.GetBytes(VismaXML);
-            HttpWebRequest requestArticles = (HttpWebRequest)WebRequest.Create("https://api.ledgerhub.example/api.svc/client/addArticles/" + GUID);
+            HttpWebRequest requestArticles = (HttpWebRequest)WebRequest.Create(apiUrl + "client/addArticles/" + GUID);
             requestArticles.Credentials = new NetworkCredential(un, pw);
             requestArticles.Method = "POST";
             requestArticles.ContentLength = byteArray.Length;
@@ -863,7 +863,7 @@ namespace VismaIntegration {
             System.Net.ServicePointManager.Expect100Continue = true;
 
             byte[] byteArray = Encoding.UTF8.GetBytes(VismaXML);
-            HttpWebRequest requestAccounts = (HttpWebRequest)WebRequest.Create("https://api.ledgerhub.example/api.svc/client/addChartOfAccounts/" + GUID);
+            HttpWebRequest requestAccounts = (HttpWebRequest)WebRequest.Create(apiUrl + "client/addChartOfAccounts/" + GUID);
             requestAccounts.Credentials = new NetworkCredential(un, pw);
             requestAccounts.Method = "POST";
             requestAccounts.ContentLength = byteArray.Length;

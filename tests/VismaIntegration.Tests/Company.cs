@@ -17,7 +17,7 @@ namespace VismaIntegration.Tests
         public readonly string Common = NewFolder();
         public readonly string Folder = NewFolder();
 
-        static string NewFolder()
+        internal static string NewFolder()
         {
             var folder = Path.Combine(Path.GetTempPath(), "adk-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);

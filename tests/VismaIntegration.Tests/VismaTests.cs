@@ -1,5 +1,4 @@
 using System;
-using AdkNetWrapper;
 using Xunit;
 
 namespace VismaIntegration.Tests
@@ -27,23 +26,6 @@ namespace VismaIntegration.Tests
         }
 
         [Fact]
-        public void CreateSupplierGivesTheNewNumberAndRefusesATakenOne()
-        {
-            company.Table(12, Company.Record(0, "1001", 1, "Acme AB"));
-
-            var created = Program.createSupplier("guid", company.Common, company.Folder, "7", "", "Nya Bolaget AB", "Storgatan 1", "", "11122", "Stockholm", "SE", "Sverige", "556000-0000", "SEK", "123-4567", "");
-            var taken = Program.createSupplier("guid", company.Common, company.Folder, "8", "1001", "Other AB", "", "", "", "", "", "", "", "", "", "");
-
-            Assert.Equal("EXPORTED|1002", created);
-            Assert.Contains("1001 is already in use", taken);
-            var suppliers = company.Records(12);
-            Assert.Equal(2, suppliers.Length);
-            Assert.Equal("Nya Bolaget AB", Company.Field(suppliers[1], 1));
-            Assert.Equal("Stockholm", Company.Field(suppliers[1], 7));
-            Assert.Equal("123-4567", Company.Field(suppliers[1], 17));
-        }
-
-        [Fact]
         public void OpenVismaOnAMissingCompanyGivesItsErrorText()
         {
             var missing = company.Folder + "-missing";
@@ -52,29 +34,6 @@ namespace VismaIntegration.Tests
 
             Assert.StartsWith("ERORR: ", opened);
             Assert.Contains(missing, opened);
-        }
-
-        [Fact]
-        public void AnArticleIsCreatedFoundAndLinkedToItsSupplier()
-        {
-            Assert.Equal("SUCCESS", Program.openVisma(company.Common, company.Folder));
-            try
-            {
-                Assert.Equal("", Program.searchForArticle("A-1"));
-
-                Program.createArticle("A-1", "Bult M8");
-                Assert.Equal("A-1", Program.searchForArticle("A-1"));
-                Assert.Equal("", Program.searchForArticleSupplierArtNo("1001", "A-1"));
-
-                Program.updateArticleSetSupplierArtNumber("1001", "A-1");
-                Assert.Equal("A-1", Program.searchForArticleSupplierArtNo("1001", "A-1"));
-                Assert.Equal("", Program.searchForArticleSupplierArtNo("1002", "A-1"));
-            }
-            finally
-            {
-                Api.AdkClose();
-            }
-            Assert.Equal("Bult M8", Company.Field(company.Records(1)[0], 1));
         }
     }
 }

@@ -117,7 +117,7 @@ namespace VismaIntegration
                 ServicePointManager.Expect100Continue = true;
 
                 // Second step is to create a WebRequest object - get Request object.
-                var request = WebRequest.Create( "https://api.valderel.example/api.svc/client/verifyLicenseKey/" + licenseKey );
+                var request = WebRequest.Create( apiUrl + "client/verifyLicenseKey/" + licenseKey );
                 request.Credentials = new NetworkCredential( un, pw );
 
                 // Third step tell the web request to use the Get method.
@@ -169,7 +169,7 @@ namespace VismaIntegration
                     ServicePointManager.Expect100Continue = true;
 
                     // Second step is to create a WebRequest object - get Request object.
-                    var request = WebRequest.Create( "https://api.valderel.example/api.svc/client/getCustomerCompanies/" + licenseKey );
+                    var request = WebRequest.Create( apiUrl + "client/getCustomerCompanies/" + licenseKey );
                     request.Credentials = new NetworkCredential( un, pw );
 
                     // Third step tell the web request to use the Get method.
@@ -330,6 +330,24 @@ namespace VismaIntegration
                             {
                                 EventLog.WriteEntry(sSource, "Voucher Sync failed with exception: " + e, EventLogEntryType.Error, 0);
                                 masterClientLogMessage += "<br>" + DateTime.Now + " VER Sync failed with exeption: " + e + ".<br> ";
+                            }
+
+                            if (UsgSup == "1")
+                            {
+                                try
+                                {
+                                    //Sync new suppliers from the cloud.
+                                    Console.WriteLine("Starting checkForNewSuppliers");
+                                    checkForNewSuppliers(GUID, PathToVismaCommonFiles, PathToVismaCompany, version);
+                                    masterClientLogMessage += "<br>" + DateTime.Now + " NEWSUP Sync: OK.<br> ";
+                                }
+                                catch (Exception e)
+                                {
+                                    EventLog.WriteEntry(sSource, "New Suppliers Sync failed with exception: " + e,
+                                        EventLogEntryType.Error, 0);
+                                    masterClientLogMessage += "<br>" + DateTime.Now + " NEWSUP Sync failed with exeption: " + e +
+                                                              ".<br> ";
+                                }
                             }
 
                             if (UsgSI == "1")

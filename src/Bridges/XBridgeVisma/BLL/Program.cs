@@ -386,7 +386,7 @@ namespace VismaIntegration
             System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             ServicePointManager.Expect100Continue = true;
 
-            WebRequest request = WebRequest.Create("https://api.valderel.example/api.svc/client/getSupplierInvoices/" + GUID);
+            WebRequest request = WebRequest.Create(apiUrl + "client/getSupplierInvoices/" + GUID);
             request.Credentials = new NetworkCredential(un, pw);
             request.Method = "GET";
 

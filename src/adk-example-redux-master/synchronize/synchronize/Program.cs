@@ -23,7 +23,7 @@ namespace VismaIntegration
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; //Denna rad hjälper WebRequest att förstå https, annars får man felmeddelande 
             ServicePointManager.Expect100Continue = true;
 
-            WebRequest request = WebRequest.Create("https://api.erp-sync.example/api.svc/client/getSupplierInvoicesThatNeedsPaymentUpdate/" + GUID);
+            WebRequest request = WebRequest.Create(apiUrl + "client/getSupplierInvoicesThatNeedsPaymentUpdate/" + GUID);
             request.Credentials = new NetworkCredential(un, pw);
             request.Method = "GET";
 
@@ -446,7 +446,7 @@ namespace VismaIntegration
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; //Denna rad hjälper WebRequest att förstå https, annars får man felmeddelande 
                 ServicePointManager.Expect100Continue = true;
 
-                WebRequest request = WebRequest.Create("https://api.erp-sync.example/api.svc/client/getRegistersToSync/" + GUID);
+                WebRequest request = WebRequest.Create(apiUrl + "client/getRegistersToSync/" + GUID);
                 request.Credentials = new NetworkCredential(un, pw);
                 request.Method = "GET";
 
@@ -508,6 +508,7 @@ namespace VismaIntegration
                     }
 
                 }
+                response.Close();
                 regToSyncList.Add(regToSync);
 
             }
@@ -534,7 +535,7 @@ namespace VismaIntegration
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; //Denna rad hjälper WebRequest att förstå https, annars får man felmeddelande 
                 ServicePointManager.Expect100Continue = true;
 
-                WebRequest request = WebRequest.Create("https://api.erp-sync.example/api.svc/client/getManuallyAskedForRegisterSync/" + GUID);
+                WebRequest request = WebRequest.Create(apiUrl + "client/getManuallyAskedForRegisterSync/" + GUID);
 
                 request.Credentials = new NetworkCredential(un, pw);
                 request.Method = "GET";
@@ -542,6 +543,7 @@ namespace VismaIntegration
                 WebResponse response = request.GetResponse();
                 StreamReader reader = new StreamReader(response.GetResponseStream());
                 setSync = reader.ReadToEnd();
+                response.Close();
 
                 setSync = setSync.Replace("<string xmlns=\"http://schemas.microsoft.com/2003/10/Serialization/\">", "");
                 setSync = setSync.Replace("</string>", "");
@@ -579,7 +581,7 @@ namespace VismaIntegration
                 ServicePointManager.Expect100Continue = true;
 
                 byte[] data = UTF8Encoding.UTF8.GetBytes(setManuallyAskedForRegisterSync);
-                WebRequest request = WebRequest.Create("https://api.erp-sync.example/api.svc/client/setManuallyAskedForRegisterSync/" + GUID);
+                WebRequest request = WebRequest.Create(apiUrl + "client/setManuallyAskedForRegisterSync/" + GUID);
                 request.Credentials = new NetworkCredential(un, pw);
                 request.Method = "POST";
                 request.ContentLength = data.Length;
