@@ -62,7 +62,7 @@ namespace ApiServer
             var parts = context.Request.Url.AbsolutePath.Split('/');
             var client = Array.IndexOf(parts, "client");
             var call = client >= 0 && client + 1 < parts.Length ? parts[client + 1] : "";
-            var id = client >= 0 && client + 2 < parts.Length ? Uri.UnescapeDataString(string.Join("/", parts, client + 2, parts.Length - client - 2)) : "";
+            var id = client >= 0 && client + 2 < parts.Length ? parts[client + 2] : "";
             var method = context.Request.HttpMethod;
             Console.WriteLine(method + " " + call + " " + id);
 

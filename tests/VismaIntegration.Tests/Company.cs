@@ -49,6 +49,12 @@ namespace VismaIntegration.Tests
             return record.Elements("Field").Where(f => (int)f.Attribute("n") == field).Select(f => f.Value).FirstOrDefault() ?? "";
         }
 
+        // The rows kept inside a head record (an invoice's rows, say).
+        public static XElement[] Rows(XElement record)
+        {
+            return record.Elements("Rows").Elements("Record").ToArray();
+        }
+
         // The ADK day number of a date.
         public static int Day(int year, int month, int day)
         {

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Xml.Linq;
 using Xunit;
 
 namespace VismaIntegration.Tests
@@ -17,16 +16,6 @@ namespace VismaIntegration.Tests
         public void Dispose()
         {
             cloud.Dispose();
-        }
-
-        static string Field(XElement record, int field)
-        {
-            return Company.Field(record, field);
-        }
-
-        static XElement[] Rows(XElement record)
-        {
-            return record.Elements("Rows").Elements("Record").ToArray();
         }
 
         // The run
@@ -57,9 +46,9 @@ namespace VismaIntegration.Tests
             Program.checkForNewVouchers("g", company.Common, company.Folder, "1", Program.getListOfBookKeepingYears(company.Common, company.Folder));
 
             var verification = company.Records(65).Single();
-            Assert.Equal("A", Field(verification, 0));
-            Assert.Equal(Company.Day(2026, 3, 5).ToString(), Field(verification, 2));
-            Assert.Equal(new[] { "1910|-100.5|", "4010|100.5|P1" }, Rows(verification).Select(r => Field(r, 8) + "|" + Field(r, 5) + "|" + Field(r, 10)));
+            Assert.Equal("A", Company.Field(verification, 0));
+            Assert.Equal(Company.Day(2026, 3, 5).ToString(), Company.Field(verification, 2));
+            Assert.Equal(new[] { "1910|-100.5|", "4010|100.5|P1" }, Company.Rows(verification).Select(r => Company.Field(r, 8) + "|" + Company.Field(r, 5) + "|" + Company.Field(r, 10)));
             var status = cloud.Kept("g", "updateSupplierInvoicesStatus", "Invoice").Single();
             Assert.Equal("v2 EXPORTED B1", Cloud.Value(status, "ID") + " " + Cloud.Value(status, "Status") + " " + Cloud.Value(status, "AccountingSystemID"));
         }
@@ -85,11 +74,11 @@ namespace VismaIntegration.Tests
             Program.checkForNewSupplierInvoices("g", company.Common, company.Folder, "1", 0, 0);
 
             var invoices = company.Records(8);
-            Assert.Equal(new[] { "1|F|25", "2|K|" }, invoices.Select(i => Field(i, 0) + "|" + Field(i, 12) + "|" + Field(i, 17)));
-            Assert.Equal(new[] { "4010|100" }, Rows(invoices[0]).Where(r => Field(r, 11) != "").Select(r => Field(r, 11) + "|" + Field(r, 10)));
-            Assert.Equal(new[] { "4010|-40" }, Rows(invoices[1]).Select(r => Field(r, 11) + "|" + Field(r, 10)));
+            Assert.Equal(new[] { "1|F|25", "2|K|" }, invoices.Select(i => Company.Field(i, 0) + "|" + Company.Field(i, 12) + "|" + Company.Field(i, 17)));
+            Assert.Equal(new[] { "4010|100" }, Company.Rows(invoices[0]).Where(r => Company.Field(r, 11) != "").Select(r => Company.Field(r, 11) + "|" + Company.Field(r, 10)));
+            Assert.Equal(new[] { "4010|-40" }, Company.Rows(invoices[1]).Select(r => Company.Field(r, 11) + "|" + Company.Field(r, 10)));
             var accrual = company.Records(80).Single();
-            Assert.Equal("1790|3", Field(accrual, 2) + "|" + Field(accrual, 12));
+            Assert.Equal("1790|3", Company.Field(accrual, 2) + "|" + Company.Field(accrual, 12));
             Assert.Equal(new[] { "s1 EXPORTED 1", "s2 EXPORTED 2", "s3 EXPORTED " },
                 cloud.Kept("g", "getSupplierInvoices", "Invoice").Select(i => Cloud.Value(i, "ID") + " " + Cloud.Value(i, "Status") + " " + Cloud.Value(i, "AccountingSystemID")));
         }
@@ -104,10 +93,10 @@ namespace VismaIntegration.Tests
 
             Program.checkForNewSupplierInvoices("g", company.Common, company.Folder, "1", 1, 1);
 
-            Assert.Equal(new[] { "A-1|Bult M8", "A-9|Mutter M8" }, company.Records(1).Select(a => Field(a, 0) + "|" + Field(a, 1)));
-            Assert.Equal(new[] { "A-9|1001", "A-1|1001" }, company.Records(38).Select(a => Field(a, 0) + "|" + Field(a, 1)));
-            var row = Rows(company.Records(8).Single())[0];
-            Assert.Equal("A-9|Mutter M8|st|2", Field(row, 1) + "|" + Field(row, 14) + "|" + Field(row, 15) + "|" + Field(row, 2));
+            Assert.Equal(new[] { "A-1|Bult M8", "A-9|Mutter M8" }, company.Records(1).Select(a => Company.Field(a, 0) + "|" + Company.Field(a, 1)));
+            Assert.Equal(new[] { "A-9|1001", "A-1|1001" }, company.Records(38).Select(a => Company.Field(a, 0) + "|" + Company.Field(a, 1)));
+            var row = Company.Rows(company.Records(8).Single())[0];
+            Assert.Equal("A-9|Mutter M8|st|2", Company.Field(row, 1) + "|" + Company.Field(row, 14) + "|" + Company.Field(row, 15) + "|" + Company.Field(row, 2));
         }
 
         static string SupplierInvoice(string id, string docType, string status, string entries)
@@ -134,10 +123,10 @@ namespace VismaIntegration.Tests
             Program.checkForNewCustomerInvoices("g", company.Common, company.Folder, "1");
 
             var invoice = company.Records(6).Single();
-            Assert.Equal("1", Field(invoice, 14));
-            var rows = Rows(invoice);
-            Assert.Equal("A-1|2|10", Field(rows[0], 0) + "|" + Field(rows[0], 2) + "|" + Field(rows[0], 5));
-            Assert.Equal("T|Levererat i mars", Field(rows[1], 19) + "|" + Field(rows[1], 14));
+            Assert.Equal("1", Company.Field(invoice, 14));
+            var rows = Company.Rows(invoice);
+            Assert.Equal("A-1|2|10", Company.Field(rows[0], 0) + "|" + Company.Field(rows[0], 2) + "|" + Company.Field(rows[0], 5));
+            Assert.Equal("T|Levererat i mars", Company.Field(rows[1], 19) + "|" + Company.Field(rows[1], 14));
             var status = cloud.Kept("g", "updateCustomerInvoicesStatus", "CustomerInvoice").Single();
             Assert.Equal("c1 EXPORTED 1", Cloud.Value(status, "ID") + " " + Cloud.Value(status, "Status") + " " + Cloud.Value(status, "AccountingSystemID"));
         }
@@ -153,8 +142,8 @@ namespace VismaIntegration.Tests
             Program.checkForNewSuppliers("g", company.Common, company.Folder, "1");
 
             var suppliers = company.Records(12);
-            Assert.Equal(new[] { "1001|Acme AB", "1002|Nya Bolaget AB" }, suppliers.Select(s => Field(s, 0) + "|" + Field(s, 1)));
-            Assert.Equal("Stockholm|123-4567", Field(suppliers[1], 7) + "|" + Field(suppliers[1], 17));
+            Assert.Equal(new[] { "1001|Acme AB", "1002|Nya Bolaget AB" }, suppliers.Select(s => Company.Field(s, 0) + "|" + Company.Field(s, 1)));
+            Assert.Equal("Stockholm|123-4567", Company.Field(suppliers[1], 7) + "|" + Company.Field(suppliers[1], 17));
             var statuses = cloud.Kept("g", "updateSupplierForExportToERPStatus", "SupplierForExportToERPSystem");
             Assert.Equal(new[] { "n1 EXPORTED 1002", "n2 ERROR " }, statuses.Select(s => Cloud.Value(s, "ID") + " " + Cloud.Value(s, "Status") + " " + Cloud.Value(s, "Number")));
             Assert.Contains("1001 is already in use", Cloud.Value(statuses[1], "ErrorMessage"));
