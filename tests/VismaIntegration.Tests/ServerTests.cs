@@ -35,6 +35,21 @@ namespace VismaIntegration.Tests
             Assert.False(Directory.Exists(Path.Combine(cloud.Data, "g")));
         }
 
+        // The requests
+
+        [Fact]
+        public void AGetAnswersTheServedFileAndAPostIsKeptAsSent()
+        {
+            cloud.Serve("g", "getVouchers", "<ArrayOfVoucher />");
+
+            using (var response = Program.webRequestGET(Program.apiUrl + "client/getVouchers/g"))
+                Assert.Equal("<ArrayOfVoucher />", new StreamReader(response.GetResponseStream()).ReadToEnd());
+            using (var response = (HttpWebResponse)Program.webRequestPOST(Program.apiUrl + "client/addSuppliers/g", "a=1&b=2"))
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+
+            Assert.Equal("a=1&b=2", File.ReadAllText(Path.Combine(cloud.Data, "g", "addSuppliers.xml")));
+        }
+
         // Imports into Visma
 
         [Fact]
@@ -51,6 +66,8 @@ namespace VismaIntegration.Tests
             Assert.Equal(new[] { "1910|-100.5|", "4010|100.5|P1" }, Company.Rows(verification).Select(r => Company.Field(r, 8) + "|" + Company.Field(r, 5) + "|" + Company.Field(r, 10)));
             var status = cloud.Kept("g", "updateSupplierInvoicesStatus", "Invoice").Single();
             Assert.Equal("v2 EXPORTED B1", Cloud.Value(status, "ID") + " " + Cloud.Value(status, "Status") + " " + Cloud.Value(status, "AccountingSystemID"));
+            var sync = cloud.Kept("g", "logSync", "SyncLogEntry").Single();
+            Assert.Equal("Visma|CheckForNewInvoices|1", Cloud.Value(sync, "Source") + "|" + Cloud.Value(sync, "Type") + "|" + Cloud.Value(sync, "BridgeVersion"));
         }
 
         static string Voucher(string id, string status)

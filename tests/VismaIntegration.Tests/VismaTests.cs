@@ -26,6 +26,13 @@ namespace VismaIntegration.Tests
         }
 
         [Fact]
+        public void TheLicenseKeyGivesItsPartnerAndCustomerNumbers()
+        {
+            Assert.Equal("12", Program.getPartnerIDFromLicenseKey("0012-0345-ABCD"));
+            Assert.Equal("345", Program.getCustomerIDFromLicenseKey("0012-0345-ABCD"));
+        }
+
+        [Fact]
         public void OpenVismaOnAMissingCompanyGivesItsErrorText()
         {
             var missing = company.Folder + "-missing";
