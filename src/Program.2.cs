@@ -38,6 +38,7 @@ namespace VismaIntegration
             try
             {
                 String ErrorsLog = openVisma(PathToVismaCommonFiles, PathToVismaCompany);
+                if (ErrorsLog != "SUCCESS") return ErrorsLog;
                 int pData = AdkNetWrapper.Api.AdkCreateData(AdkSupplierObjectId);
 
                 if (supNumber != "" && supNumber != null)

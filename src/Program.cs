@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using Adk = AdkNetWrapper.Api;
 using System.Text;
 using System.Diagnostics;
+using System.Globalization;
 
 
 namespace VismaIntegration
@@ -21,10 +22,12 @@ namespace VismaIntegration
             try
             {
                 string errorMessage = openVisma(PathToVismaCommonFiles, PathToVismaCompany);
+                if (errorMessage != "SUCCESS") throw new Exception(errorMessage);
             }
             catch (Exception e)
             {
                 EventLog.WriteEntry(sSource, "syncCurrencies() open visma failed with exeption" + e, EventLogEntryType.Error);
+                throw;
             }
 
             //built the xml for currencies
@@ -48,6 +51,7 @@ namespace VismaIntegration
 
                 //get all labels
                 e0 = Adk.AdkFirst(structIdLabel);
+                bool hasFirstCurrency = e0.lRc == 0;
                 if (e0.lRc != 0)
                 {
                     string errorText01 = new string(' ', 200);
@@ -139,17 +143,20 @@ namespace VismaIntegration
                 }
 
                 xmlLabel = xmlLabel + "<ArrayOfCurrency xmlns='https://api.erpcloud.example/api.svc/' xmlns:i='http://www.w3.org/2001/XMLSchema-instance'>";
-                xmlLabel = xmlLabel + "    <Currency>";
-                xmlLabel = xmlLabel + "        <CurrencyCode>" + code.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyCode>";
-                xmlLabel = xmlLabel + "        <CurrencyCountryName>" + name.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyCountryName>";
-                xmlLabel = xmlLabel + "        <CurrencyUnit>" + currencyUnit.ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyUnit>";
-                xmlLabel = xmlLabel + "        <DateOfRegistration>" + dateOfRegisration.ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</DateOfRegistration>";
-                xmlLabel = xmlLabel + "        <CurrencySell>" + sell.ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencySell>";
-                xmlLabel = xmlLabel + "        <CurrencyBuy>" + buy.ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyBuy>";
-                xmlLabel = xmlLabel + "        <TimeStamp>" + timeStampReadable.ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</TimeStamp>";
-                xmlLabel = xmlLabel + "    </Currency>";
+                if (hasFirstCurrency)
+                {
+                    xmlLabel = xmlLabel + "    <Currency>";
+                    xmlLabel = xmlLabel + "        <CurrencyCode>" + code.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyCode>";
+                    xmlLabel = xmlLabel + "        <CurrencyCountryName>" + name.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyCountryName>";
+                    xmlLabel = xmlLabel + "        <CurrencyUnit>" + currencyUnit.ToString(CultureInfo.InvariantCulture).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyUnit>";
+                    xmlLabel = xmlLabel + "        <DateOfRegistration>" + dateOfRegisration.ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</DateOfRegistration>";
+                    xmlLabel = xmlLabel + "        <CurrencySell>" + sell.ToString(CultureInfo.InvariantCulture).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencySell>";
+                    xmlLabel = xmlLabel + "        <CurrencyBuy>" + buy.ToString(CultureInfo.InvariantCulture).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyBuy>";
+                    xmlLabel = xmlLabel + "        <TimeStamp>" + timeStampReadable.ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</TimeStamp>";
+                    xmlLabel = xmlLabel + "    </Currency>";
 
-                nLine = nLine + 1;
+                    nLine = nLine + 1;
+                }
                 lastRow = code;
             }
             catch (Exception e1)
@@ -268,10 +275,10 @@ namespace VismaIntegration
                             xmlLabel = xmlLabel + "    <Currency>";
                             xmlLabel = xmlLabel + "        <CurrencyCode>" + code.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyCode>";
                             xmlLabel = xmlLabel + "        <CurrencyCountryName>" + name.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyCountryName>";
-                            xmlLabel = xmlLabel + "        <CurrencyUnit>" + currencyUnit.ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyUnit>";
+                            xmlLabel = xmlLabel + "        <CurrencyUnit>" + currencyUnit.ToString(CultureInfo.InvariantCulture).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyUnit>";
                             xmlLabel = xmlLabel + "        <DateOfRegistration>" + dateOfRegisration.ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</DateOfRegistration>";
-                            xmlLabel = xmlLabel + "        <CurrencySell>" + sell.ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencySell>";
-                            xmlLabel = xmlLabel + "        <CurrencyBuy>" + buy.ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyBuy>";
+                            xmlLabel = xmlLabel + "        <CurrencySell>" + sell.ToString(CultureInfo.InvariantCulture).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencySell>";
+                            xmlLabel = xmlLabel + "        <CurrencyBuy>" + buy.ToString(CultureInfo.InvariantCulture).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyBuy>";
                             xmlLabel = xmlLabel + "        <TimeStamp>" + timeStampReadable.ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</TimeStamp>";
                             xmlLabel = xmlLabel + "    </Currency>";
 
@@ -283,6 +290,7 @@ namespace VismaIntegration
                 catch (Exception e2)
                 {
                     EventLog.WriteEntry(sSource, "syncCurrencies() Loop exception " + e2, EventLogEntryType.Error);
+                    done = true;
                 }
 
             } while (!done);
@@ -482,7 +490,7 @@ namespace VismaIntegration
                                 excportXML += "    <SupplierForExportToERPSystem>";
                                 excportXML += "        <ID>" + ID + "</ID>";
                                 excportXML += "        <Status>ERROR</Status>";
-                                excportXML += "        <ErrorMessage>" + createResponse + "</ErrorMessage>";
+                                excportXML += "        <ErrorMessage>" + System.Security.SecurityElement.Escape(createResponse) + "</ErrorMessage>";
                                 excportXML += "    </SupplierForExportToERPSystem>";
                             }
 
@@ -492,7 +500,7 @@ namespace VismaIntegration
                             excportXML += "    <SupplierForExportToERPSystem>";
                             excportXML += "        <ID>" + ID + "</ID>";
                             excportXML += "        <Status>ERROR</Status>";
-                            excportXML += "        <ErrorMessage>" + ex + "</ErrorMessage>";
+                            excportXML += "        <ErrorMessage>" + System.Security.SecurityElement.Escape(ex.ToString()) + "</ErrorMessage>";
                             excportXML += "    </SupplierForExportToERPSystem>";
                         }
                                 m++;

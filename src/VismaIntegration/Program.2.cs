@@ -671,10 +671,12 @@ namespace VismaIntegration
             try
             {
                 String sOk = openVisma(PathToVismaCommonFiles, PathToVismaCompany);
+                if (sOk != "SUCCESS") throw new Exception(sOk);
             }
             catch (Exception ex)
             {
                 EventLog.WriteEntry(sSource, "updateSupplierInvoicePayment() openVisma error: " + ex.ToString(), EventLogEntryType.Error, 0);
+                throw;
             }
 
             List<Invoice> lstInvoicesFromBridge = getSupplierInvoicesThatNeedsPaymentUpdate(GUID);

@@ -15,16 +15,19 @@ namespace VismaIntegration
             try
             {
                 String ErrorTexts = openVisma(PathToVismaCommonFiles, PathToVismaCompany);
+                if (ErrorTexts != "SUCCESS") throw new Exception(ErrorTexts);
             }
             catch (Exception Ex)
             {
                 System.Diagnostics.EventLog.WriteEntry(sSource, "syncProjects() openVisma error: " + Ex, System.Diagnostics.EventLogEntryType.Error, 0);
+                throw;
             }
             //  Create HTTP-POST data
             Api.ADKERROR adkerror;
 
             int projectStruct = Api.AdkCreateData(10);
             adkerror = Api.AdkFirst(projectStruct);
+            Boolean hasFirstProject = adkerror.lRc == 0;
 
             string PROJECT_CODE_OF_PROJECT = new string(' ', 10);
             adkerror = Api.AdkGetStr(projectStruct, 0, ref PROJECT_CODE_OF_PROJECT, 10);
@@ -75,14 +78,17 @@ namespace VismaIntegration
             string sXML = "";
 
             sXML += "<ArrayOfProject xmlns='https://api.valderel.example/api.svc/' xmlns:i='http://www.w3.org/2001/XMLSchema-instance'>";
-            sXML += "    <Project>";
-            sXML += "        <Code>" + PROJECT_CODE_OF_PROJECT.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Code>";
-            sXML += "        <Name>" + PROJECT_NAME.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Name>";
-            sXML += "        <Responsible>" + PROJECT_RESPONSIBLE_OF_PROJECT.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Responsible>";
-            sXML += "        <Workplace>" + PROJECT_NOTE_ABOUT_WORKPLACE.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Workplace>";
-            sXML += "        <IsClosed>" + PROJECT_CLOSED.ToString() + "</IsClosed>";
-            sXML += "    </Project>";
-            RecordCount++;
+            if (hasFirstProject)
+            {
+                sXML += "    <Project>";
+                sXML += "        <Code>" + PROJECT_CODE_OF_PROJECT.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Code>";
+                sXML += "        <Name>" + PROJECT_NAME.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Name>";
+                sXML += "        <Responsible>" + PROJECT_RESPONSIBLE_OF_PROJECT.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Responsible>";
+                sXML += "        <Workplace>" + PROJECT_NOTE_ABOUT_WORKPLACE.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Workplace>";
+                sXML += "        <IsClosed>" + PROJECT_CLOSED.ToString() + "</IsClosed>";
+                sXML += "    </Project>";
+                RecordCount++;
+            }
 
             string OLD_PROJECT_CODE_OF_PROJECT = PROJECT_CODE_OF_PROJECT;
             Boolean exitNextLoop = false;
@@ -211,16 +217,19 @@ namespace VismaIntegration
             try
             {
                 String ErrorTexts = openVisma(PathToVismaCommonFiles, PathToVismaCompany);
+                if (ErrorTexts != "SUCCESS") throw new Exception(ErrorTexts);
             }
             catch (Exception Ex)
             {
                 System.Diagnostics.EventLog.WriteEntry(sSource, "syncResultUnits() openVisma error: " + Ex, System.Diagnostics.EventLogEntryType.Error, 0);
+                throw;
             }
             //  Create HTTP-POST data
             Api.ADKERROR adkerror;
 
             int projectdbStruct = Api.AdkCreateData(25);
             adkerror = Api.AdkFirst(projectdbStruct);
+            Boolean hasFirstResultUnit = adkerror.lRc == 0;
             string ADK_DB_CODE_OF_PROFIT_CENTRE = new string(' ', 6);
             adkerror = Api.AdkGetStr(projectdbStruct, 1, ref ADK_DB_CODE_OF_PROFIT_CENTRE, 6);
             if (adkerror.lRc != 0)
@@ -243,14 +252,17 @@ namespace VismaIntegration
             string sXML = "";
 
             sXML += "<ArrayOfResultUnit xmlns='https://api.valderel.example/api.svc/' xmlns:i='http://www.w3.org/2001/XMLSchema-instance'>";
-            sXML += "    <ResultUnit>";
-            sXML += "        <Code>" + ADK_DB_CODE_OF_PROFIT_CENTRE.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Code>";
-            sXML += "        <Name>" + ADK_CODE_OF_PROFIT_CENTRE_NAME.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Name>";
-            sXML += "    </ResultUnit>";
+            if (hasFirstResultUnit)
+            {
+                sXML += "    <ResultUnit>";
+                sXML += "        <Code>" + ADK_DB_CODE_OF_PROFIT_CENTRE.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Code>";
+                sXML += "        <Name>" + ADK_CODE_OF_PROFIT_CENTRE_NAME.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Name>";
+                sXML += "    </ResultUnit>";
+                RecordCount++;
+            }
 
 
             string OLD_ADK_CODE_OF_PROFIT_CENTRE_NAME = ADK_DB_CODE_OF_PROFIT_CENTRE;
-            RecordCount++;
             Boolean exitNextLoop = false;
             do
             {

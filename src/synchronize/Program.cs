@@ -17,13 +17,16 @@ namespace VismaIntegration {
             string response;
             try {
                 response = openVisma(PathToVismaCommonFiles, PathToVismaCompany);
+                if (response != "SUCCESS") throw new Exception(response);
             } catch (Exception e) {
                 System.Diagnostics.EventLog.WriteEntry(sSource, "getSuppliers() openVisma failed. " +  e, System.Diagnostics.EventLogEntryType.Error, 0);
+                throw;
             }
 
             Api.ADKERROR err;
             int iSuppliers = Api.AdkCreateData((int)ADK_SYSDEF.ADK_SUPPLIER);
             err = Api.AdkFirst(iSuppliers);
+            bool hasFirstSupplier = err.lRc == (int)STDDEF.ADKE_OK;
 
             // Hämta supplier.SUPPLIERNO
             string str_supplier_number = (new string(' ', 16));
@@ -61,7 +64,7 @@ namespace VismaIntegration {
             }
 
             // Hämta supplier.EANLOC GLN
-            string str_supplier_gln = (new string(' ', 20));
+            string str_supplier_gln = (new string(' ', 35));
             err = Api.AdkGetStr(iSuppliers, (int)ADK_FIELDDEF.ADK_SUPPLIER_EANLOC, ref str_supplier_gln, 35);
             if (err.lRc != (int)STDDEF.ADKE_OK) {
                 string sBuffer = new string(' ', 200);
@@ -225,26 +228,28 @@ namespace VismaIntegration {
             string VismaXML = "";
             VismaXML += "<ArrayOfSupplier xmlns='https://api.ledgerhub.example/api.svc/' xmlns:i='http://www.w3.org/2001/XMLSchema-instance'>";
 
-            VismaXML += "    <Supplier>";
-            VismaXML += "        <Number>" + str_supplier_number.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Number>";
-            VismaXML += "        <IsActive>" + str_supplier_active.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</IsActive>";
-            VismaXML += "        <Name>" + str_supplier_name.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Name>";
-            VismaXML += "        <Address>" + str_supplier_address.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Address>";
-            VismaXML += "        <Address2>" + str_supplier_address2.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Address2>";
-            VismaXML += "        <ZipCode>" + str_supplier_zipcode.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</ZipCode>";
-            VismaXML += "        <City>" + str_supplier_city.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</City>";
-            VismaXML += "        <Country>" + str_supplier_country.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Country>";
-            VismaXML += "        <CountryCode>" + str_supplier_country_code.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CountryCode>";
-            VismaXML += "        <CurrencyCode>" + str_supplier_currency.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;").ToUpper() + "</CurrencyCode>";
-            VismaXML += "        <OrgNo>" + str_supplier_organisation.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</OrgNo>";
-            VismaXML += "        <BGiro>" + str_supplier_bgiro.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</BGiro>";
-            VismaXML += "        <PGiro>" + str_supplier_pgiro.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</PGiro>";
-            VismaXML += "        <GLN>" + str_supplier_gln.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</GLN>";
-            VismaXML += "        <DefAccNum>" + str_supplier_DefAccNum.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</DefAccNum>";
-            VismaXML += "    </Supplier>";
+            if (hasFirstSupplier) {
+                VismaXML += "    <Supplier>";
+                VismaXML += "        <Number>" + str_supplier_number.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Number>";
+                VismaXML += "        <IsActive>" + str_supplier_active.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</IsActive>";
+                VismaXML += "        <Name>" + str_supplier_name.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Name>";
+                VismaXML += "        <Address>" + str_supplier_address.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Address>";
+                VismaXML += "        <Address2>" + str_supplier_address2.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Address2>";
+                VismaXML += "        <ZipCode>" + str_supplier_zipcode.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</ZipCode>";
+                VismaXML += "        <City>" + str_supplier_city.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</City>";
+                VismaXML += "        <Country>" + str_supplier_country.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Country>";
+                VismaXML += "        <CountryCode>" + str_supplier_country_code.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CountryCode>";
+                VismaXML += "        <CurrencyCode>" + str_supplier_currency.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;").ToUpper() + "</CurrencyCode>";
+                VismaXML += "        <OrgNo>" + str_supplier_organisation.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</OrgNo>";
+                VismaXML += "        <BGiro>" + str_supplier_bgiro.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</BGiro>";
+                VismaXML += "        <PGiro>" + str_supplier_pgiro.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</PGiro>";
+                VismaXML += "        <GLN>" + str_supplier_gln.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</GLN>";
+                VismaXML += "        <DefAccNum>" + str_supplier_DefAccNum.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</DefAccNum>";
+                VismaXML += "    </Supplier>";
+                counter++;
+            }
 
             string old_str_supplier_number = str_supplier_number;
-            counter++;
             bool complete = false;
             do {
                 err = Api.AdkNext(iSuppliers);
@@ -284,7 +289,7 @@ namespace VismaIntegration {
                     System.Diagnostics.EventLog.WriteEntry(sSource, "getSuppliers() Loop ADK_SUPPLIER_NAME error: " + sBuffer, System.Diagnostics.EventLogEntryType.Error, 0);
                 }
 
-                str_supplier_gln = (new string(' ', 20));
+                str_supplier_gln = (new string(' ', 35));
                 err = Api.AdkGetStr(iSuppliers, (int)ADK_FIELDDEF.ADK_SUPPLIER_EANLOC, ref str_supplier_gln, 35);
                 if (err.lRc != (int)STDDEF.ADKE_OK) {
                     string sBuffer = new string(' ', 200);
@@ -474,32 +479,34 @@ namespace VismaIntegration {
                 System.Diagnostics.EventLog.WriteEntry(sSource, "getSuppliers() Loop AdkDeleteStruct error: " + sBuffer, System.Diagnostics.EventLogEntryType.Error, 0);
             }
 
-            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; //TLS 1.2
-
-            System.Net.ServicePointManager.Expect100Continue = true;
-
-            byte[] byteArray = Encoding.UTF8.GetBytes(VismaXML);
-            HttpWebRequest requestCustomers = (HttpWebRequest)WebRequest.Create(apiUrl + "client/addSuppliers/" + GUID);
-            requestCustomers.Credentials = new NetworkCredential(un, pw);
-            requestCustomers.Method = "POST";
-            requestCustomers.ContentLength = byteArray.Length;
-            requestCustomers.ContentType = "application/x-www-form-urlencoded";
-            // get a reference to the request stream
-            Stream dataStreamCustomers = requestCustomers.GetRequestStream();
-            // send the data
-            dataStreamCustomers.Write(byteArray, 0, byteArray.Length);
-            // close the stream
-            dataStreamCustomers.Close();
-            // get the response
-            WebResponse responseCustomers = requestCustomers.GetResponse();
-            // close the response
-            responseCustomers.Close();
-            responseCustomers.Dispose();
-
             try {
-                Api.AdkClose();
-            } catch (Exception closeE) {
-                System.Diagnostics.EventLog.WriteEntry(sSource, "getSuppliers() AdkClose error (001): " + closeE, System.Diagnostics.EventLogEntryType.Error, 0);
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; //TLS 1.2
+
+                System.Net.ServicePointManager.Expect100Continue = true;
+
+                byte[] byteArray = Encoding.UTF8.GetBytes(VismaXML);
+                HttpWebRequest requestCustomers = (HttpWebRequest)WebRequest.Create(apiUrl + "client/addSuppliers/" + GUID);
+                requestCustomers.Credentials = new NetworkCredential(un, pw);
+                requestCustomers.Method = "POST";
+                requestCustomers.ContentLength = byteArray.Length;
+                requestCustomers.ContentType = "application/x-www-form-urlencoded";
+                // get a reference to the request stream
+                Stream dataStreamCustomers = requestCustomers.GetRequestStream();
+                // send the data
+                dataStreamCustomers.Write(byteArray, 0, byteArray.Length);
+                // close the stream
+                dataStreamCustomers.Close();
+                // get the response
+                WebResponse responseCustomers = requestCustomers.GetResponse();
+                // close the response
+                responseCustomers.Close();
+                responseCustomers.Dispose();
+            } finally {
+                try {
+                    Api.AdkClose();
+                } catch (Exception closeE) {
+                    System.Diagnostics.EventLog.WriteEntry(sSource, "getSuppliers() AdkClose error (001): " + closeE, System.Diagnostics.EventLogEntryType.Error, 0);
+                }
             }
 
             try {
@@ -517,13 +524,16 @@ namespace VismaIntegration {
             string response;
             try {
                 response = openVisma(PathToVismaCommonFiles, PathToVismaCompany);
+                if (response != "SUCCESS") throw new Exception(response);
             } catch (Exception e) {
                 System.Diagnostics.EventLog.WriteEntry(sSource, "getCustomers() openVisma failed. " +  e, System.Diagnostics.EventLogEntryType.Error, 0);
+                throw;
             }
 
             Api.ADKERROR err;
             int iCustomers = Api.AdkCreateData((int)ADK_SYSDEF.ADK_CUSTOMER);
             err = Api.AdkFirst(iCustomers);
+            bool hasFirstCustomer = err.lRc == (int)STDDEF.ADKE_OK;
 
             // Hämta customer.NUMBER
             string str_customer_number = (new string(' ', 16));
@@ -548,13 +558,15 @@ namespace VismaIntegration {
             string VismaXML = "";
             VismaXML += "<ArrayOfCustomer xmlns='https://api.ledgerhub.example/api.svc/' xmlns:i='http://www.w3.org/2001/XMLSchema-instance'>";
 
-            VismaXML += "    <Customer>";
-            VismaXML += "        <Number>" + str_customer_number.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Number>";
-            VismaXML += "        <Name>" + str_customer_name.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Name>";
-            VismaXML += "    </Customer>";
+            if (hasFirstCustomer) {
+                VismaXML += "    <Customer>";
+                VismaXML += "        <Number>" + str_customer_number.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Number>";
+                VismaXML += "        <Name>" + str_customer_name.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Name>";
+                VismaXML += "    </Customer>";
+                counter++;
+            }
 
             string old_str_customer_number = str_customer_number;
-            counter++;
             bool complete = false;
             do {
                 err = Api.AdkNext(iCustomers);
@@ -602,32 +614,34 @@ namespace VismaIntegration {
                 System.Diagnostics.EventLog.WriteEntry(sSource, "getCustomers() Loop AdkDeleteStruct error: " + sBuffer, System.Diagnostics.EventLogEntryType.Error, 0);
             }
 
-            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; //TLS 1.2
-
-            System.Net.ServicePointManager.Expect100Continue = true;
-
-            byte[] byteArray = Encoding.UTF8.GetBytes(VismaXML);
-            HttpWebRequest requestCustomers = (HttpWebRequest)WebRequest.Create(apiUrl + "client/addCustomers/" + GUID);
-            requestCustomers.Credentials = new NetworkCredential(un, pw);
-            requestCustomers.Method = "POST";
-            requestCustomers.ContentLength = byteArray.Length;
-            requestCustomers.ContentType = "application/x-www-form-urlencoded";
-            // get a reference to the request stream
-            Stream dataStreamCustomers = requestCustomers.GetRequestStream();
-            // send the data
-            dataStreamCustomers.Write(byteArray, 0, byteArray.Length);
-            // close the stream
-            dataStreamCustomers.Close();
-            // get the response
-            WebResponse responseCustomers = requestCustomers.GetResponse();
-            // close the response
-            responseCustomers.Close();
-            responseCustomers.Dispose();
-
             try {
-                Api.AdkClose();
-            } catch (Exception closeE) {
-                System.Diagnostics.EventLog.WriteEntry(sSource, "getCustomers() AdkClose error (002): " + closeE, System.Diagnostics.EventLogEntryType.Error, 0);
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; //TLS 1.2
+
+                System.Net.ServicePointManager.Expect100Continue = true;
+
+                byte[] byteArray = Encoding.UTF8.GetBytes(VismaXML);
+                HttpWebRequest requestCustomers = (HttpWebRequest)WebRequest.Create(apiUrl + "client/addCustomers/" + GUID);
+                requestCustomers.Credentials = new NetworkCredential(un, pw);
+                requestCustomers.Method = "POST";
+                requestCustomers.ContentLength = byteArray.Length;
+                requestCustomers.ContentType = "application/x-www-form-urlencoded";
+                // get a reference to the request stream
+                Stream dataStreamCustomers = requestCustomers.GetRequestStream();
+                // send the data
+                dataStreamCustomers.Write(byteArray, 0, byteArray.Length);
+                // close the stream
+                dataStreamCustomers.Close();
+                // get the response
+                WebResponse responseCustomers = requestCustomers.GetResponse();
+                // close the response
+                responseCustomers.Close();
+                responseCustomers.Dispose();
+            } finally {
+                try {
+                    Api.AdkClose();
+                } catch (Exception closeE) {
+                    System.Diagnostics.EventLog.WriteEntry(sSource, "getCustomers() AdkClose error (002): " + closeE, System.Diagnostics.EventLogEntryType.Error, 0);
+                }
             }
 
             try {
@@ -645,13 +659,16 @@ namespace VismaIntegration {
             string response;
             try {
                 response = openVisma(PathToVismaCommonFiles, PathToVismaCompany);
+                if (response != "SUCCESS") throw new Exception(response);
             } catch (Exception e) {
                 System.Diagnostics.EventLog.WriteEntry(sSource, "getArticles() openVisma failed. " +  e, System.Diagnostics.EventLogEntryType.Error, 0);
+                throw;
             }
 
             Api.ADKERROR err;
             int iArticles = Api.AdkCreateData((int)ADK_SYSDEF.ADK_ARTICLE);
             err = Api.AdkFirst(iArticles);
+            bool hasFirstArticle = err.lRc == (int)STDDEF.ADKE_OK;
 
             // Hämta article.NUMBER
             string str_article_number = (new string(' ', 16));
@@ -676,13 +693,15 @@ namespace VismaIntegration {
             string VismaXML = "";
             VismaXML += "<ArrayOfArticle xmlns='https://api.ledgerhub.example/api.svc/' xmlns:i='http://www.w3.org/2001/XMLSchema-instance'>";
 
-            VismaXML += "    <Article>";
-            VismaXML += "        <Number>" + str_article_number.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Number>";
-            VismaXML += "        <Name>" + str_article_name.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Name>";
-            VismaXML += "    </Article>";
+            if (hasFirstArticle) {
+                VismaXML += "    <Article>";
+                VismaXML += "        <Number>" + str_article_number.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Number>";
+                VismaXML += "        <Name>" + str_article_name.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Name>";
+                VismaXML += "    </Article>";
+                counter++;
+            }
 
             string old_str_article_number = str_article_number;
-            counter++;
             bool complete = false;
             do {
                 err = Api.AdkNext(iArticles);
@@ -730,32 +749,34 @@ namespace VismaIntegration {
                 System.Diagnostics.EventLog.WriteEntry(sSource, "getArticles() Loop AdkDeleteStruct error: " + sBuffer, System.Diagnostics.EventLogEntryType.Error, 0);
             }
 
-            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; //TLS 1.2
-
-            System.Net.ServicePointManager.Expect100Continue = true;
-
-            byte[] byteArray = Encoding.UTF8.GetBytes(VismaXML);
-            HttpWebRequest requestArticles = (HttpWebRequest)WebRequest.Create(apiUrl + "client/addArticles/" + GUID);
-            requestArticles.Credentials = new NetworkCredential(un, pw);
-            requestArticles.Method = "POST";
-            requestArticles.ContentLength = byteArray.Length;
-            requestArticles.ContentType = "application/x-www-form-urlencoded";
-            // get a reference to the request stream
-            Stream dataStreamArticles = requestArticles.GetRequestStream();
-            // send the data
-            dataStreamArticles.Write(byteArray, 0, byteArray.Length);
-            // close the stream
-            dataStreamArticles.Close();
-            // get the response
-            WebResponse responseArticles = requestArticles.GetResponse();
-            // close the response
-            responseArticles.Close();
-            responseArticles.Dispose();
-
             try {
-                Api.AdkClose();
-            } catch (Exception closeE) {
-                System.Diagnostics.EventLog.WriteEntry(sSource, "getArticles() AdkClose error (003): " + closeE, System.Diagnostics.EventLogEntryType.Error, 0);
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; //TLS 1.2
+
+                System.Net.ServicePointManager.Expect100Continue = true;
+
+                byte[] byteArray = Encoding.UTF8.GetBytes(VismaXML);
+                HttpWebRequest requestArticles = (HttpWebRequest)WebRequest.Create(apiUrl + "client/addArticles/" + GUID);
+                requestArticles.Credentials = new NetworkCredential(un, pw);
+                requestArticles.Method = "POST";
+                requestArticles.ContentLength = byteArray.Length;
+                requestArticles.ContentType = "application/x-www-form-urlencoded";
+                // get a reference to the request stream
+                Stream dataStreamArticles = requestArticles.GetRequestStream();
+                // send the data
+                dataStreamArticles.Write(byteArray, 0, byteArray.Length);
+                // close the stream
+                dataStreamArticles.Close();
+                // get the response
+                WebResponse responseArticles = requestArticles.GetResponse();
+                // close the response
+                responseArticles.Close();
+                responseArticles.Dispose();
+            } finally {
+                try {
+                    Api.AdkClose();
+                } catch (Exception closeE) {
+                    System.Diagnostics.EventLog.WriteEntry(sSource, "getArticles() AdkClose error (003): " + closeE, System.Diagnostics.EventLogEntryType.Error, 0);
+                }
             }
 
             try {
@@ -773,13 +794,16 @@ namespace VismaIntegration {
             string response;
             try {
                 response = openVisma(PathToVismaCommonFiles, PathToVismaCompany);
+                if (response != "SUCCESS") throw new Exception(response);
             } catch (Exception e) {
                 System.Diagnostics.EventLog.WriteEntry(sSource, "getChartOfAccounts() openVisma failed. " +  e, System.Diagnostics.EventLogEntryType.Error, 0);
+                throw;
             }
 
             Api.ADKERROR err;
             int iAccounts = Api.AdkCreateData((int)ADK_SYSDEF.ADK_ACCOUNT);
             err = Api.AdkFirst(iAccounts);
+            bool hasFirstAccount = err.lRc == (int)STDDEF.ADKE_OK;
 
             // Hämta account.NUMBER
             string str_account_number = (new string(' ', 6));
@@ -804,13 +828,15 @@ namespace VismaIntegration {
             string VismaXML = "";
             VismaXML += "<ArrayOfAccount xmlns='https://api.ledgerhub.example/api.svc/' xmlns:i='http://www.w3.org/2001/XMLSchema-instance'>";
 
-            VismaXML += "    <Account>";
-            VismaXML += "        <Number>" + str_account_number.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Number>";
-            VismaXML += "        <Name>" + str_account_name.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Name>";
-            VismaXML += "    </Account>";
+            if (hasFirstAccount) {
+                VismaXML += "    <Account>";
+                VismaXML += "        <Number>" + str_account_number.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Number>";
+                VismaXML += "        <Name>" + str_account_name.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</Name>";
+                VismaXML += "    </Account>";
+                counter++;
+            }
 
             string old_str_account_number = str_account_number;
-            counter++;
             bool complete = false;
             do {
                 err = Api.AdkNext(iAccounts);
@@ -858,32 +884,34 @@ namespace VismaIntegration {
                 System.Diagnostics.EventLog.WriteEntry(sSource, "getChartOfAccounts() Loop AdkDeleteStruct error: " + sBuffer, System.Diagnostics.EventLogEntryType.Error, 0);
             }
 
-            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; //TLS 1.2
-
-            System.Net.ServicePointManager.Expect100Continue = true;
-
-            byte[] byteArray = Encoding.UTF8.GetBytes(VismaXML);
-            HttpWebRequest requestAccounts = (HttpWebRequest)WebRequest.Create(apiUrl + "client/addChartOfAccounts/" + GUID);
-            requestAccounts.Credentials = new NetworkCredential(un, pw);
-            requestAccounts.Method = "POST";
-            requestAccounts.ContentLength = byteArray.Length;
-            requestAccounts.ContentType = "application/x-www-form-urlencoded";
-            // get a reference to the request stream
-            Stream dataStreamAccounts = requestAccounts.GetRequestStream();
-            // send the data
-            dataStreamAccounts.Write(byteArray, 0, byteArray.Length);
-            // close the stream
-            dataStreamAccounts.Close();
-            // get the response
-            WebResponse responseAccounts = requestAccounts.GetResponse();
-            // close the response
-            responseAccounts.Close();
-            responseAccounts.Dispose();
-
             try {
-                Api.AdkClose();
-            } catch (Exception closeE) {
-                System.Diagnostics.EventLog.WriteEntry(sSource, "getChartOfAccounts() AdkClose error (004): " + closeE, System.Diagnostics.EventLogEntryType.Error, 0);
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; //TLS 1.2
+
+                System.Net.ServicePointManager.Expect100Continue = true;
+
+                byte[] byteArray = Encoding.UTF8.GetBytes(VismaXML);
+                HttpWebRequest requestAccounts = (HttpWebRequest)WebRequest.Create(apiUrl + "client/addChartOfAccounts/" + GUID);
+                requestAccounts.Credentials = new NetworkCredential(un, pw);
+                requestAccounts.Method = "POST";
+                requestAccounts.ContentLength = byteArray.Length;
+                requestAccounts.ContentType = "application/x-www-form-urlencoded";
+                // get a reference to the request stream
+                Stream dataStreamAccounts = requestAccounts.GetRequestStream();
+                // send the data
+                dataStreamAccounts.Write(byteArray, 0, byteArray.Length);
+                // close the stream
+                dataStreamAccounts.Close();
+                // get the response
+                WebResponse responseAccounts = requestAccounts.GetResponse();
+                // close the response
+                responseAccounts.Close();
+                responseAccounts.Dispose();
+            } finally {
+                try {
+                    Api.AdkClose();
+                } catch (Exception closeE) {
+                    System.Diagnostics.EventLog.WriteEntry(sSource, "getChartOfAccounts() AdkClose error (004): " + closeE, System.Diagnostics.EventLogEntryType.Error, 0);
+                }
             }
 
             try {

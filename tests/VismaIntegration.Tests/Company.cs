@@ -3,6 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security;
+using System.Threading;
 using System.Xml.Linq;
 using Xunit;
 
@@ -53,6 +54,15 @@ namespace VismaIntegration.Tests
         public static XElement[] Rows(XElement record)
         {
             return record.Elements("Rows").Elements("Record").ToArray();
+        }
+
+        // Runs a job as on a machine whose culture is the one named (sv-SE: a decimal comma).
+        public static void InCulture(string name, Action job)
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo(name);
+            try { job(); }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
         }
 
         // The ADK day number of a date.

@@ -157,6 +157,8 @@ namespace VismaIntegration.Tests
                 + "</ArrayOfSupplierForExportToERPSystem>");
 
             Program.checkForNewSuppliers("g", company.Common, company.Folder, "1");
+            cloud.Serve("h", "getSuppliersForExportToERPSystem", "<ArrayOfSupplierForExportToERPSystem>" + NewSupplier("n4", "", "Ny AB", "READY") + "</ArrayOfSupplierForExportToERPSystem>");
+            Program.checkForNewSuppliers("h", company.Common, Path.Combine(company.Folder, "Bygg & Co"), "1");
 
             var suppliers = company.Records(12);
             Assert.Equal(new[] { "1001|Acme AB", "1002|Nya Bolaget AB" }, suppliers.Select(s => Company.Field(s, 0) + "|" + Company.Field(s, 1)));
@@ -164,6 +166,9 @@ namespace VismaIntegration.Tests
             var statuses = cloud.Kept("g", "updateSupplierForExportToERPStatus", "SupplierForExportToERPSystem");
             Assert.Equal(new[] { "n1 EXPORTED 1002", "n2 ERROR " }, statuses.Select(s => Cloud.Value(s, "ID") + " " + Cloud.Value(s, "Status") + " " + Cloud.Value(s, "Number")));
             Assert.Contains("1001 is already in use", Cloud.Value(statuses[1], "ErrorMessage"));
+            var unopened = cloud.Kept("h", "updateSupplierForExportToERPStatus", "SupplierForExportToERPSystem").Single();
+            Assert.Equal("n4 ERROR", Cloud.Value(unopened, "ID") + " " + Cloud.Value(unopened, "Status"));
+            Assert.Contains("Bygg & Co' does not exist", Cloud.Value(unopened, "ErrorMessage"));
         }
 
         static string NewSupplier(string id, string number, string name, string status)
@@ -179,6 +184,8 @@ namespace VismaIntegration.Tests
         {
             company.Table(12, Company.Record(0, "1001", 1, "Acme AB", 29, "Konto {DefAccNum=4010}"));
 
+            Assert.ThrowsAny<Exception>(() => Program.getSuppliers("g", company.Common, company.Folder + "-missing", "1"));
+            Assert.False(File.Exists(Path.Combine(cloud.Data, "g", "addSuppliers.xml")));
             Assert.Equal(1, Program.getSuppliers("g", company.Common, company.Folder, "1"));
 
             var supplier = cloud.Kept("g", "addSuppliers", "Supplier").Single();
@@ -223,6 +230,12 @@ namespace VismaIntegration.Tests
             Assert.Equal(2, Program.syncProjects("g", company.Common, company.Folder, "1"));
 
             Assert.Equal(new[] { "P1|Bygget|0", "P2|Rivningen|1" }, cloud.Kept("g", "addListOfProjects", "Project").Select(p => Cloud.Value(p, "Code") + "|" + Cloud.Value(p, "Name") + "|" + Cloud.Value(p, "IsClosed")));
+
+            Assert.ThrowsAny<Exception>(() => Program.syncProjects("h", company.Common, company.Folder + "-missing", "1"));
+            Assert.False(File.Exists(Path.Combine(cloud.Data, "h", "addListOfProjects.xml")));
+            company.Table(10);
+            Assert.Equal(0, Program.syncProjects("g", company.Common, company.Folder, "1"));
+            Assert.Empty(cloud.Kept("g", "addListOfProjects", "Project"));
         }
 
         [Fact]
@@ -238,11 +251,13 @@ namespace VismaIntegration.Tests
         [Fact]
         public void TheCurrencyReachesTheServerOnce()
         {
-            company.Table(17, Company.Record(0, "EUR", 1, "EMU", 2, 1, 4, 11.5));
+            company.Table(17, Company.Record(0, "EUR", 1, "EMU", 2, 1, 4, 11.5, 5, 11.25));
 
-            Assert.Equal(1, Program.syncCurrencies("g", company.Common, company.Folder, "1"));
+            Assert.ThrowsAny<Exception>(() => Program.syncCurrencies("g", company.Common, company.Folder + "-missing", "1"));
+            Assert.False(File.Exists(Path.Combine(cloud.Data, "g", "addListOfCurrency.xml")));
+            Company.InCulture("sv-SE", () => Assert.Equal(1, Program.syncCurrencies("g", company.Common, company.Folder, "1")));
 
-            Assert.Equal(new[] { "EUR|EMU|1" }, cloud.Kept("g", "addListOfCurrency", "Currency").Select(c => Cloud.Value(c, "CurrencyCode") + "|" + Cloud.Value(c, "CurrencyCountryName") + "|" + Cloud.Value(c, "CurrencyUnit")));
+            Assert.Equal(new[] { "EUR|EMU|1|11.5|11.25" }, cloud.Kept("g", "addListOfCurrency", "Currency").Select(c => Cloud.Value(c, "CurrencyCode") + "|" + Cloud.Value(c, "CurrencyCountryName") + "|" + Cloud.Value(c, "CurrencyUnit") + "|" + Cloud.Value(c, "CurrencySell") + "|" + Cloud.Value(c, "CurrencyBuy")));
         }
 
         [Fact]

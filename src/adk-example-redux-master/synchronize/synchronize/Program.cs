@@ -178,7 +178,7 @@ namespace VismaIntegration
                 //Populera array med Visma ID, betalningsstatus och restbelopp
                 invoce.AccountingSystemID = fakturanummer.ToString();
                 invoce.PaymentStatus = "";
-                invoce.Balance = rest.ToString();
+                invoce.Balance = rest.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 invoce.PaymentDate = paymentDate;
 
 
