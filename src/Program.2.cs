@@ -268,6 +268,7 @@ namespace VismaIntegration
             catch (Exception e)
             {
                 EventLog.WriteEntry(sSource, e + "", EventLogEntryType.Error, 0);
+                AdkNetWrapper.Api.AdkClose();
                 return "ERROR";
             }
             return ret;
@@ -333,17 +334,17 @@ namespace VismaIntegration
             document.Load(data);
             XmlElement root = document.DocumentElement;
 
-            string voucherId = "";
-            string voucherDocType = "";
-            string voucherStatus = "";
-            string voucherSuppliernum = "";
-            string voucherDate = "";
-            string voucherInvoiceNumber = "";
-
             int newCount = 0;
 
             foreach (XmlElement customerElement in root.ChildNodes)
             {
+                string voucherId = "";
+                string voucherDocType = "";
+                string voucherStatus = "";
+                string voucherSuppliernum = "";
+                string voucherDate = "";
+                string voucherInvoiceNumber = "";
+
                 try
                 {
 

@@ -371,23 +371,6 @@ namespace VismaIntegration
 
             XmlElement xRoot = doc.DocumentElement;
 
-            string ID = "";
-            string Number = "";
-            string IsActive = "";
-            string Name = "";
-            string Address = "";
-            string Address2 = "";
-            string ZipCode = "";
-            string City = "";
-            string Country = "";
-            string CountryCode = "";
-            string CurrencyCode = "";
-            string OrgNo = "";
-            string BGiro = "";
-            string PGiro = "";
-            string Status = "";
-            string ErrorMessage = "";
-
             int n = 0;
             int m = 0;
 
@@ -395,6 +378,22 @@ namespace VismaIntegration
 
             foreach (XmlElement xnode in xRoot)
             {
+                string ID = "";
+                string Number = "";
+                string IsActive = "";
+                string Name = "";
+                string Address = "";
+                string Address2 = "";
+                string ZipCode = "";
+                string City = "";
+                string Country = "";
+                string CountryCode = "";
+                string CurrencyCode = "";
+                string OrgNo = "";
+                string BGiro = "";
+                string PGiro = "";
+                string Status = "";
+                string ErrorMessage = "";
 
 
                 try

@@ -7,6 +7,7 @@ using System.Xml;
 using System.Data;
 using AdkNetWrapper;
 using System.Diagnostics;
+using System.Globalization;
 
 namespace VismaIntegration
 {
@@ -32,11 +33,13 @@ namespace VismaIntegration
             try
             {
                 sOK = openVisma(PathToVismaCommonFiles, PathToVismaCompany);
+                if (sOK != "SUCCESS") throw new Exception(sOK);
             }
             catch (Exception ex)
             {
                 EventLog.WriteEntry(sSource, "createAccrual() openVisma" + ex.ToString(), EventLogEntryType.Error, 0);
                 masterClientLogMessage = masterClientLogMessage + "Error in createSupplierInvoice() openVisma" + ex.ToString() + ".<br> ";
+                throw;
             }
             // Returns 'OK' if Error returns the error message itself in the var 'sPassedOrFailed'
             String sResult = "";
@@ -209,17 +212,17 @@ namespace VismaIntegration
             doc.Load(responseStream);
             XmlElement root = doc.DocumentElement;
 
-            String id = "";
-            String docType = "";
-            String Status = "";
-            String CustomerNumber = "";
-            String Comment = "";
-            String YourOrderNumber = "";
-            String YourReferenceName = "";
-
             Int32 iNumberOfCustomerInvoices = 0;
             foreach (XmlElement customerInvoice in root.ChildNodes)
             {
+                String id = "";
+                String docType = "";
+                String Status = "";
+                String CustomerNumber = "";
+                String Comment = "";
+                String YourOrderNumber = "";
+                String YourReferenceName = "";
+
                 // Added try-catch since checkForNewCustomerInvoices() failed to parse xml before.
                 try
                 {
@@ -369,261 +372,272 @@ namespace VismaIntegration
             try
             {
                 sOk = openVisma(PathToVismaCommonFiles, PathToVismaCompany);
+                if (sOk != "SUCCESS") throw new Exception(sOk);
             }
             catch (Exception ex)
             {
                 EventLog.WriteEntry(sSource, "Error in createCustomerInvoice() openVisma" + ex.ToString(), EventLogEntryType.Error, 0);
                 masterClientLogMessage = masterClientLogMessage + "Error in createCustomerInvoice() openVisma" + ex.ToString() + ".<br> ";
+                throw;
 
             }
             // Constructing header-struct
             iRow = Api.AdkCreateData(ADK_AR_H);
-
-            if (docType == "CustomerCreditNote")
-            {
-                docType = "K";
-            }
-            else
-            {
-                docType = "F";
-            }
-
-            
-            Api.ADKERROR rc = Api.AdkSetStr(iRow, ADK_AR_H_INV_CRE_TYPE, ref docType);
-            rc = Api.AdkSetStr(iRow, ADK_AR_H_CUST_NO, ref CustomerNumber);
-            rc = Api.AdkSetStr(iRow, ADK_AR_H_COMMENT, ref Comment);
-            rc = Api.AdkSetStr(iRow, ADK_AR_H_YOUR_ORDER_NO, ref YourOrderNumber);
-            rc = Api.AdkSetStr(iRow, ADK_AR_H_YOUR_REFERENCE, ref YourReferenceName);
-
-            int iNumberOfTextRows = 0;
-            foreach(CustomerInvoiceArticleRow ciar in listCustomerInvoiceArticleRows)
-            {
-                if ((ciar.Description != "") && (ciar.Description != null))
-                {
-                    iNumberOfTextRows++;
-                }
-                
-            }
-
-            Int32 NumRows = listCustomerInvoiceArticleRows.Count + iNumberOfTextRows; // Article rows plus text rows
-            Int32 iDataRows = Api.AdkCreateDataRow(ADK_AR_B, NumRows);
-
-            // Row-index
-            Int32 iRowIdx = 0;
-            foreach (CustomerInvoiceArticleRow ciar in listCustomerInvoiceArticleRows)
-            {
-                // Row datastructure
-                Int32 iStruckDim1;
-
-                iStruckDim1 = Api.AdkGetDataRow(iDataRows, iRowIdx);
-
-                String sValue = ciar.ArticleNumber;
-
-                // The artikelnummer
-                rc = Api.AdkSetStr(iStruckDim1, ADK_AR_B_ART_NO, ref sValue);
-                if (rc.lRc != 0)
-                {
-                    String strErrorText = new String(' ', 200);
-                    Int32 iDepth = 0;
-
-                    Api.AdkGetErrorText(ref rc, iDepth, ref strErrorText, 200);
-                    Console.WriteLine("1: " + strErrorText);
-                }
-
-                Double dValue = 0;
-                if ((ciar.UnitsDelivered != null) && (ciar.UnitsDelivered != ""))
-                {
-                    dValue = Convert.ToDouble(ciar.UnitsDelivered);
-                }
-                rc = Api.AdkSetDouble(iStruckDim1, ADK_AR_B_QUANTITY, dValue);
-                if (rc.lRc != 0)
-                {
-                    String strErrorText = new String(' ', 200);
-                    Int32 iDepth = 0;
-
-                    Api.AdkGetErrorText(ref rc, iDepth, ref strErrorText, 200);
-                    Console.WriteLine("1: " + strErrorText);
-                }
-
-                Double dValue1 = 0;
-                if ((ciar.UnitsOrdered != null) && (ciar.UnitsOrdered != ""))
-                {
-                    dValue1 = Convert.ToDouble(ciar.UnitsOrdered);
-                }
-                
-                rc = Api.AdkSetDouble(iStruckDim1, ADK_AR_B_DEL_QUANTITY, dValue1);
-                if (rc.lRc != 0)
-                {
-                    String strErrorText = new String(' ', 200);
-                    Int32 iDepth = 0;
-
-                    Api.AdkGetErrorText(ref rc, iDepth, ref strErrorText, 200);
-                    Console.WriteLine("1: " + strErrorText);
-                }
-
-                if ((ciar.UnitPrice != "") && (ciar.UnitPrice != null))
-                {
-                    Double dValue2 = Convert.ToDouble(ciar.UnitPrice);
-
-                    rc = Api.AdkSetDouble(iStruckDim1, ADK_AR_B_PRICE, dValue2);
-                    if (rc.lRc != 0)
-                    {
-                        String strErrorText = new String(' ', 200);
-                        Int32 iDepth = 0;
-
-                        Api.AdkGetErrorText(ref rc, iDepth, ref strErrorText, 200);
-                        Console.WriteLine("1: " + strErrorText);
-                    }
-                }
-
-                if ((ciar.DiscountPercentage != "") && (ciar.DiscountPercentage != null))
-                {
-                    Double dValue3 = Convert.ToDouble(ciar.DiscountPercentage);
-
-                    rc = Api.AdkSetDouble(iStruckDim1, ADK_AR_B_DISCOUNT, dValue3);
-                    if (rc.lRc != 0)
-                    {
-                        String strErrorText = new String(' ', 200);
-                        Int32 iDepth = 0;
-
-                        Api.AdkGetErrorText(ref rc, iDepth, ref strErrorText, 200);
-                        Console.WriteLine("1: " + strErrorText);
-                    }
-
-                    rc = Api.AdkSetBool(iStruckDim1, ADK_AR_B_NO_DISCOUNT, 0);
-
-                    if (rc.lRc != 0)
-                    {
-                        String strErrorText = new String(' ', 200);
-                        Int32 iDepth = 0;
-
-                        Api.AdkGetErrorText(ref rc, iDepth, ref strErrorText, 200);
-                        Console.WriteLine("1: " + strErrorText);
-                    }
-                }
-
-                iRowIdx++;
-                if ((ciar.Description != "") && (ciar.Description != null))
-                {
-                    iStruckDim1 = Api.AdkGetDataRow(iDataRows, iRowIdx);
-
-                    String sDescriptionValue = "T";
-
-                    rc = Api.AdkSetStr(iStruckDim1, ADK_AR_B_ROW_TYPE, ref sDescriptionValue);
-                    if (rc.lRc != 0)
-                    {
-                        String strErrorText = new String(' ', 200);
-                        Int32 iDepth = 0;
-
-                        Api.AdkGetErrorText(ref rc, iDepth, ref strErrorText, 200);
-                        Console.WriteLine("1: " + strErrorText);
-                    }
-                    
-                    String sDescriptionValue1 = ciar.Description;
-
-                    rc = Api.AdkSetStr(iStruckDim1, ADK_AR_B_TEXT, ref sDescriptionValue1);
-                    if (rc.lRc != 0)
-                    {
-                        String strErrorText = new String(' ', 200);
-                        Int32 iDepth = 0;
-
-                        Api.AdkGetErrorText(ref rc, iDepth, ref strErrorText, 200);
-                        Console.WriteLine("1: " + strErrorText);
-                    }
-                    
-                    iRowIdx++;
-
-                }
-            }
-
-            // Setting the iDataRows-struct into the header
-            rc = Api.AdkSetData(iRow, ADK_AR_H_LIST_B, iDataRows);
-            if (rc.lRc != 0)
-            {
-                String strErrorText = new String(' ', 200);
-                Int32 iDepth = 0;
-
-                Api.AdkGetErrorText(ref rc, iDepth, ref strErrorText, 200);
-                Console.WriteLine("2: " + strErrorText);
-            }
-            else
-            {
-                Console.WriteLine("OK 2");
-            }
-            // Set total number of Rows
-            rc = Api.AdkSetDouble(iRow, ADK_AR_H_NO_OF_B, (Double)NumRows);
-            if (rc.lRc != 0)
-            {
-                String strErrorText = new String(' ', 200);
-                Int32 iDepth = 0;
-
-                Api.AdkGetErrorText(ref rc, iDepth, ref strErrorText, 200);
-                Console.WriteLine("3: " + strErrorText);
-            }
-            else
-            {
-                Console.WriteLine("OK 3");
-            }
-
             try
             {
-                rc = Api.AdkAdd(iRow);
-
-                if (rc.lRc != 0)
+                if (docType == "CustomerCreditNote")
                 {
-                    String strErrorText = new String(' ', 200);
-                    Int32 iDepth = 0;
-
-                    Api.AdkGetErrorText(ref rc, iDepth, ref strErrorText, 200);
-                    Console.WriteLine("Error in Api.AdkAdd(pData): " + strErrorText);
+                    docType = "K";
                 }
                 else
                 {
-                    Console.WriteLine("Api.AdkAdd(pData) OK");
+                    docType = "F";
+                }
+
+            
+                Api.ADKERROR rc = Api.AdkSetStr(iRow, ADK_AR_H_INV_CRE_TYPE, ref docType);
+                rc = Api.AdkSetStr(iRow, ADK_AR_H_CUST_NO, ref CustomerNumber);
+                rc = Api.AdkSetStr(iRow, ADK_AR_H_COMMENT, ref Comment);
+                rc = Api.AdkSetStr(iRow, ADK_AR_H_YOUR_ORDER_NO, ref YourOrderNumber);
+                rc = Api.AdkSetStr(iRow, ADK_AR_H_YOUR_REFERENCE, ref YourReferenceName);
+
+                int iNumberOfTextRows = 0;
+                foreach(CustomerInvoiceArticleRow ciar in listCustomerInvoiceArticleRows)
+                {
+                    if ((ciar.Description != "") && (ciar.Description != null))
+                    {
+                        iNumberOfTextRows++;
+                    }
+                
+                }
+
+                Int32 NumRows = listCustomerInvoiceArticleRows.Count + iNumberOfTextRows; // Article rows plus text rows
+                Int32 iDataRows = Api.AdkCreateDataRow(ADK_AR_B, NumRows);
+
+                // Row-index
+                Int32 iRowIdx = 0;
+                foreach (CustomerInvoiceArticleRow ciar in listCustomerInvoiceArticleRows)
+                {
+                    // Row datastructure
+                    Int32 iStruckDim1;
+
+                    iStruckDim1 = Api.AdkGetDataRow(iDataRows, iRowIdx);
+
+                    String sValue = ciar.ArticleNumber;
+
+                    // The artikelnummer
+                    rc = Api.AdkSetStr(iStruckDim1, ADK_AR_B_ART_NO, ref sValue);
+                    if (rc.lRc != 0)
+                    {
+                        String strErrorText = new String(' ', 200);
+                        Int32 iDepth = 0;
+
+                        Api.AdkGetErrorText(ref rc, iDepth, ref strErrorText, 200);
+                        Console.WriteLine("1: " + strErrorText);
+                    }
+
+                    Double dValue = 0;
+                    if ((ciar.UnitsDelivered != null) && (ciar.UnitsDelivered != ""))
+                    {
+                        dValue = Convert.ToDouble(ciar.UnitsDelivered.Replace(".", ","), CultureInfo.GetCultureInfo("sv-SE"));
+                    }
+                    rc = Api.AdkSetDouble(iStruckDim1, ADK_AR_B_QUANTITY, dValue);
+                    if (rc.lRc != 0)
+                    {
+                        String strErrorText = new String(' ', 200);
+                        Int32 iDepth = 0;
+
+                        Api.AdkGetErrorText(ref rc, iDepth, ref strErrorText, 200);
+                        Console.WriteLine("1: " + strErrorText);
+                    }
+
+                    Double dValue1 = 0;
+                    if ((ciar.UnitsOrdered != null) && (ciar.UnitsOrdered != ""))
+                    {
+                        dValue1 = Convert.ToDouble(ciar.UnitsOrdered.Replace(".", ","), CultureInfo.GetCultureInfo("sv-SE"));
+                    }
+                
+                    rc = Api.AdkSetDouble(iStruckDim1, ADK_AR_B_DEL_QUANTITY, dValue1);
+                    if (rc.lRc != 0)
+                    {
+                        String strErrorText = new String(' ', 200);
+                        Int32 iDepth = 0;
+
+                        Api.AdkGetErrorText(ref rc, iDepth, ref strErrorText, 200);
+                        Console.WriteLine("1: " + strErrorText);
+                    }
+
+                    if ((ciar.UnitPrice != "") && (ciar.UnitPrice != null))
+                    {
+                        Double dValue2 = Convert.ToDouble(ciar.UnitPrice.Replace(".", ","), CultureInfo.GetCultureInfo("sv-SE"));
+
+                        rc = Api.AdkSetDouble(iStruckDim1, ADK_AR_B_PRICE, dValue2);
+                        if (rc.lRc != 0)
+                        {
+                            String strErrorText = new String(' ', 200);
+                            Int32 iDepth = 0;
+
+                            Api.AdkGetErrorText(ref rc, iDepth, ref strErrorText, 200);
+                            Console.WriteLine("1: " + strErrorText);
+                        }
+                    }
+
+                    if ((ciar.DiscountPercentage != "") && (ciar.DiscountPercentage != null))
+                    {
+                        Double dValue3 = Convert.ToDouble(ciar.DiscountPercentage.Replace(".", ","), CultureInfo.GetCultureInfo("sv-SE"));
+
+                        rc = Api.AdkSetDouble(iStruckDim1, ADK_AR_B_DISCOUNT, dValue3);
+                        if (rc.lRc != 0)
+                        {
+                            String strErrorText = new String(' ', 200);
+                            Int32 iDepth = 0;
+
+                            Api.AdkGetErrorText(ref rc, iDepth, ref strErrorText, 200);
+                            Console.WriteLine("1: " + strErrorText);
+                        }
+
+                        rc = Api.AdkSetBool(iStruckDim1, ADK_AR_B_NO_DISCOUNT, 0);
+
+                        if (rc.lRc != 0)
+                        {
+                            String strErrorText = new String(' ', 200);
+                            Int32 iDepth = 0;
+
+                            Api.AdkGetErrorText(ref rc, iDepth, ref strErrorText, 200);
+                            Console.WriteLine("1: " + strErrorText);
+                        }
+                    }
+
+                    iRowIdx++;
+                    if ((ciar.Description != "") && (ciar.Description != null))
+                    {
+                        iStruckDim1 = Api.AdkGetDataRow(iDataRows, iRowIdx);
+
+                        String sDescriptionValue = "T";
+
+                        rc = Api.AdkSetStr(iStruckDim1, ADK_AR_B_ROW_TYPE, ref sDescriptionValue);
+                        if (rc.lRc != 0)
+                        {
+                            String strErrorText = new String(' ', 200);
+                            Int32 iDepth = 0;
+
+                            Api.AdkGetErrorText(ref rc, iDepth, ref strErrorText, 200);
+                            Console.WriteLine("1: " + strErrorText);
+                        }
+                    
+                        String sDescriptionValue1 = ciar.Description;
+
+                        rc = Api.AdkSetStr(iStruckDim1, ADK_AR_B_TEXT, ref sDescriptionValue1);
+                        if (rc.lRc != 0)
+                        {
+                            String strErrorText = new String(' ', 200);
+                            Int32 iDepth = 0;
+
+                            Api.AdkGetErrorText(ref rc, iDepth, ref strErrorText, 200);
+                            Console.WriteLine("1: " + strErrorText);
+                        }
+                    
+                        iRowIdx++;
+
+                    }
+                }
+
+                // Setting the iDataRows-struct into the header
+                rc = Api.AdkSetData(iRow, ADK_AR_H_LIST_B, iDataRows);
+                if (rc.lRc != 0)
+                {
+                    String strErrorText = new String(' ', 200);
+                    Int32 iDepth = 0;
+
+                    Api.AdkGetErrorText(ref rc, iDepth, ref strErrorText, 200);
+                    Console.WriteLine("2: " + strErrorText);
+                }
+                else
+                {
+                    Console.WriteLine("OK 2");
+                }
+                // Set total number of Rows
+                rc = Api.AdkSetDouble(iRow, ADK_AR_H_NO_OF_B, (Double)NumRows);
+                if (rc.lRc != 0)
+                {
+                    String strErrorText = new String(' ', 200);
+                    Int32 iDepth = 0;
+
+                    Api.AdkGetErrorText(ref rc, iDepth, ref strErrorText, 200);
+                    Console.WriteLine("3: " + strErrorText);
+                }
+                else
+                {
+                    Console.WriteLine("OK 3");
+                }
+
+                try
+                {
+                    rc = Api.AdkAdd(iRow);
+
+                    if (rc.lRc != 0)
+                    {
+                        String strErrorText = new String(' ', 200);
+                        Int32 iDepth = 0;
+
+                        Api.AdkGetErrorText(ref rc, iDepth, ref strErrorText, 200);
+                        Console.WriteLine("Error in Api.AdkAdd(pData): " + strErrorText);
+                    }
+                    else
+                    {
+                        Console.WriteLine("Api.AdkAdd(pData) OK");
+                    }
+                }
+                catch (Exception ex)
+                {
+                    sResult = ex.Message;
+                    updateCustomerInvoiceStatus(GUID, id, "ERROR", System.DateTime.Now.ToString() + ": " + sResult, "");
+                    return sResult;
+                }
+
+                Double pHandledNo = 0;
+
+                Api.ADKERROR rc1 = Api.AdkGetDouble(iRow, 0, ref pHandledNo);
+
+                if (rc1.lRc != 0)
+                {
+                    String strErrorText = new String(' ', 200);
+                    Int32 iDepth = 0;
+
+                    Api.AdkGetErrorText(ref rc, iDepth, ref strErrorText, 200);
+                }
+
+                if (rc.lRc != 0)
+                {
+                    String strErrorText = new String(' ', 200);
+                    Int32 iDepth = 0;
+
+                    Api.AdkGetErrorText(ref rc, iDepth, ref strErrorText, 200);
+
+                    sResult = strErrorText;
+                    updateCustomerInvoiceStatus(GUID, id, "ERROR", System.DateTime.Now.ToString() + ": " + sResult, "");
+                }
+                else
+                {
+                    sResult = "EXPORTED";
+                    updateCustomerInvoiceStatus(GUID, id, "EXPORTED", "", pHandledNo.ToString());
                 }
             }
-            catch (Exception ex) { }
-
-            Double pHandledNo = 0;
-
-            Api.ADKERROR rc1 = Api.AdkGetDouble(iRow, 0, ref pHandledNo);
-
-            if (rc1.lRc != 0)
+            finally
             {
-                String strErrorText = new String(' ', 200);
-                Int32 iDepth = 0;
-
-                Api.AdkGetErrorText(ref rc, iDepth, ref strErrorText, 200);
-            }
-
-            if (rc.lRc != 0)
-            {
-                String strErrorText = new String(' ', 200);
-                Int32 iDepth = 0;
-
-                Api.AdkGetErrorText(ref rc, iDepth, ref strErrorText, 200);
-
-                sResult = strErrorText;
-                updateCustomerInvoiceStatus(GUID, id, "ERROR", System.DateTime.Now.ToString() + ": " + sResult, "");
-            }
-            else
-            {
-                sResult = "EXPORTED";
-                updateCustomerInvoiceStatus(GUID, id, "EXPORTED", "", pHandledNo.ToString());
-            }
-
-            Api.AdkDeleteStruct(iRow);
+                Api.AdkDeleteStruct(iRow);
             
-            // Close the company
-            Console.WriteLine("About to Api.AdkClose");
-            try
-            {
-                Api.AdkClose();
-            }
-            catch (Exception ex1)
-            {
-                Console.WriteLine("Error in Api.AdkClose(0012): " + ex1.ToString());
-                EventLog.WriteEntry(sSource, "CreateCustomerInvoice() AdkClose exception (0012): " + ex1.ToString(), EventLogEntryType.Error, 0);
+                // Close the company
+                Console.WriteLine("About to Api.AdkClose");
+                try
+                {
+                    Api.AdkClose();
+                }
+                catch (Exception ex1)
+                {
+                    Console.WriteLine("Error in Api.AdkClose(0012): " + ex1.ToString());
+                    EventLog.WriteEntry(sSource, "CreateCustomerInvoice() AdkClose exception (0012): " + ex1.ToString(), EventLogEntryType.Error, 0);
+                }
             }
 
             return sResult;
@@ -639,10 +653,10 @@ namespace VismaIntegration
             sXMLOutput = sXMLOutput + "<ArrayOfCustomerInvoice xmlns='https://api.invoicehub.example/api.svc/' xmlns:i='http://www.w3.org/2001/XMLSchema-instance'>";
 
             sXMLOutput = sXMLOutput + "    <CustomerInvoice>";
-            sXMLOutput = sXMLOutput + "        <ID>" + docID + "</ID>";
-            sXMLOutput = sXMLOutput + "        <Status>" + Status + "</Status>";
-            sXMLOutput = sXMLOutput + "        <AccountingSystemID>" + lopNummer + "</AccountingSystemID>";
-            sXMLOutput = sXMLOutput + "        <ErrorMessage>" + ErrorMessage + "</ErrorMessage>";
+            sXMLOutput = sXMLOutput + "        <ID>" + System.Security.SecurityElement.Escape(docID) + "</ID>";
+            sXMLOutput = sXMLOutput + "        <Status>" + System.Security.SecurityElement.Escape(Status) + "</Status>";
+            sXMLOutput = sXMLOutput + "        <AccountingSystemID>" + System.Security.SecurityElement.Escape(lopNummer) + "</AccountingSystemID>";
+            sXMLOutput = sXMLOutput + "        <ErrorMessage>" + System.Security.SecurityElement.Escape(ErrorMessage) + "</ErrorMessage>";
             sXMLOutput = sXMLOutput + "    </CustomerInvoice>";
 
             sXMLOutput = sXMLOutput + "</ArrayOfCustomerInvoice>";

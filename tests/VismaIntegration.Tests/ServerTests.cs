@@ -83,6 +83,7 @@ namespace VismaIntegration.Tests
             company.Table(58, Company.Record(60, "4950"));
             cloud.Serve("g", "getSupplierInvoices", "<ArrayOfInvoice>"
                 + SupplierInvoice("s1", "SupplierInvoice", "READY", Entry("4010", "100", "<AccrStartMonth>2604</AccrStartMonth><AccrNumOfMonths>3</AccrNumOfMonths><AccrAccount>1790</AccrAccount>") + Entry("4950", "25", ""))
+                + SupplierInvoice("s4", "SupplierInvoice", "READY", Entry("4010", "30", "")).Replace("<Status>READY</Status>", "")
                 + SupplierInvoice("s2", "SupplierCreditNote", "READY", Entry("4010", "-40", ""))
                 + SupplierInvoice("s3", "SupplierInvoice", "EXPORTED", Entry("4010", "10", ""))
                 + "</ArrayOfInvoice>");
@@ -92,11 +93,12 @@ namespace VismaIntegration.Tests
 
             var invoices = company.Records(8);
             Assert.Equal(new[] { "1|F|25", "2|K|" }, invoices.Select(i => Company.Field(i, 0) + "|" + Company.Field(i, 12) + "|" + Company.Field(i, 17)));
-            Assert.Equal(new[] { "4010|100" }, Company.Rows(invoices[0]).Where(r => Company.Field(r, 11) != "").Select(r => Company.Field(r, 11) + "|" + Company.Field(r, 10)));
+            Assert.Equal(new[] { "4010|100" }, Company.Rows(invoices[0]).Select(r => Company.Field(r, 11) + "|" + Company.Field(r, 10)));
+            Assert.Equal("1", Company.Field(invoices[0], 37));
             Assert.Equal(new[] { "4010|-40" }, Company.Rows(invoices[1]).Select(r => Company.Field(r, 11) + "|" + Company.Field(r, 10)));
             var accrual = company.Records(80).Single();
             Assert.Equal("1790|3", Company.Field(accrual, 2) + "|" + Company.Field(accrual, 12));
-            Assert.Equal(new[] { "s1 EXPORTED 1", "s2 EXPORTED 2", "s3 EXPORTED " },
+            Assert.Equal(new[] { "s1 EXPORTED 1", "s4  ", "s2 EXPORTED 2", "s3 EXPORTED " },
                 cloud.Kept("g", "getSupplierInvoices", "Invoice").Select(i => Cloud.Value(i, "ID") + " " + Cloud.Value(i, "Status") + " " + Cloud.Value(i, "AccountingSystemID")));
         }
 
@@ -105,15 +107,15 @@ namespace VismaIntegration.Tests
         {
             company.Table(1, Company.Record(0, "A-1", 1, "Bult M8"));
             cloud.Serve("g", "getSupplierInvoices", "<ArrayOfInvoice>" + SupplierInvoice("s1", "SupplierInvoice", "READY",
-                Entry("4010", "100", "<ArticleNum>A-9</ArticleNum><ArticleDescr>Mutter M8</ArticleDescr><ArticleUnit>st</ArticleUnit><ArticleAmount>2</ArticleAmount>")
+                Entry("4010", "100", "<ArticleNum>A-9</ArticleNum><ArticleDescr>Mutter M8</ArticleDescr><ArticleUnit>st</ArticleUnit><ArticleAmount>2.5</ArticleAmount>")
                 + Entry("4010", "20", "<ArticleNum>A-1</ArticleNum><ArticleDescr>Bult M8</ArticleDescr>")) + "</ArrayOfInvoice>");
 
-            Program.checkForNewSupplierInvoices("g", company.Common, company.Folder, "1", 1, 1);
+            Company.InCulture("en-US", () => Program.checkForNewSupplierInvoices("g", company.Common, company.Folder, "1", 1, 1));
 
             Assert.Equal(new[] { "A-1|Bult M8", "A-9|Mutter M8" }, company.Records(1).Select(a => Company.Field(a, 0) + "|" + Company.Field(a, 1)));
             Assert.Equal(new[] { "A-9|1001", "A-1|1001" }, company.Records(38).Select(a => Company.Field(a, 0) + "|" + Company.Field(a, 1)));
             var row = Company.Rows(company.Records(8).Single())[0];
-            Assert.Equal("A-9|Mutter M8|st|2", Company.Field(row, 1) + "|" + Company.Field(row, 14) + "|" + Company.Field(row, 15) + "|" + Company.Field(row, 2));
+            Assert.Equal("A-9|Mutter M8|st|2.5", Company.Field(row, 1) + "|" + Company.Field(row, 14) + "|" + Company.Field(row, 15) + "|" + Company.Field(row, 2));
         }
 
         static string SupplierInvoice(string id, string docType, string status, string entries)
@@ -134,16 +136,18 @@ namespace VismaIntegration.Tests
         {
             cloud.Serve("g", "getCustomerInvoices", "<ArrayOfCustomerInvoice><CustomerInvoice><ID>c1</ID><DocType>CustomerInvoice</DocType><Status>READY</Status>"
                 + "<CustomerNumber>1</CustomerNumber><CustomerInvoiceArticleRows><CustomerInvoiceArticleRow><ArticleNumber>A-1</ArticleNumber><UnitsOrdered>2</UnitsOrdered>"
-                + "<UnitsDelivered>2</UnitsDelivered><UnitPrice>10</UnitPrice><Description>Levererat i mars</Description></CustomerInvoiceArticleRow>"
-                + "</CustomerInvoiceArticleRows></CustomerInvoice></ArrayOfCustomerInvoice>");
+                + "<UnitsDelivered>2</UnitsDelivered><UnitPrice>10.50</UnitPrice><Description>Levererat i mars</Description></CustomerInvoiceArticleRow>"
+                + "</CustomerInvoiceArticleRows></CustomerInvoice><CustomerInvoice><ID>c2</ID><Status>READY</Status><CustomerNumber>1</CustomerNumber><CustomerInvoiceArticleRows>"
+                + "<CustomerInvoiceArticleRow><ArticleNumber>A-1</ArticleNumber><UnitsDelivered>2 st</UnitsDelivered></CustomerInvoiceArticleRow></CustomerInvoiceArticleRows></CustomerInvoice></ArrayOfCustomerInvoice>");
 
-            Program.checkForNewCustomerInvoices("g", company.Common, company.Folder, "1");
+            Company.InCulture("sv-SE", () => Program.checkForNewCustomerInvoices("g", company.Common, company.Folder, "1"));
 
             var invoice = company.Records(6).Single();
             Assert.Equal("1", Company.Field(invoice, 14));
             var rows = Company.Rows(invoice);
-            Assert.Equal("A-1|2|10", Company.Field(rows[0], 0) + "|" + Company.Field(rows[0], 2) + "|" + Company.Field(rows[0], 5));
+            Assert.Equal("A-1|2|10.5", Company.Field(rows[0], 0) + "|" + Company.Field(rows[0], 2) + "|" + Company.Field(rows[0], 5));
             Assert.Equal("T|Levererat i mars", Company.Field(rows[1], 19) + "|" + Company.Field(rows[1], 14));
+            Assert.NotEqual(0, AdkNetWrapper.Api.AdkFirst(AdkNetWrapper.Api.AdkCreateData(6)).lRc);
             var status = cloud.Kept("g", "updateCustomerInvoicesStatus", "CustomerInvoice").Single();
             Assert.Equal("c1 EXPORTED 1", Cloud.Value(status, "ID") + " " + Cloud.Value(status, "Status") + " " + Cloud.Value(status, "AccountingSystemID"));
         }
@@ -263,14 +267,14 @@ namespace VismaIntegration.Tests
         [Fact]
         public void APartlyPaidInvoiceGoesBackWithItsBalanceAndPaymentDateAndAnUnpaidOneWithout()
         {
-            company.Table(8, Company.Record(0, 7, 12, "F", 13, 150, 14, 50), Company.Record(0, 8, 12, "F", 13, 80, 14, 80));
+            company.Table(8, Company.Record(0, 7, 12, "F", 13, 150, 14, 49.5), Company.Record(0, 8, 12, "F", 13, 80, 14, 80));
             company.Table(64, Company.Record(5, 7, 6, Company.Day(2026, 4, 1)));
             cloud.Serve("g", "getSupplierInvoicesThatNeedsPaymentUpdate", "<ArrayOfInvoice><Invoice><ID>s1</ID><AccountingSystemID>7</AccountingSystemID></Invoice>"
-                + "<Invoice><ID>s2</ID><AccountingSystemID>8</AccountingSystemID></Invoice></ArrayOfInvoice>");
+                + "<Invoice><ID>s2</ID><AccountingSystemID>8</AccountingSystemID></Invoice><Invoice><ID>s3</ID><AccountingSystemID>9</AccountingSystemID></Invoice></ArrayOfInvoice>");
 
-            Assert.Equal(2, Program.updateSupplierInvoicePayment("g", company.Common, company.Folder));
+            Company.InCulture("sv-SE", () => Assert.Equal(2, Program.updateSupplierInvoicePayment("g", company.Common, company.Folder)));
 
-            Assert.Equal(new[] { "s1|50|2026-04-01", "s2|80|" },
+            Assert.Equal(new[] { "s1|49.5|2026-04-01", "s2|80|" },
                 cloud.Kept("g", "updateSupplierInvoicePaymentInfo", "Invoice").Select(i => Cloud.Value(i, "ID") + "|" + Cloud.Value(i, "Balance") + "|" + Cloud.Value(i, "PaymentDate")));
         }
 

@@ -34,12 +34,14 @@ namespace VismaIntegration
             {
                 strCreateVoucher = openVisma(PathToVismaCommonFiles,
                     PathToVismaCompany);
+                if (strCreateVoucher != "SUCCESS") throw new Exception(strCreateVoucher);
             }
             catch (Exception Ex)
             {
                 // Log exception to eventlog
                 EventLog.WriteEntry(sSource, "Error in createVoucher() openVisma" + Ex, EventLogEntryType.Error, 0);
                 masterClientLogMessage = masterClientLogMessage + "Error in createVoucher() openVisma" + Ex + ".<br> ";
+                throw;
             }
 
             // Main data
@@ -50,328 +52,333 @@ namespace VismaIntegration
             // Create ADK_VERIFICATION_HEAD
             int nTrans = Api.AdkCreateData((int)ADK_STRUCT_TYPES.ADK_VERIFICATION_HEAD);
             ADKERROR adkError = Api.AdkSetStr(nTrans, (int)ADK_VERIFICATION_HEAD.ADK_VERIFICATION_HEAD_VER_SERIE, ref verSerie);
-            if (adkError.lRc != (int)ADK.ADKE_OK)
+            try
             {
-                var buffer = new string(' ', 200);
-                int nFind = 0;
-                Api.AdkGetErrorText(ref adkError, nFind, ref buffer, 200);
-                strResult = buffer;
-                EventLog.WriteEntry(sSource, "Error in createVoucher() ADK_VERIFICATION_HEAD_VER_SERIE: "
-                    + buffer,
-                    EventLogEntryType.Error, 0);
-                masterClientLogMessage = masterClientLogMessage + "Error in createVoucher() ADK_VERIFICATION_HEAD_VER_SERIE: "
-                    + buffer + "<br>";
-            }
-            else
-            {
-                strLogResult = strLogResult + " Ver Serie: " + verSerie.ToString();
-            }
-
-            // Fetch BOOKYEARID from list
-            string BOOKYEARID = getYearIDFromListOfBookingYears(Convert.ToDateTime(InvoiceDate), yearList);
-            adkError = Api.AdkSetStr(nTrans, (int)ADK_VERIFICATION_HEAD.ADK_VERIFICATION_HEAD_YEAR_ID, ref BOOKYEARID);
-            if (adkError.lRc != (int)ADK.ADKE_OK)
-            {
-                var buffer = new string(' ', 200);
-                int nFind = 0;
-                Api.AdkGetErrorText(ref adkError, nFind, ref buffer, 200);
-                strResult = buffer;
-                EventLog.WriteEntry(sSource, "Error in createVoucher() ADK_VERIFICATION_HEAD_INFO: "
-                    + buffer,
-                    EventLogEntryType.Error, 0);
-                masterClientLogMessage = masterClientLogMessage + "Error in createVoucher() ADK_VERIFICATION_HEAD_INFO: "
-                    + buffer + "<br>";
-            }
-            else
-            {
-                strLogResult = strLogResult + " BOOKYEARID: " + BOOKYEARID.ToString();
-            }
-            
-            // Specifies date for purchase 
-            string[] arrInvDate = InvoiceDate.Split('-');
-            DateTime dtInvDate = new DateTime(Convert.ToInt32(arrInvDate[0]), Convert.ToInt32(arrInvDate[1]), Convert.ToInt32(arrInvDate[2]));
-            // Number (not date) for some reason
-            int inInvDate = Convert.ToInt32(dtInvDate.ToOADate() + 2415019);
-            adkError = Api.AdkSetDate(nTrans, (int)ADK_VERIFICATION_HEAD.ADK_VERIFICATION_HEAD_DATE1, inInvDate);
-            if (adkError.lRc != (int)ADK.ADKE_OK)
-            {
-                var buffer = new string(' ', 200);
-                int nFind = 0;
-                Api.AdkGetErrorText(ref adkError, nFind, ref buffer, 200);
-                strResult = buffer;
-                EventLog.WriteEntry(sSource, "Error in createVoucher() ADK_VERIFICATION_HEAD_DATE1: "
-                    + buffer,
-                    EventLogEntryType.Error, 0);
-                masterClientLogMessage = masterClientLogMessage + "Error in createVoucher() ADK_VERIFICATION_HEAD_DATE1: "
-                    + buffer + "<br>";
-            }
-            else
-            {
-                strLogResult = strLogResult + " invDate: " + dtInvDate.ToString();
-            }
-
-            adkError = Api.AdkSetStr(nTrans, (int)ADK_VERIFICATION_HEAD.ADK_VERIFICATION_HEAD_INFO, ref SupplierNumber);
-            if (adkError.lRc != (int)ADK.ADKE_OK)
-            {
-                var buffer = new string(' ', 200);
-                int nFind = 0;
-                Api.AdkGetErrorText(ref adkError, nFind, ref buffer, 200);
-                strResult = buffer;
-                EventLog.WriteEntry(sSource, "Error in createVoucher() ADK_VERIFICATION_HEAD_INFO: "
-                    + buffer,
-                    EventLogEntryType.Error, 0);
-                masterClientLogMessage = masterClientLogMessage + "Error in createVoucher() ADK_VERIFICATION_HEAD_INFO: "
-                    + buffer + "<br>";
-            }
-            else
-            {
-                strLogResult = strLogResult + " Verifikatoinstext: " + SupplierNumber.ToString();
-            }
-
-            // Create accountentry
-            int rows = lstAccountEntries.Count();
-            int resRow = Api.AdkCreateDataRow((int)ADK_STRUCT_TYPES.ADK_VERIFICATION_ROW, rows);
-            int rowno = 0;
-
-            string hasAccrual = "N";
-            string accInvoiceHasAccrual = "";
-
-            List<Accrual> lstAccruals = new List<Accrual>();
-
-            foreach (AccountEntry row in lstAccountEntries)
-            {
-                //assumes at least one AccNum is present
-                string AccNum = row.AccNum;
-
-                masterClientLogMessage = masterClientLogMessage + "Checking for accrual. row.AccrStartMonth: " + row.AccrStartMonth;
-
-                if (row.AccrStartMonth != null && row.AccrStartMonth != "" && row.AccrStartMonth != "0" && row.AccrStartMonth.Length == 4)
-                {
-                    accInvoiceHasAccrual = "Y";
-                    hasAccrual = "Y";
-                    Accrual accr = new Accrual();
-                    accr.InvoiceRowNumber = rowno;
-                    accr.AccrStartMonth = row.AccrStartMonth;
-                    accr.AccrNumMonths = row.AccrNumMonths;
-                    accr.AccrPerAccount = row.AccrPerAccount;
-
-                    masterClientLogMessage = masterClientLogMessage + "<br>accr.InvoiceRowNumber = " + rowno + " row.AccrStartMonth = " + row.AccrStartMonth + " row.AccrNumMonths = " + row.AccrNumMonths + " row.AccrNumMonths = " + row.AccrNumMonths + "<br>";
-
-                    lstAccruals.Add(accr);
-                }
-                else
-                {
-                    accInvoiceHasAccrual = "N";
-                }
-
-                masterClientLogMessage = masterClientLogMessage + " HasAccrual: " + accInvoiceHasAccrual + "<br>";
-
-                int data = Api.AdkGetDataRow(resRow, rowno);
-                adkError = Api.AdkSetStr(data, (int)ADK_VERIFICATION_ROW.ADK_VERIFICATION_ROW_ACCOUNT, ref AccNum);
                 if (adkError.lRc != (int)ADK.ADKE_OK)
                 {
                     var buffer = new string(' ', 200);
                     int nFind = 0;
                     Api.AdkGetErrorText(ref adkError, nFind, ref buffer, 200);
                     strResult = buffer;
-                    EventLog.WriteEntry(sSource, "Error in createVoucher() ADK_VERIFICATION_ROW_ACCOUNT: "
+                    EventLog.WriteEntry(sSource, "Error in createVoucher() ADK_VERIFICATION_HEAD_VER_SERIE: "
                         + buffer,
                         EventLogEntryType.Error, 0);
-                    masterClientLogMessage = masterClientLogMessage + "Error in createVoucher() ADK_VERIFICATION_ROW_ACCOUNT: "
+                    masterClientLogMessage = masterClientLogMessage + "Error in createVoucher() ADK_VERIFICATION_HEAD_VER_SERIE: "
                         + buffer + "<br>";
                 }
                 else
                 {
-                    strLogResult = strLogResult + " accNum: " + AccNum.ToString();
+                    strLogResult = strLogResult + " Ver Serie: " + verSerie.ToString();
                 }
 
-                if (row.ResultUnit != null && row.ResultUnit != "")
+                // Fetch BOOKYEARID from list
+                string BOOKYEARID = getYearIDFromListOfBookingYears(Convert.ToDateTime(InvoiceDate), yearList);
+                adkError = Api.AdkSetStr(nTrans, (int)ADK_VERIFICATION_HEAD.ADK_VERIFICATION_HEAD_YEAR_ID, ref BOOKYEARID);
+                if (adkError.lRc != (int)ADK.ADKE_OK)
                 {
-                    string ResUnit = row.ResultUnit;
-                    adkError = Api.AdkSetStr(data, (int)ADK_VERIFICATION_ROW.ADK_VERIFICATION_ROW_PROFIT_CENTRE, ref ResUnit);
+                    var buffer = new string(' ', 200);
+                    int nFind = 0;
+                    Api.AdkGetErrorText(ref adkError, nFind, ref buffer, 200);
+                    strResult = buffer;
+                    EventLog.WriteEntry(sSource, "Error in createVoucher() ADK_VERIFICATION_HEAD_INFO: "
+                        + buffer,
+                        EventLogEntryType.Error, 0);
+                    masterClientLogMessage = masterClientLogMessage + "Error in createVoucher() ADK_VERIFICATION_HEAD_INFO: "
+                        + buffer + "<br>";
+                }
+                else
+                {
+                    strLogResult = strLogResult + " BOOKYEARID: " + BOOKYEARID.ToString();
+                }
+            
+                // Specifies date for purchase 
+                string[] arrInvDate = InvoiceDate.Split('-');
+                DateTime dtInvDate = new DateTime(Convert.ToInt32(arrInvDate[0]), Convert.ToInt32(arrInvDate[1]), Convert.ToInt32(arrInvDate[2]));
+                // Number (not date) for some reason
+                int inInvDate = Convert.ToInt32(dtInvDate.ToOADate() + 2415019);
+                adkError = Api.AdkSetDate(nTrans, (int)ADK_VERIFICATION_HEAD.ADK_VERIFICATION_HEAD_DATE1, inInvDate);
+                if (adkError.lRc != (int)ADK.ADKE_OK)
+                {
+                    var buffer = new string(' ', 200);
+                    int nFind = 0;
+                    Api.AdkGetErrorText(ref adkError, nFind, ref buffer, 200);
+                    strResult = buffer;
+                    EventLog.WriteEntry(sSource, "Error in createVoucher() ADK_VERIFICATION_HEAD_DATE1: "
+                        + buffer,
+                        EventLogEntryType.Error, 0);
+                    masterClientLogMessage = masterClientLogMessage + "Error in createVoucher() ADK_VERIFICATION_HEAD_DATE1: "
+                        + buffer + "<br>";
+                }
+                else
+                {
+                    strLogResult = strLogResult + " invDate: " + dtInvDate.ToString();
+                }
+
+                adkError = Api.AdkSetStr(nTrans, (int)ADK_VERIFICATION_HEAD.ADK_VERIFICATION_HEAD_INFO, ref SupplierNumber);
+                if (adkError.lRc != (int)ADK.ADKE_OK)
+                {
+                    var buffer = new string(' ', 200);
+                    int nFind = 0;
+                    Api.AdkGetErrorText(ref adkError, nFind, ref buffer, 200);
+                    strResult = buffer;
+                    EventLog.WriteEntry(sSource, "Error in createVoucher() ADK_VERIFICATION_HEAD_INFO: "
+                        + buffer,
+                        EventLogEntryType.Error, 0);
+                    masterClientLogMessage = masterClientLogMessage + "Error in createVoucher() ADK_VERIFICATION_HEAD_INFO: "
+                        + buffer + "<br>";
+                }
+                else
+                {
+                    strLogResult = strLogResult + " Verifikatoinstext: " + SupplierNumber.ToString();
+                }
+
+                // Create accountentry
+                int rows = lstAccountEntries.Count();
+                int resRow = Api.AdkCreateDataRow((int)ADK_STRUCT_TYPES.ADK_VERIFICATION_ROW, rows);
+                int rowno = 0;
+
+                string hasAccrual = "N";
+                string accInvoiceHasAccrual = "";
+
+                List<Accrual> lstAccruals = new List<Accrual>();
+
+                foreach (AccountEntry row in lstAccountEntries)
+                {
+                    //assumes at least one AccNum is present
+                    string AccNum = row.AccNum;
+
+                    masterClientLogMessage = masterClientLogMessage + "Checking for accrual. row.AccrStartMonth: " + row.AccrStartMonth;
+
+                    if (row.AccrStartMonth != null && row.AccrStartMonth != "" && row.AccrStartMonth != "0" && row.AccrStartMonth.Length == 4)
+                    {
+                        accInvoiceHasAccrual = "Y";
+                        hasAccrual = "Y";
+                        Accrual accr = new Accrual();
+                        accr.InvoiceRowNumber = rowno;
+                        accr.AccrStartMonth = row.AccrStartMonth;
+                        accr.AccrNumMonths = row.AccrNumMonths;
+                        accr.AccrPerAccount = row.AccrPerAccount;
+
+                        masterClientLogMessage = masterClientLogMessage + "<br>accr.InvoiceRowNumber = " + rowno + " row.AccrStartMonth = " + row.AccrStartMonth + " row.AccrNumMonths = " + row.AccrNumMonths + " row.AccrNumMonths = " + row.AccrNumMonths + "<br>";
+
+                        lstAccruals.Add(accr);
+                    }
+                    else
+                    {
+                        accInvoiceHasAccrual = "N";
+                    }
+
+                    masterClientLogMessage = masterClientLogMessage + " HasAccrual: " + accInvoiceHasAccrual + "<br>";
+
+                    int data = Api.AdkGetDataRow(resRow, rowno);
+                    adkError = Api.AdkSetStr(data, (int)ADK_VERIFICATION_ROW.ADK_VERIFICATION_ROW_ACCOUNT, ref AccNum);
                     if (adkError.lRc != (int)ADK.ADKE_OK)
                     {
                         var buffer = new string(' ', 200);
                         int nFind = 0;
                         Api.AdkGetErrorText(ref adkError, nFind, ref buffer, 200);
                         strResult = buffer;
-                        EventLog.WriteEntry(sSource, "Error in createVoucher() ADK_VERIFICATION_ROW_PROFIT_CENTRE: "
+                        EventLog.WriteEntry(sSource, "Error in createVoucher() ADK_VERIFICATION_ROW_ACCOUNT: "
                             + buffer,
                             EventLogEntryType.Error, 0);
-                        masterClientLogMessage = masterClientLogMessage + "Error in createVoucher() ADK_VERIFICATION_ROW_PROFIT_CENTRE: "
+                        masterClientLogMessage = masterClientLogMessage + "Error in createVoucher() ADK_VERIFICATION_ROW_ACCOUNT: "
                             + buffer + "<br>";
                     }
                     else
                     {
-                        strLogResult = strLogResult + " resultUnit: " + ResUnit.ToString();
+                        strLogResult = strLogResult + " accNum: " + AccNum.ToString();
                     }
+
+                    if (row.ResultUnit != null && row.ResultUnit != "")
+                    {
+                        string ResUnit = row.ResultUnit;
+                        adkError = Api.AdkSetStr(data, (int)ADK_VERIFICATION_ROW.ADK_VERIFICATION_ROW_PROFIT_CENTRE, ref ResUnit);
+                        if (adkError.lRc != (int)ADK.ADKE_OK)
+                        {
+                            var buffer = new string(' ', 200);
+                            int nFind = 0;
+                            Api.AdkGetErrorText(ref adkError, nFind, ref buffer, 200);
+                            strResult = buffer;
+                            EventLog.WriteEntry(sSource, "Error in createVoucher() ADK_VERIFICATION_ROW_PROFIT_CENTRE: "
+                                + buffer,
+                                EventLogEntryType.Error, 0);
+                            masterClientLogMessage = masterClientLogMessage + "Error in createVoucher() ADK_VERIFICATION_ROW_PROFIT_CENTRE: "
+                                + buffer + "<br>";
+                        }
+                        else
+                        {
+                            strLogResult = strLogResult + " resultUnit: " + ResUnit.ToString();
+                        }
+                    }
+
+                    if (row.ProjektNum != null && row.ProjektNum != "")
+                    {
+                        string ProjectNum = row.ProjektNum;
+                        adkError = Api.AdkSetStr(data, (int)ADK_VERIFICATION_ROW.ADK_VERIFICATION_ROW_PROJECT, ref ProjectNum);
+                        if (adkError.lRc != (int)ADK.ADKE_OK)
+                        {
+                            var buffer = new string(' ', 200);
+                            int nFind = 0;
+                            Api.AdkGetErrorText(ref adkError, nFind, ref buffer, 200);
+                            strResult = buffer;
+                            EventLog.WriteEntry(sSource, "Error in createVoucher() ADK_VERIFICATION_ROW_PROJECT: "
+                                + buffer,
+                                EventLogEntryType.Error, 0);
+                            masterClientLogMessage = masterClientLogMessage + "Error in createVoucher() ADK_VERIFICATION_ROW_PROJECT: "
+                                + buffer + "<br>";
+                        }
+                        else
+                        {
+                            strLogResult = strLogResult + " projectNum: " + ProjectNum.ToString();
+                        }
+                    }
+
+                    if (row.Amount != null && row.Amount != "")
+                    {
+                        double rowAmount = Convert.ToDouble(row.Amount.Replace(".", ","), CultureInfo.GetCultureInfo("sv-SE"));
+                        adkError = Api.AdkSetDouble(data, (int)ADK_VERIFICATION_ROW.ADK_VERIFICATION_ROW_AMOUNT, rowAmount);
+                        if (adkError.lRc != (int)ADK.ADKE_OK)
+                        {
+                            var buffer = new string(' ', 200);
+                            int nFind = 0;
+                            Api.AdkGetErrorText(ref adkError, nFind, ref buffer, 200);
+                            strResult = buffer;
+                            EventLog.WriteEntry(sSource, "Error in createVoucher() ADK_VERIFICATION_ROW_AMOUNT: "
+                                + buffer,
+                                EventLogEntryType.Error, 0);
+                            masterClientLogMessage = masterClientLogMessage + "Error in createVoucher() ADK_VERIFICATION_ROW_AMOUNT: "
+                                + buffer + "<br>";
+                        }
+                        else
+                        {
+                            strLogResult = strLogResult + " accAmount: " + rowAmount.ToString();
+                        }
+                    }
+
+                    rowno++;
                 }
 
-                if (row.ProjektNum != null && row.ProjektNum != "")
+                adkError = Api.AdkSetData(nTrans, (int)ADK_VERIFICATION_HEAD.ADK_VERIFICATION_HEAD_ROWS, resRow);
+                if (adkError.lRc != (int)ADK.ADKE_OK)
                 {
-                    string ProjectNum = row.ProjektNum;
-                    adkError = Api.AdkSetStr(data, (int)ADK_VERIFICATION_ROW.ADK_VERIFICATION_ROW_PROJECT, ref ProjectNum);
-                    if (adkError.lRc != (int)ADK.ADKE_OK)
-                    {
-                        var buffer = new string(' ', 200);
-                        int nFind = 0;
-                        Api.AdkGetErrorText(ref adkError, nFind, ref buffer, 200);
-                        strResult = buffer;
-                        EventLog.WriteEntry(sSource, "Error in createVoucher() ADK_VERIFICATION_ROW_PROJECT: "
-                            + buffer,
-                            EventLogEntryType.Error, 0);
-                        masterClientLogMessage = masterClientLogMessage + "Error in createVoucher() ADK_VERIFICATION_ROW_PROJECT: "
-                            + buffer + "<br>";
-                    }
-                    else
-                    {
-                        strLogResult = strLogResult + " projectNum: " + ProjectNum.ToString();
-                    }
+                    var buffer = new string(' ', 200);
+                    int nFind = 0;
+                    Api.AdkGetErrorText(ref adkError, nFind, ref buffer, 200);
+                    strResult = buffer;
+                    EventLog.WriteEntry(sSource, "Error in createVoucher() ADK_VERIFICATION_HEAD_ROWS: "
+                        + buffer,
+                        EventLogEntryType.Error, 0);
+                    masterClientLogMessage = masterClientLogMessage + "Error in createSupplierInvoice() ADK_VERIFICATION_HEAD_ROWS: "
+                        + buffer + "<br>";
                 }
 
-                if (row.Amount != null && row.Amount != "")
+                adkError = Api.AdkSetDouble(nTrans, (int)ADK_VERIFICATION_HEAD.ADK_VERIFICATION_HEAD_ROWS_COUNT, rows);
+                if (adkError.lRc != (int)ADK.ADKE_OK)
                 {
-                    double rowAmount = Convert.ToDouble(row.Amount.Replace(".", ","), CultureInfo.GetCultureInfo("sv-SE"));
-                    adkError = Api.AdkSetDouble(data, (int)ADK_VERIFICATION_ROW.ADK_VERIFICATION_ROW_AMOUNT, rowAmount);
-                    if (adkError.lRc != (int)ADK.ADKE_OK)
-                    {
-                        var buffer = new string(' ', 200);
-                        int nFind = 0;
-                        Api.AdkGetErrorText(ref adkError, nFind, ref buffer, 200);
-                        strResult = buffer;
-                        EventLog.WriteEntry(sSource, "Error in createVoucher() ADK_VERIFICATION_ROW_AMOUNT: "
-                            + buffer,
-                            EventLogEntryType.Error, 0);
-                        masterClientLogMessage = masterClientLogMessage + "Error in createVoucher() ADK_VERIFICATION_ROW_AMOUNT: "
-                            + buffer + "<br>";
-                    }
-                    else
-                    {
-                        strLogResult = strLogResult + " accAmount: " + rowAmount.ToString();
-                    }
+                    var buffer = new string(' ', 200);
+                    int nFind = 0;
+                    Api.AdkGetErrorText(ref adkError, nFind, ref buffer, 200);
+                    strResult = buffer;
+                    EventLog.WriteEntry(sSource, "Error in createVoucher() ADK_VERIFICATION_HEAD_ROWS: "
+                        + buffer,
+                        EventLogEntryType.Error, 0);
+                    masterClientLogMessage = masterClientLogMessage + "Error in createVoucher() ADK_VERIFICATION_HEAD_ROWS: "
+                        + buffer + "<br>";
                 }
 
-                rowno++;
-            }
+                // Add data
+                adkError = Api.AdkAdd(nTrans);
+                if (adkError.lRc != (int)ADK.ADKE_OK)
+                {
+                    var buffer = new string(' ', 200);
+                    int nFind = 0;
+                    Api.AdkGetErrorText(ref adkError, nFind, ref buffer, 200);
+                    strResult = buffer;
+                    EventLog.WriteEntry(sSource, "Error in createVoucher() AdkAdd: "
+                        + buffer,
+                        EventLogEntryType.Error, 0);
+                    masterClientLogMessage = masterClientLogMessage + "Error in createVoucher() AdkAdd: "
+                        + buffer + "<br>";
+                }
 
-            adkError = Api.AdkSetData(nTrans, (int)ADK_VERIFICATION_HEAD.ADK_VERIFICATION_HEAD_ROWS, resRow);
-            if (adkError.lRc != (int)ADK.ADKE_OK)
-            {
-                var buffer = new string(' ', 200);
-                int nFind = 0;
-                Api.AdkGetErrorText(ref adkError, nFind, ref buffer, 200);
-                strResult = buffer;
-                EventLog.WriteEntry(sSource, "Error in createVoucher() ADK_VERIFICATION_HEAD_ROWS: "
+                // Get lopnummer
+                double lopnummer = 0;
+                ADKERROR lopnummerError = Api.AdkGetDouble(nTrans, (int)ADK_VERIFICATION_HEAD.ADK_VERIFICATION_HEAD_LOPNUMMER, ref lopnummer);
+                if (lopnummerError.lRc != (int)ADK.ADKE_OK)
+                {
+                    var buffer = new string(' ', 200);
+                    int nFind = 0;
+                    Api.AdkGetErrorText(ref lopnummerError, nFind, ref buffer, 200);
+                    EventLog.WriteEntry(sSource, "Error in createVoucher() GET LOPNUMMER AdkGetDouble: "
                     + buffer,
                     EventLogEntryType.Error, 0);
-                masterClientLogMessage = masterClientLogMessage + "Error in createSupplierInvoice() ADK_VERIFICATION_HEAD_ROWS: "
-                    + buffer + "<br>";
+                    masterClientLogMessage = masterClientLogMessage + "Error in createVoucher() GET LOPNUMMER AdkGetDouble: "
+                        + buffer + "<br>";
+                }
+                else
+                {
+                    strLogResult = strLogResult + " lopNummer: " + lopnummer.ToString();
+                }
+
+                //No due date for vouchers
+                string importDueDate = "0";
+
+                // No OCR for vouchers
+                string ocr = "";
+
+                // Update status to Visma
+                if (adkError.lRc != (int)ADK.ADKE_OK)
+                {
+                    var buffer = new string(' ', 200);
+                    int nFind = 0;
+                    Api.AdkGetErrorText(ref adkError, nFind, ref buffer, 200);
+
+                    strResult = buffer;
+                    updateDocStatus(GUID, id, "ERROR", DateTime.Now.ToString() + ": " + strResult, "",
+                        importDueDate, ocr);
+                    EventLog.WriteEntry(sSource, "Error in createVoucher() ADKE_OK:"
+                        + buffer,
+                        EventLogEntryType.Error, 0);
+                    masterClientLogMessage = masterClientLogMessage + "Error in createVoucher() ADKE_OK:"
+                        + buffer + "<br>";
+                    masterClientLogMessage = masterClientLogMessage + strLogResult + "<br>";
+                }
+                else
+                {
+                    strResult = "EXPORTED";
+                    updateDocStatus(GUID, id, "EXPORTED", "", verSerie.ToString() + lopnummer.ToString(),
+                        importDueDate, ocr);
+                    masterClientLogMessage = masterClientLogMessage + strLogResult + "<br>";
+
+                }
             }
-
-            adkError = Api.AdkSetDouble(nTrans, (int)ADK_VERIFICATION_HEAD.ADK_VERIFICATION_HEAD_ROWS_COUNT, rows);
-            if (adkError.lRc != (int)ADK.ADKE_OK)
+            finally
             {
-                var buffer = new string(' ', 200);
-                int nFind = 0;
-                Api.AdkGetErrorText(ref adkError, nFind, ref buffer, 200);
-                strResult = buffer;
-                EventLog.WriteEntry(sSource, "Error in createVoucher() ADK_VERIFICATION_HEAD_ROWS: "
-                    + buffer,
-                    EventLogEntryType.Error, 0);
-                masterClientLogMessage = masterClientLogMessage + "Error in createVoucher() ADK_VERIFICATION_HEAD_ROWS: "
-                    + buffer + "<br>";
-            }
+                // Delete ADK struct
+                adkError = Api.AdkDeleteStruct(nTrans);
+                if (adkError.lRc != (int)ADK.ADKE_OK)
+                {
+                    var buffer = new string(' ', 200);
+                    int nFind = 0;
+                    Api.AdkGetErrorText(ref adkError, nFind, ref buffer, 200);
+                    strResult = buffer;
+                    EventLog.WriteEntry(sSource, "Error in createVoucher() AdkDeleteStruct: "
+                        + buffer,
+                        EventLogEntryType.Error, 0);
+                    masterClientLogMessage = masterClientLogMessage + "Error in createVoucher() AdkDeleteStruct: "
+                        + buffer + "<br>";
+                }
 
-            // Add data
-            adkError = Api.AdkAdd(nTrans);
-            if (adkError.lRc != (int)ADK.ADKE_OK)
-            {
-                var buffer = new string(' ', 200);
-                int nFind = 0;
-                Api.AdkGetErrorText(ref adkError, nFind, ref buffer, 200);
-                strResult = buffer;
-                EventLog.WriteEntry(sSource, "Error in createVoucher() AdkAdd: "
-                    + buffer,
-                    EventLogEntryType.Error, 0);
-                masterClientLogMessage = masterClientLogMessage + "Error in createVoucher() AdkAdd: "
-                    + buffer + "<br>";
-            }
-
-            // Get lopnummer
-            double lopnummer = 0;
-            ADKERROR lopnummerError = Api.AdkGetDouble(nTrans, (int)ADK_VERIFICATION_HEAD.ADK_VERIFICATION_HEAD_LOPNUMMER, ref lopnummer);
-            if (lopnummerError.lRc != (int)ADK.ADKE_OK)
-            {
-                var buffer = new string(' ', 200);
-                int nFind = 0;
-                Api.AdkGetErrorText(ref lopnummerError, nFind, ref buffer, 200);
-                EventLog.WriteEntry(sSource, "Error in createVoucher() GET LOPNUMMER AdkGetDouble: "
-                + buffer,
-                EventLogEntryType.Error, 0);
-                masterClientLogMessage = masterClientLogMessage + "Error in createVoucher() GET LOPNUMMER AdkGetDouble: "
-                    + buffer + "<br>";
-            }
-            else
-            {
-                strLogResult = strLogResult + " lopNummer: " + lopnummer.ToString();
-            }
-
-            //No due date for vouchers
-            string importDueDate = "0";
-
-            // No OCR for vouchers
-            string ocr = "";
-
-            // Update status to Visma
-            if (adkError.lRc != (int)ADK.ADKE_OK)
-            {
-                var buffer = new string(' ', 200);
-                int nFind = 0;
-                Api.AdkGetErrorText(ref adkError, nFind, ref buffer, 200);
-
-                strResult = buffer;
-                updateDocStatus(GUID, id, "ERROR", DateTime.Now.ToString() + ": " + strResult, "",
-                    importDueDate, ocr);
-                EventLog.WriteEntry(sSource, "Error in createVoucher() ADKE_OK:"
-                    + buffer,
-                    EventLogEntryType.Error, 0);
-                masterClientLogMessage = masterClientLogMessage + "Error in createVoucher() ADKE_OK:"
-                    + buffer + "<br>";
-                masterClientLogMessage = masterClientLogMessage + strLogResult + "<br>";
-            }
-            else
-            {
-                strResult = "EXPORTED";
-                updateDocStatus(GUID, id, "EXPORTED", "", verSerie.ToString() + lopnummer.ToString(),
-                    importDueDate, ocr);
-                masterClientLogMessage = masterClientLogMessage + strLogResult + "<br>";
-
-            }
-
-            // Delete ADK struct
-            adkError = Api.AdkDeleteStruct(nTrans);
-            if (adkError.lRc != (int)ADK.ADKE_OK)
-            {
-                var buffer = new string(' ', 200);
-                int nFind = 0;
-                Api.AdkGetErrorText(ref adkError, nFind, ref buffer, 200);
-                strResult = buffer;
-                EventLog.WriteEntry(sSource, "Error in createVoucher() AdkDeleteStruct: "
-                    + buffer,
-                    EventLogEntryType.Error, 0);
-                masterClientLogMessage = masterClientLogMessage + "Error in createVoucher() AdkDeleteStruct: "
-                    + buffer + "<br>";
-            }
-
-            // Close Visma connection
-            try
-            {
-                Api.AdkClose();
-            }
-            catch (Exception ex)
-            {
-                EventLog.WriteEntry(sSource, "Error in createVoucher() AdkClose (009): " + ex, EventLogEntryType.Error, 0);
-                masterClientLogMessage = masterClientLogMessage + "Error in createVoucher() AdkClose" + ex + "<br>";
+                // Close Visma connection
+                try
+                {
+                    Api.AdkClose();
+                }
+                catch (Exception ex)
+                {
+                    EventLog.WriteEntry(sSource, "Error in createVoucher() AdkClose (009): " + ex, EventLogEntryType.Error, 0);
+                    masterClientLogMessage = masterClientLogMessage + "Error in createVoucher() AdkClose" + ex + "<br>";
+                }
             }
 
             // Return
@@ -399,17 +406,17 @@ namespace VismaIntegration
 
             XmlElement root = doc.DocumentElement;
 
-            string id = "", docType = "", status = "", SupplierNumber = "", InvoiceNumber = "",
-            OCR = "", InvoiceDate = "", InvoiceDueDate = "", InvoiceCurrencyCode = "",
-            InvoiceCurrencyRate = "", docLink = "";
-            double InvoiceVATAmount = 0, InvoiceTotalAmount = 0;
-
-            int IsVismaAdminAttested = 1;
-            int isUsgArtKont = 0, IsAddMissArt = 0;
-
             // xml structure
             foreach (XmlElement element in root.ChildNodes)
             {
+                string id = "", docType = "", status = "", SupplierNumber = "", InvoiceNumber = "",
+                OCR = "", InvoiceDate = "", InvoiceDueDate = "", InvoiceCurrencyCode = "",
+                InvoiceCurrencyRate = "", docLink = "";
+                double InvoiceVATAmount = 0, InvoiceTotalAmount = 0;
+
+                int IsVismaAdminAttested = 1;
+                int isUsgArtKont = 0, IsAddMissArt = 0;
+
                 try
                 {
                     List<AccountEntry> lstAccountEntry = new List<AccountEntry>();

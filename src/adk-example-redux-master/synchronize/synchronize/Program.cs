@@ -35,13 +35,12 @@ namespace VismaIntegration
 
             xmlDoc.Load(dataStream);
             XmlElement root = xmlDoc.DocumentElement;
-            string ID = "";
-            string AccountingSystemID = "";
-
             //GUID exsisterar i webbtjänsten 
             List<Invoice> invoice = new List<Invoice>();
             foreach (XmlElement childNode in root.ChildNodes)
             {
+                string ID = "";
+                string AccountingSystemID = "";
 
                 try
                 {
@@ -119,6 +118,7 @@ namespace VismaIntegration
                     Int32 iMsgNumArs = 0;
                     Api.AdkGetErrorText(ref adkErr, iMsgNumArs, ref szTxt, 200);
                     Console.WriteLine("ERROR: " + szTxt);
+                    continue;
                 }
 
                 double fakturanummer = 0;
@@ -183,7 +183,8 @@ namespace VismaIntegration
 
 
             }
-            return arrayOfIds;
+            Api.AdkDeleteStruct(h_PURSEDGER);
+            return arrayOfIds.FindAll(invoice => invoice.Balance != null);
 
         }
 
@@ -242,6 +243,7 @@ namespace VismaIntegration
                 }
                 dateTimeString = DateTime.FromOADate(bookingDate - 2415019).ToString("yyyy-MM-dd");
             }
+            Api.AdkDeleteStruct(h_PURSLINE);
             return dateTimeString;
         }
 
@@ -284,6 +286,7 @@ namespace VismaIntegration
 
                 any = currentArticleNumber;
             }
+            Api.AdkDeleteStruct(h);
             return any;
         }
 
@@ -335,6 +338,7 @@ namespace VismaIntegration
                 any = currentArticleNumber;
 
             }
+            Api.AdkDeleteStruct(h);
             return any;
         }
 
@@ -620,12 +624,14 @@ namespace VismaIntegration
             //Öppna upp Visma för att läsa av DB
             try
             {
-                openVisma(PathToVismaCommonFiles, PathToVismaCompany); //Öppna Visma 
+                string strOpen = openVisma(PathToVismaCommonFiles, PathToVismaCompany); //Öppna Visma 
+                if (strOpen != "SUCCESS") throw new Exception(strOpen);
 
             }
             catch (Exception ex)
             {
                 System.Diagnostics.EventLog.WriteEntry(sSource, "getListOfBookKeepingYears() openVisma error: " + ex, System.Diagnostics.EventLogEntryType.Error, 0);
+                throw;
             }
 
 
@@ -682,7 +688,7 @@ namespace VismaIntegration
 
             //Add next year untill file ends
             bool streamEnd = false; // Indicates whether the file is end.
-            string previousID = new string(' ', 1);
+            string previousID = tmpString;
             do
             {
                 //Flytta till nästa rad i databasen
