@@ -147,6 +147,7 @@ namespace VismaIntegration.Tests
             var rows = Company.Rows(invoice);
             Assert.Equal("A-1|2|10.5", Company.Field(rows[0], 0) + "|" + Company.Field(rows[0], 2) + "|" + Company.Field(rows[0], 5));
             Assert.Equal("T|Levererat i mars", Company.Field(rows[1], 19) + "|" + Company.Field(rows[1], 14));
+            // c2's quantity cannot be read: its import stops and leaves the company closed.
             Assert.NotEqual(0, AdkNetWrapper.Api.AdkFirst(AdkNetWrapper.Api.AdkCreateData(6)).lRc);
             var status = cloud.Kept("g", "updateCustomerInvoicesStatus", "CustomerInvoice").Single();
             Assert.Equal("c1 EXPORTED 1", Cloud.Value(status, "ID") + " " + Cloud.Value(status, "Status") + " " + Cloud.Value(status, "AccountingSystemID"));
