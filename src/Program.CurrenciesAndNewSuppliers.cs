@@ -17,7 +17,7 @@ namespace VismaIntegration
 
         public static int syncCurrencies(string GUID, string PathToVismaCommonFiles, string PathToVismaCompany, string BridgeVersion)
         {
-            int nLine = 0;
+            int nCurrencies = 0;
 
             try
             {
@@ -31,26 +31,26 @@ namespace VismaIntegration
             }
 
             //built the xml for currencies
-            int structIdLabel = Adk.AdkCreateData(17);
+            int currencyStruct = Adk.AdkCreateData(17);
             Adk.ADKERROR e0;
-            string xmlLabel = "";
-            string lastRow = new string(' ', 4);
+            string xmlCurrencies = "";
+            string lastCode = new string(' ', 4);
 
             try
             {
-                //fields for labels
+                //fields of a currency
                 string code = new string(' ', 4);
                 string name = new string(' ', 20);
                 double currencyUnit = 0.0;
                 int registrationDate = 0;
-                string dateOfRegisration = new string(' ', 20);
+                string dateOfRegistration = new string(' ', 20);
                 double sell = 0.0;
                 double buy = 0.0;
                 int timeStamp = 0;
                 string timeStampReadable = new string(' ', 20);
 
-                //get all labels
-                e0 = Adk.AdkFirst(structIdLabel);
+                //get the currency
+                e0 = Adk.AdkFirst(currencyStruct);
                 bool hasFirstCurrency = e0.lRc == 0;
                 if (e0.lRc != 0)
                 {
@@ -60,7 +60,7 @@ namespace VismaIntegration
                     EventLog.WriteEntry(sSource, "syncCurrencies() AdkFirst error: " + errorText01, EventLogEntryType.Error);
                 }
 
-                e0 = Adk.AdkGetStr(structIdLabel, 0, ref code, 4);
+                e0 = Adk.AdkGetStr(currencyStruct, 0, ref code, 4);
                 if (e0.lRc != 0)
                 {
                     string errorText01 = new string(' ', 200);
@@ -69,7 +69,7 @@ namespace VismaIntegration
                     EventLog.WriteEntry(sSource, "syncCurrencies() ADK_CODE_OF_CURRENCY_CODE error: " + errorText01, EventLogEntryType.Error);
                 }
 
-                e0 = Adk.AdkGetStr(structIdLabel, 1, ref name, 20);
+                e0 = Adk.AdkGetStr(currencyStruct, 1, ref name, 20);
                 if (e0.lRc != 0)
                 {
                     string errorText01 = new string(' ', 200);
@@ -78,7 +78,7 @@ namespace VismaIntegration
                     EventLog.WriteEntry(sSource, "syncCurrencies() ADK_CODE_OF_CURRENCY_COUNTRY error: " + errorText01, EventLogEntryType.Error);
                 }
 
-                e0 = Adk.AdkGetDouble(structIdLabel, 2, ref currencyUnit);
+                e0 = Adk.AdkGetDouble(currencyStruct, 2, ref currencyUnit);
                 if (e0.lRc != 0)
                 {
                     string errorText01 = new string(' ', 200);
@@ -88,7 +88,7 @@ namespace VismaIntegration
                 }
 
 
-                e0 = Adk.AdkGetDate(structIdLabel, 3, ref registrationDate);
+                e0 = Adk.AdkGetDate(currencyStruct, 3, ref registrationDate);
                 if (e0.lRc != 0)
                 {
                     string errorText01 = new string(' ', 200);
@@ -97,7 +97,7 @@ namespace VismaIntegration
                     EventLog.WriteEntry(sSource, "syncCurrencies() ADK_CODE_OF_CURRENCY_DATE_OF_REGISTRATION error: " + errorText01, EventLogEntryType.Error);
                 }
 
-                e0 = Adk.AdkLongToDate(registrationDate, ref dateOfRegisration, 20);
+                e0 = Adk.AdkLongToDate(registrationDate, ref dateOfRegistration, 20);
                 if (e0.lRc != 0)
                 {
                     string errorText01 = new string(' ', 200);
@@ -106,7 +106,7 @@ namespace VismaIntegration
                     EventLog.WriteEntry(sSource, "syncCurrencies() dateOfRegistration error: " + errorText01, EventLogEntryType.Error);
                 }
 
-                e0 = Adk.AdkGetDouble(structIdLabel, 4, ref sell);
+                e0 = Adk.AdkGetDouble(currencyStruct, 4, ref sell);
                 if (e0.lRc != 0)
                 {
                     string errorText01 = new string(' ', 200);
@@ -115,7 +115,7 @@ namespace VismaIntegration
                     EventLog.WriteEntry(sSource, "syncCurrencies() ADK_CODE_OF_CURRENCY_SELL error: " + errorText01, EventLogEntryType.Error);
                 }
 
-                e0 = Adk.AdkGetDouble(structIdLabel, 5, ref buy);
+                e0 = Adk.AdkGetDouble(currencyStruct, 5, ref buy);
                 if (e0.lRc != 0)
                 {
                     string errorText01 = new string(' ', 200);
@@ -124,7 +124,7 @@ namespace VismaIntegration
                     EventLog.WriteEntry(sSource, "syncCurrencies() ADK_CODE_OF_CURRENCY_BUY error: " + errorText01, EventLogEntryType.Error);
                 }
 
-                e0 = Adk.AdkGetDate(structIdLabel, 6, ref timeStamp);
+                e0 = Adk.AdkGetDate(currencyStruct, 6, ref timeStamp);
                 if (e0.lRc != 0)
                 {
                     string errorText01 = new string(' ', 200);
@@ -142,22 +142,22 @@ namespace VismaIntegration
                     EventLog.WriteEntry(sSource, "syncCurrencies() timeStamp error: " + errorText01, EventLogEntryType.Error);
                 }
 
-                xmlLabel = xmlLabel + "<ArrayOfCurrency xmlns='https://api.erpcloud.example/api.svc/' xmlns:i='http://www.w3.org/2001/XMLSchema-instance'>";
+                xmlCurrencies = xmlCurrencies + "<ArrayOfCurrency xmlns='https://api.erpcloud.example/api.svc/' xmlns:i='http://www.w3.org/2001/XMLSchema-instance'>";
                 if (hasFirstCurrency)
                 {
-                    xmlLabel = xmlLabel + "    <Currency>";
-                    xmlLabel = xmlLabel + "        <CurrencyCode>" + code.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyCode>";
-                    xmlLabel = xmlLabel + "        <CurrencyCountryName>" + name.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyCountryName>";
-                    xmlLabel = xmlLabel + "        <CurrencyUnit>" + currencyUnit.ToString(CultureInfo.InvariantCulture).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyUnit>";
-                    xmlLabel = xmlLabel + "        <DateOfRegistration>" + dateOfRegisration.ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</DateOfRegistration>";
-                    xmlLabel = xmlLabel + "        <CurrencySell>" + sell.ToString(CultureInfo.InvariantCulture).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencySell>";
-                    xmlLabel = xmlLabel + "        <CurrencyBuy>" + buy.ToString(CultureInfo.InvariantCulture).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyBuy>";
-                    xmlLabel = xmlLabel + "        <TimeStamp>" + timeStampReadable.ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</TimeStamp>";
-                    xmlLabel = xmlLabel + "    </Currency>";
+                    xmlCurrencies = xmlCurrencies + "    <Currency>";
+                    xmlCurrencies = xmlCurrencies + "        <CurrencyCode>" + code.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyCode>";
+                    xmlCurrencies = xmlCurrencies + "        <CurrencyCountryName>" + name.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyCountryName>";
+                    xmlCurrencies = xmlCurrencies + "        <CurrencyUnit>" + currencyUnit.ToString(CultureInfo.InvariantCulture).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyUnit>";
+                    xmlCurrencies = xmlCurrencies + "        <DateOfRegistration>" + dateOfRegistration.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</DateOfRegistration>";
+                    xmlCurrencies = xmlCurrencies + "        <CurrencySell>" + sell.ToString(CultureInfo.InvariantCulture).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencySell>";
+                    xmlCurrencies = xmlCurrencies + "        <CurrencyBuy>" + buy.ToString(CultureInfo.InvariantCulture).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyBuy>";
+                    xmlCurrencies = xmlCurrencies + "        <TimeStamp>" + timeStampReadable.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</TimeStamp>";
+                    xmlCurrencies = xmlCurrencies + "    </Currency>";
 
-                    nLine = nLine + 1;
+                    nCurrencies = nCurrencies + 1;
                 }
-                lastRow = code;
+                lastCode = code;
             }
             catch (Exception e1)
             {
@@ -170,21 +170,21 @@ namespace VismaIntegration
             {
                 try
                 {
-                    //fields for labels
+                    //fields of a currency
                     string code = new string(' ', 4);
                     string name = new string(' ', 20);
                     double currencyUnit = 0.0;
                     int registrationDate = 0;
-                    string dateOfRegisration = new string(' ', 20);
+                    string dateOfRegistration = new string(' ', 20);
                     double sell = 0.0;
                     double buy = 0.0;
                     int timeStamp = 0;
                     string timeStampReadable = new string(' ', 20);
 
-                    e0 = Adk.AdkNext(structIdLabel);
+                    e0 = Adk.AdkNext(currencyStruct);
 
-                    //get all labels
-                    e0 = Adk.AdkGetStr(structIdLabel, 0, ref code, 4);
+                    //get the currency
+                    e0 = Adk.AdkGetStr(currencyStruct, 0, ref code, 4);
                     if (e0.lRc != 0)
                     {
                         string errorText01 = new string(' ', 200);
@@ -193,7 +193,7 @@ namespace VismaIntegration
                         EventLog.WriteEntry(sSource, "syncCurrencies() Loop ADK_CODE_OF_CURRENCY_CODE error:" + errorText01, EventLogEntryType.Error);
                     }
 
-                    e0 = Adk.AdkGetStr(structIdLabel, 1, ref name, 20);
+                    e0 = Adk.AdkGetStr(currencyStruct, 1, ref name, 20);
                     if (e0.lRc != 0)
                     {
                         string errorText01 = new string(' ', 200);
@@ -202,7 +202,7 @@ namespace VismaIntegration
                         EventLog.WriteEntry(sSource, "syncCurrencies() Loop ADK_CODE_OF_CURRENCY_COUNTRY error:" + errorText01, EventLogEntryType.Error);
                     }
 
-                    e0 = Adk.AdkGetDouble(structIdLabel, 2, ref currencyUnit);
+                    e0 = Adk.AdkGetDouble(currencyStruct, 2, ref currencyUnit);
                     if (e0.lRc != 0)
                     {
                         string errorText01 = new string(' ', 200);
@@ -212,7 +212,7 @@ namespace VismaIntegration
                     }
 
 
-                    e0 = Adk.AdkGetDate(structIdLabel, 3, ref registrationDate);
+                    e0 = Adk.AdkGetDate(currencyStruct, 3, ref registrationDate);
                     if (e0.lRc != 0)
                     {
                         string errorText01 = new string(' ', 200);
@@ -221,7 +221,7 @@ namespace VismaIntegration
                         EventLog.WriteEntry(sSource, "syncCurrencies() Loop ADK_CODE_OF_CURRENCY_DATE_OF_REGISTRATION error:" + errorText01, EventLogEntryType.Error);
                     }
 
-                    e0 = Adk.AdkLongToDate(registrationDate, ref dateOfRegisration, 20);
+                    e0 = Adk.AdkLongToDate(registrationDate, ref dateOfRegistration, 20);
                     if (e0.lRc != 0)
                     {
                         string errorText01 = new string(' ', 200);
@@ -230,7 +230,7 @@ namespace VismaIntegration
                         EventLog.WriteEntry(sSource, "syncCurrencies() Loop dateOfRegistration error:" + errorText01, EventLogEntryType.Error);
                     }
 
-                    e0 = Adk.AdkGetDouble(structIdLabel, 4, ref sell);
+                    e0 = Adk.AdkGetDouble(currencyStruct, 4, ref sell);
                     if (e0.lRc != 0)
                     {
                         string errorText01 = new string(' ', 200);
@@ -239,7 +239,7 @@ namespace VismaIntegration
                         EventLog.WriteEntry(sSource, "syncCurrencies() Loop ADK_CODE_OF_CURRENCY_SELL error:" + errorText01, EventLogEntryType.Error);
                     }
 
-                    e0 = Adk.AdkGetDouble(structIdLabel, 5, ref buy);
+                    e0 = Adk.AdkGetDouble(currencyStruct, 5, ref buy);
                     if (e0.lRc != 0)
                     {
                         string errorText01 = new string(' ', 200);
@@ -248,7 +248,7 @@ namespace VismaIntegration
                         EventLog.WriteEntry(sSource, "syncCurrencies() Loop ADK_CODE_OF_CURRENCY_BUY error:" + errorText01, EventLogEntryType.Error);
                     }
 
-                    e0 = Adk.AdkGetDate(structIdLabel, 6, ref timeStamp);
+                    e0 = Adk.AdkGetDate(currencyStruct, 6, ref timeStamp);
                     if (e0.lRc != 0)
                     {
                         string errorText01 = new string(' ', 200);
@@ -266,25 +266,25 @@ namespace VismaIntegration
                         EventLog.WriteEntry(sSource, "syncCurrencies() Loop timeStamp error:" + errorText01, EventLogEntryType.Error);
                     }
 
-                        if (lastRow == code)
+                        if (lastCode == code)
                         {
                             done = true;
                         }
                         else
                         {
-                            xmlLabel = xmlLabel + "    <Currency>";
-                            xmlLabel = xmlLabel + "        <CurrencyCode>" + code.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyCode>";
-                            xmlLabel = xmlLabel + "        <CurrencyCountryName>" + name.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyCountryName>";
-                            xmlLabel = xmlLabel + "        <CurrencyUnit>" + currencyUnit.ToString(CultureInfo.InvariantCulture).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyUnit>";
-                            xmlLabel = xmlLabel + "        <DateOfRegistration>" + dateOfRegisration.ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</DateOfRegistration>";
-                            xmlLabel = xmlLabel + "        <CurrencySell>" + sell.ToString(CultureInfo.InvariantCulture).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencySell>";
-                            xmlLabel = xmlLabel + "        <CurrencyBuy>" + buy.ToString(CultureInfo.InvariantCulture).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyBuy>";
-                            xmlLabel = xmlLabel + "        <TimeStamp>" + timeStampReadable.ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</TimeStamp>";
-                            xmlLabel = xmlLabel + "    </Currency>";
+                            xmlCurrencies = xmlCurrencies + "    <Currency>";
+                            xmlCurrencies = xmlCurrencies + "        <CurrencyCode>" + code.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyCode>";
+                            xmlCurrencies = xmlCurrencies + "        <CurrencyCountryName>" + name.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyCountryName>";
+                            xmlCurrencies = xmlCurrencies + "        <CurrencyUnit>" + currencyUnit.ToString(CultureInfo.InvariantCulture).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyUnit>";
+                            xmlCurrencies = xmlCurrencies + "        <DateOfRegistration>" + dateOfRegistration.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</DateOfRegistration>";
+                            xmlCurrencies = xmlCurrencies + "        <CurrencySell>" + sell.ToString(CultureInfo.InvariantCulture).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencySell>";
+                            xmlCurrencies = xmlCurrencies + "        <CurrencyBuy>" + buy.ToString(CultureInfo.InvariantCulture).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</CurrencyBuy>";
+                            xmlCurrencies = xmlCurrencies + "        <TimeStamp>" + timeStampReadable.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;") + "</TimeStamp>";
+                            xmlCurrencies = xmlCurrencies + "    </Currency>";
 
-                            nLine = nLine + 1;
+                            nCurrencies = nCurrencies + 1;
                         }
-                        lastRow = code;
+                        lastCode = code;
 
                 }
                 catch (Exception e2)
@@ -295,10 +295,10 @@ namespace VismaIntegration
 
             } while (!done);
 
-            xmlLabel = xmlLabel + "</ArrayOfCurrency>";
+            xmlCurrencies = xmlCurrencies + "</ArrayOfCurrency>";
 
 
-            e0 = Adk.AdkDeleteStruct(structIdLabel);
+            e0 = Adk.AdkDeleteStruct(currencyStruct);
             if (e0.lRc != 0)
             {
                 string errorText01 = new string(' ', 200);
@@ -312,9 +312,9 @@ namespace VismaIntegration
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 ServicePointManager.Expect100Continue = true;
-                byte[] data = Encoding.UTF8.GetBytes(xmlLabel);
+                byte[] data = Encoding.UTF8.GetBytes(xmlCurrencies);
 
-                WebRequest request = (HttpWebRequest)WebRequest.Create(apiUrl + "client/addListOfCurrency/" + GUID);
+                WebRequest request = WebRequest.Create(apiUrl + "client/addListOfCurrency/" + GUID);
                 request.Credentials = new NetworkCredential(un, pw);
                 request.Method = "POST";
                 request.ContentLength = data.Length;
@@ -337,13 +337,13 @@ namespace VismaIntegration
             {
                 Adk.AdkClose();
             }
-            catch (Exception e007)
+            catch (Exception e4)
             {
-                EventLog.WriteEntry(sSource, "syncCurrencies() AdkClose exception (007): " + e007, EventLogEntryType.Error);
+                EventLog.WriteEntry(sSource, "syncCurrencies() AdkClose exception (007): " + e4, EventLogEntryType.Error);
             }
 
             logSync(GUID, "Visma", "ListOfCurrency", BridgeVersion);
-            return nLine;
+            return nCurrencies;
         }
 
 
@@ -359,22 +359,22 @@ namespace VismaIntegration
 
 
 
-            WebRequest request = (HttpWebRequest)WebRequest.Create(apiUrl + "client/getSuppliersForExportToERPSystem/" + GUID);
+            WebRequest request = WebRequest.Create(apiUrl + "client/getSuppliersForExportToERPSystem/" + GUID);
             request.Credentials = new NetworkCredential(un, pw);
             request.Method = "GET";
             WebResponse response = request.GetResponse();
 
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
-            Stream datastreamGetSuppliers1 = response.GetResponseStream();
-            doc.Load(datastreamGetSuppliers1);
+            Stream responseStream = response.GetResponseStream();
+            doc.Load(responseStream);
 
             XmlElement xRoot = doc.DocumentElement;
 
-            int n = 0;
-            int m = 0;
+            int suppliersFound = 0;
+            int suppliersProcessed = 0;
 
-            string excportXML = "<ArrayOfSupplierForExportToERPSystem xmlns='https://api.erpcloud.example/api.svc/' xmlns:i='http://www.w3.org/2001/XMLSchema-instance'>";
+            string exportXML = "<ArrayOfSupplierForExportToERPSystem xmlns='https://api.erpcloud.example/api.svc/' xmlns:i='http://www.w3.org/2001/XMLSchema-instance'>";
 
             foreach (XmlElement xnode in xRoot)
             {
@@ -398,7 +398,6 @@ namespace VismaIntegration
 
                 try
                 {
-                    List<Supplier> Supplier = new List<Supplier>();
                     foreach (XmlElement childnode in xnode.ChildNodes)
                     {
                         if (childnode.Name == "ID")
@@ -475,37 +474,37 @@ namespace VismaIntegration
 
                             string[] responseWithNumber = createResponse.Split('|');
 
-                            if (responseWithNumber[0].ToString() == "EXPORTED")
+                            if (responseWithNumber[0] == "EXPORTED")
                             {
-                                excportXML += "    <SupplierForExportToERPSystem>";
-                                excportXML += "        <ID>" + ID + "</ID>";
-                                excportXML += "        <Status>EXPORTED</Status>";
-                                excportXML += "        <Number>" + responseWithNumber[1] + "</Number>";
-                                excportXML += "        <ErrorMessage></ErrorMessage>";
-                                excportXML += "    </SupplierForExportToERPSystem>";
+                                exportXML += "    <SupplierForExportToERPSystem>";
+                                exportXML += "        <ID>" + ID + "</ID>";
+                                exportXML += "        <Status>EXPORTED</Status>";
+                                exportXML += "        <Number>" + responseWithNumber[1] + "</Number>";
+                                exportXML += "        <ErrorMessage></ErrorMessage>";
+                                exportXML += "    </SupplierForExportToERPSystem>";
                             }
                             else
                             {
-                                excportXML += "    <SupplierForExportToERPSystem>";
-                                excportXML += "        <ID>" + ID + "</ID>";
-                                excportXML += "        <Status>ERROR</Status>";
-                                excportXML += "        <ErrorMessage>" + System.Security.SecurityElement.Escape(createResponse) + "</ErrorMessage>";
-                                excportXML += "    </SupplierForExportToERPSystem>";
+                                exportXML += "    <SupplierForExportToERPSystem>";
+                                exportXML += "        <ID>" + ID + "</ID>";
+                                exportXML += "        <Status>ERROR</Status>";
+                                exportXML += "        <ErrorMessage>" + System.Security.SecurityElement.Escape(createResponse) + "</ErrorMessage>";
+                                exportXML += "    </SupplierForExportToERPSystem>";
                             }
 
                         }
                         catch (Exception ex)
                         {
-                            excportXML += "    <SupplierForExportToERPSystem>";
-                            excportXML += "        <ID>" + ID + "</ID>";
-                            excportXML += "        <Status>ERROR</Status>";
-                            excportXML += "        <ErrorMessage>" + System.Security.SecurityElement.Escape(ex.ToString()) + "</ErrorMessage>";
-                            excportXML += "    </SupplierForExportToERPSystem>";
+                            exportXML += "    <SupplierForExportToERPSystem>";
+                            exportXML += "        <ID>" + ID + "</ID>";
+                            exportXML += "        <Status>ERROR</Status>";
+                            exportXML += "        <ErrorMessage>" + System.Security.SecurityElement.Escape(ex.ToString()) + "</ErrorMessage>";
+                            exportXML += "    </SupplierForExportToERPSystem>";
                         }
-                                m++;
+                        suppliersProcessed++;
                     }
 
-                    n++;
+                    suppliersFound++;
                 }
                 catch (Exception ex)
                 {
@@ -520,26 +519,26 @@ namespace VismaIntegration
 
 
 
-            excportXML += "</ArrayOfSupplierForExportToERPSystem>";
+            exportXML += "</ArrayOfSupplierForExportToERPSystem>";
 
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             ServicePointManager.Expect100Continue = true;
 
-            byte[] data = Encoding.UTF8.GetBytes(excportXML);
+            byte[] data = Encoding.UTF8.GetBytes(exportXML);
 
-            WebRequest requestOrg1 = (HttpWebRequest)WebRequest.Create(apiUrl + "client/updateSupplierForExportToERPStatus/" + GUID);
-            requestOrg1.Credentials = new NetworkCredential(un, pw);
-            requestOrg1.Method = "POST";
-            requestOrg1.ContentLength = data.Length;
-            requestOrg1.ContentType = "application/x-www-form-urlencoded";
-            Stream datastreamOrg1 = requestOrg1.GetRequestStream();
-            datastreamOrg1.Write(data, 0, data.Length);
-            datastreamOrg1.Close();
+            WebRequest requestStatus = WebRequest.Create(apiUrl + "client/updateSupplierForExportToERPStatus/" + GUID);
+            requestStatus.Credentials = new NetworkCredential(un, pw);
+            requestStatus.Method = "POST";
+            requestStatus.ContentLength = data.Length;
+            requestStatus.ContentType = "application/x-www-form-urlencoded";
+            Stream datastreamStatus = requestStatus.GetRequestStream();
+            datastreamStatus.Write(data, 0, data.Length);
+            datastreamStatus.Close();
 
 
-            WebResponse responseOrg1 = requestOrg1.GetResponse();
-            responseOrg1.Close();
-            responseOrg1.Dispose();
+            WebResponse responseStatus = requestStatus.GetResponse();
+            responseStatus.Close();
+            responseStatus.Dispose();
 
             try
             {
@@ -551,7 +550,7 @@ namespace VismaIntegration
                 masterClientLogMessage += "checkForNewSuppliers/logSync() error: " + ex;
             }
 
-            masterClientLogMessage += " checkForNewSuppliers synchronization complete.  " + n + " suppliers found. " + m + " suppliers ready for import to Visma found and processed.";
+            masterClientLogMessage += " checkForNewSuppliers synchronization complete.  " + suppliersFound + " suppliers found. " + suppliersProcessed + " suppliers ready for import to Visma found and processed.";
         }
     }
 }
