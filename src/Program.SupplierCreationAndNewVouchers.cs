@@ -37,8 +37,8 @@ namespace VismaIntegration
             string ret = "";
             try
             {
-                String ErrorsLog = openVisma(PathToVismaCommonFiles, PathToVismaCompany);
-                if (ErrorsLog != "SUCCESS") return ErrorsLog;
+                String strOpen = openVisma(PathToVismaCommonFiles, PathToVismaCompany);
+                if (strOpen != "SUCCESS") return strOpen;
                 int pData = AdkNetWrapper.Api.AdkCreateData(AdkSupplierObjectId);
 
                 if (supNumber != "" && supNumber != null)
@@ -219,12 +219,12 @@ namespace VismaIntegration
                 }
 
                 string createdNum = new string(' ', 16);
-                Api.ADKERROR Error1 = AdkNetWrapper.Api.AdkGetStr(pData, (int)SupplierField.Number, ref createdNum, 16);
-                if (Error1.lRc != AdkNoError)
+                Api.ADKERROR ErrorCreatedNum = AdkNetWrapper.Api.AdkGetStr(pData, (int)SupplierField.Number, ref createdNum, 16);
+                if (ErrorCreatedNum.lRc != AdkNoError)
                 {
                     string ErrorText = new string(' ', 200);
                     int cbText = 0;
-                    AdkNetWrapper.Api.AdkGetErrorText(ref Error1, cbText, ref ErrorText, 200);
+                    AdkNetWrapper.Api.AdkGetErrorText(ref ErrorCreatedNum, cbText, ref ErrorText, 200);
 
                     ret = ErrorText;
                     EventLog.WriteEntry(sSource, "ADK_SUPPLIER_NUMBER: " + ErrorText, EventLogEntryType.Error, 0);
@@ -294,17 +294,17 @@ namespace VismaIntegration
 
             System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             ServicePointManager.Expect100Continue = true;
-            byte[] ms = Encoding.UTF8.GetBytes(body);
+            byte[] data = Encoding.UTF8.GetBytes(body);
 
-            WebRequest rq = WebRequest.Create(apiUrl + "client/updateSupplierForExportToERPStatus/" + GUID);
-            rq.Credentials = new NetworkCredential(un, pw);
-            rq.Method = "POST";
-            rq.ContentLength = ms.Length;
-            rq.ContentType = "application/x-www-form-urlencoded";
-            Stream rs = rq.GetRequestStream();
-            rs.Write(ms, 0, ms.Length);
-            rs.Close();
-            WebResponse response = rq.GetResponse();
+            WebRequest request = WebRequest.Create(apiUrl + "client/updateSupplierForExportToERPStatus/" + GUID);
+            request.Credentials = new NetworkCredential(un, pw);
+            request.Method = "POST";
+            request.ContentLength = data.Length;
+            request.ContentType = "application/x-www-form-urlencoded";
+            Stream stream = request.GetRequestStream();
+            stream.Write(data, 0, data.Length);
+            stream.Close();
+            WebResponse response = request.GetResponse();
             response.Close();
             response.Dispose();
 
@@ -323,10 +323,10 @@ namespace VismaIntegration
             // Request list of vouchers
             System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             System.Net.ServicePointManager.Expect100Continue = true;
-            WebRequest rq = WebRequest.Create(apiUrl + "client/getVouchers/" + GUID);
-            rq.Credentials = new NetworkCredential(un, pw);
-            rq.Method = "GET";
-            WebResponse response = rq.GetResponse();
+            WebRequest request = WebRequest.Create(apiUrl + "client/getVouchers/" + GUID);
+            request.Credentials = new NetworkCredential(un, pw);
+            request.Method = "GET";
+            WebResponse response = request.GetResponse();
 
             XmlDocument document = new XmlDocument();
             document.XmlResolver = null;
@@ -336,7 +336,7 @@ namespace VismaIntegration
 
             int newCount = 0;
 
-            foreach (XmlElement customerElement in root.ChildNodes)
+            foreach (XmlElement voucherElement in root.ChildNodes)
             {
                 string voucherId = "";
                 string voucherDocType = "";
@@ -350,30 +350,30 @@ namespace VismaIntegration
 
                     List<AccountEntry> lAccountEntry = new List<AccountEntry>();
 
-                    foreach (XmlElement accelem in customerElement.ChildNodes)
+                    foreach (XmlElement voucherField in voucherElement.ChildNodes)
                     {
-                        if (accelem.Name == "ID")
-                            voucherId = accelem.InnerText;
-                        if (accelem.Name == "DocType")
-                            voucherDocType = accelem.InnerText;
-                        if (accelem.Name == "Status")
-                            voucherStatus = accelem.InnerText;
-                        if (accelem.Name == "SupplierNumber")
-                            voucherSuppliernum = accelem.InnerText;
-                        if (accelem.Name == "InvoiceDate")
-                            voucherDate = accelem.InnerText;
-                        if (accelem.Name == "InvoiceNumber")
-                            voucherInvoiceNumber = accelem.InnerText;
+                        if (voucherField.Name == "ID")
+                            voucherId = voucherField.InnerText;
+                        if (voucherField.Name == "DocType")
+                            voucherDocType = voucherField.InnerText;
+                        if (voucherField.Name == "Status")
+                            voucherStatus = voucherField.InnerText;
+                        if (voucherField.Name == "SupplierNumber")
+                            voucherSuppliernum = voucherField.InnerText;
+                        if (voucherField.Name == "InvoiceDate")
+                            voucherDate = voucherField.InnerText;
+                        if (voucherField.Name == "InvoiceNumber")
+                            voucherInvoiceNumber = voucherField.InnerText;
 
-                        if (accelem.Name == "AccountEntries")
+                        if (voucherField.Name == "AccountEntries")
                         {
 
-                            foreach (XmlElement acp in accelem.ChildNodes)
+                            foreach (XmlElement accountEntryElement in voucherField.ChildNodes)
                             {
-                                if (acp.Name == "AccountEntry")
+                                if (accountEntryElement.Name == "AccountEntry")
                                 {
                                     AccountEntry accountEntry = new AccountEntry();
-                                    foreach (XmlElement row in acp.ChildNodes)
+                                    foreach (XmlElement row in accountEntryElement.ChildNodes)
                                     {
                                         if (row.Name == "AccNum")
                                         {
@@ -412,7 +412,7 @@ namespace VismaIntegration
 
                         try
                         {
-                            string strcreateVoucher = createVoucher(GUID, PathToVismaCommonFiles, PathToVismaCompany, voucherId, voucherDocType, voucherSuppliernum, voucherDate, lAccountEntry, voucherInvoiceNumber, yearList);
+                            createVoucher(GUID, PathToVismaCommonFiles, PathToVismaCompany, voucherId, voucherDocType, voucherSuppliernum, voucherDate, lAccountEntry, voucherInvoiceNumber, yearList);
 
                         }
                         catch (Exception e)
