@@ -28,13 +28,13 @@ namespace VismaIntegration
         )
         {
             // Open Visma connection
-            string strCreateVoucher;
+            string strOpen;
 
             try
             {
-                strCreateVoucher = openVisma(PathToVismaCommonFiles,
+                strOpen = openVisma(PathToVismaCommonFiles,
                     PathToVismaCompany);
-                if (strCreateVoucher != "SUCCESS") throw new Exception(strCreateVoucher);
+                if (strOpen != "SUCCESS") throw new Exception(strOpen);
             }
             catch (Exception Ex)
             {
@@ -45,7 +45,6 @@ namespace VismaIntegration
             }
 
             // Main data
-            double nResult = 2;
             string strResult = "";
             string strLogResult = "Voucher created data: ";
 
@@ -68,7 +67,7 @@ namespace VismaIntegration
                 }
                 else
                 {
-                    strLogResult = strLogResult + " Ver Serie: " + verSerie.ToString();
+                    strLogResult = strLogResult + " Ver Serie: " + verSerie;
                 }
 
                 // Fetch BOOKYEARID from list
@@ -88,7 +87,7 @@ namespace VismaIntegration
                 }
                 else
                 {
-                    strLogResult = strLogResult + " BOOKYEARID: " + BOOKYEARID.ToString();
+                    strLogResult = strLogResult + " BOOKYEARID: " + BOOKYEARID;
                 }
             
                 // Specifies date for purchase 
@@ -129,7 +128,7 @@ namespace VismaIntegration
                 }
                 else
                 {
-                    strLogResult = strLogResult + " Verifikatoinstext: " + SupplierNumber.ToString();
+                    strLogResult = strLogResult + " Verifikatoinstext: " + SupplierNumber;
                 }
 
                 // Create accountentry
@@ -137,7 +136,6 @@ namespace VismaIntegration
                 int resRow = Api.AdkCreateDataRow((int)ADK_STRUCT_TYPES.ADK_VERIFICATION_ROW, rows);
                 int rowno = 0;
 
-                string hasAccrual = "N";
                 string accInvoiceHasAccrual = "";
 
                 List<Accrual> lstAccruals = new List<Accrual>();
@@ -152,7 +150,6 @@ namespace VismaIntegration
                     if (row.AccrStartMonth != null && row.AccrStartMonth != "" && row.AccrStartMonth != "0" && row.AccrStartMonth.Length == 4)
                     {
                         accInvoiceHasAccrual = "Y";
-                        hasAccrual = "Y";
                         Accrual accr = new Accrual();
                         accr.InvoiceRowNumber = rowno;
                         accr.AccrStartMonth = row.AccrStartMonth;
@@ -207,7 +204,7 @@ namespace VismaIntegration
                         }
                         else
                         {
-                            strLogResult = strLogResult + " resultUnit: " + ResUnit.ToString();
+                            strLogResult = strLogResult + " resultUnit: " + ResUnit;
                         }
                     }
 
@@ -229,7 +226,7 @@ namespace VismaIntegration
                         }
                         else
                         {
-                            strLogResult = strLogResult + " projectNum: " + ProjectNum.ToString();
+                            strLogResult = strLogResult + " projectNum: " + ProjectNum;
                         }
                     }
 
@@ -320,11 +317,11 @@ namespace VismaIntegration
                     strLogResult = strLogResult + " lopNummer: " + lopnummer.ToString();
                 }
 
-                //No due date for vouchers
-                string importDueDate = "0";
+                // No accrual error for vouchers
+                string accrualError = "0";
 
-                // No OCR for vouchers
-                string ocr = "";
+                // No accrual error message for vouchers
+                string accrualErrorMessage = "";
 
                 // Update status to Visma
                 if (adkError.lRc != (int)ADK.ADKE_OK)
@@ -335,7 +332,7 @@ namespace VismaIntegration
 
                     strResult = buffer;
                     updateDocStatus(GUID, id, "ERROR", DateTime.Now.ToString() + ": " + strResult, "",
-                        importDueDate, ocr);
+                        accrualError, accrualErrorMessage);
                     EventLog.WriteEntry(sSource, "Error in createVoucher() ADKE_OK:"
                         + buffer,
                         EventLogEntryType.Error, 0);
@@ -346,8 +343,8 @@ namespace VismaIntegration
                 else
                 {
                     strResult = "EXPORTED";
-                    updateDocStatus(GUID, id, "EXPORTED", "", verSerie.ToString() + lopnummer.ToString(),
-                        importDueDate, ocr);
+                    updateDocStatus(GUID, id, "EXPORTED", "", verSerie + lopnummer.ToString(),
+                        accrualError, accrualErrorMessage);
                     masterClientLogMessage = masterClientLogMessage + strLogResult + "<br>";
 
                 }
@@ -574,7 +571,7 @@ namespace VismaIntegration
                         // createSupplierInvoice()
                         try
                         {
-                            string strCreateSupplierInvoice = createSupplierInvoice(GUID,
+                            createSupplierInvoice(GUID,
                             PathToVismaCommonFiles, PathToVismaCompany,
                             id, docType, SupplierNumber, InvoiceNumber, OCR,
                             InvoiceDate, InvoiceDueDate, InvoiceCurrencyCode,
