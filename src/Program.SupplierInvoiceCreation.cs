@@ -12,8 +12,8 @@ namespace VismaIntegration
     {
         public static string createSupplierInvoice(string GUID, string PathToVismaCommonFiles, string PathToVismaCompany, string id, string docType, string SupplierNumber, string InvoiceNumber, string OCR, string InvoiceDate, string InvoiceDueDate, string InvoiceCurrencyCode, string InvoiceCurrencyRate, double InvoiceVATAmount, double InvoiceTotalAmount, string DocLink, int IsAttested, List<AccountEntry> lstAccountEntries, int UsingArtKontering, int UsingArtKonteringAddMissArt)
         {
-            var VismaOmgivning = "";
-            try { VismaOmgivning = openVisma(PathToVismaCommonFiles, PathToVismaCompany); if (VismaOmgivning != "SUCCESS") throw new Exception(VismaOmgivning); }
+            var strOpen = "";
+            try { strOpen = openVisma(PathToVismaCommonFiles, PathToVismaCompany); if (strOpen != "SUCCESS") throw new Exception(strOpen); }
             catch (Exception ex) { EventLog.WriteEntry(sSource, "Error in createSupplierInvoice() openVisma" + ex, EventLogEntryType.Error, 0); masterClientLogMessage = masterClientLogMessage + "Error in createSupplierInvoice() openVisma" + ex + ".<br> "; throw; }
             double AccrualStartRowNumber = 2;
             // Default freight account
@@ -40,21 +40,21 @@ namespace VismaIntegration
                 else { docType = "F"; }
                 error = Api.AdkSetStr(hInvoice, ADK_CONSTANTS.ADK_SUP_INV_HEAD_TYPE_OF_INVOICE, ref docType);
                 if (error.lRc != 0) { string sMsg = new string(' ', 200); int nMsg = 0; Api.AdkGetErrorText(ref error, nMsg, ref sMsg, 200); returnStatus = sMsg; EventLog.WriteEntry(sSource, "Error in createSupplierInvoice() ADK_SUP_INV_HEAD_TYPE_OF_INVOICE: " + sMsg, EventLogEntryType.Error, 0); masterClientLogMessage = masterClientLogMessage + "Error in createSupplierInvoice() ADK_SUP_INV_HEAD_TYPE_OF_INVOICE: " + sMsg + "<br>"; }
-                else { createdData = createdData + " docType: " + docType.ToString(); }
+                else { createdData = createdData + " docType: " + docType; }
 
                 error = Api.AdkSetStr(hInvoice, ADK_CONSTANTS.ADK_SUP_INV_HEAD_SUPPLIER_NUMBER, ref SupplierNumber);
                 if (error.lRc != 0) { string sMsg = new string(' ', 200); int nMsg = 0; Api.AdkGetErrorText(ref error, nMsg, ref sMsg, 200); returnStatus = sMsg; EventLog.WriteEntry(sSource, "Error in createSupplierInvoice() ADK_SUP_INV_HEAD_SUPPLIER_NUMBER: " + sMsg, EventLogEntryType.Error, 0); masterClientLogMessage = masterClientLogMessage + "Error in createSupplierInvoice() ADK_SUP_INV_HEAD_SUPPLIER_NUMBER: " + sMsg + "<br>"; }
-                else { createdData = createdData + " SupplierNumber: " + SupplierNumber.ToString(); }
+                else { createdData = createdData + " SupplierNumber: " + SupplierNumber; }
 
                 error = Api.AdkSetStr(hInvoice, ADK_CONSTANTS.ADK_SUP_INV_HEAD_INVOICE_NUMBER, ref InvoiceNumber);
                 if (error.lRc != 0) { string sMsg = new string(' ', 200); int nMsg = 0; Api.AdkGetErrorText(ref error, nMsg, ref sMsg, 200); returnStatus = sMsg; EventLog.WriteEntry(sSource, "Error in createSupplierInvoice() ADK_SUP_INV_HEAD_INVOICE_NUMBER: " + sMsg, EventLogEntryType.Error, 0); masterClientLogMessage = masterClientLogMessage + "Error in createSupplierInvoice() ADK_SUP_INV_HEAD_INVOICE_NUMBER: " + sMsg + "<br>"; }
-                else { createdData = createdData + " InvoiceNumber: " + InvoiceNumber.ToString(); }
+                else { createdData = createdData + " InvoiceNumber: " + InvoiceNumber; }
 
                 if (OCR != "")
                 {
                     error = Api.AdkSetStr(hInvoice, ADK_CONSTANTS.ADK_SUP_INV_HEAD_ORGANISATION_NUMBER, ref OCR);
                     if (error.lRc != 0) { string sMsg = new string(' ', 200); int nMsg = 0; Api.AdkGetErrorText(ref error, nMsg, ref sMsg, 200); returnStatus = sMsg; EventLog.WriteEntry(sSource, "Error in createSupplierInvoice() ADK_SUP_INV_HEAD_ORGANISATION_NUMBER: " + sMsg, EventLogEntryType.Error, 0); masterClientLogMessage = masterClientLogMessage + "Error in createSupplierInvoice() ADK_SUP_INV_HEAD_ORGANISATION_NUMBER: " + sMsg + "<br>"; }
-                    else { createdData = createdData + " OCR: " + OCR.ToString(); }
+                    else { createdData = createdData + " OCR: " + OCR; }
                 }
 
                 var _InvoiceDate = InvoiceDate.Split('-');
@@ -73,7 +73,7 @@ namespace VismaIntegration
 
                 error = Api.AdkSetStr(hInvoice, ADK_CONSTANTS.ADK_SUP_INV_HEAD_CURRENCY_CODE, ref InvoiceCurrencyCode);
                 if (error.lRc != 0) { string sMsg = new string(' ', 200); int nMsg = 0; Api.AdkGetErrorText(ref error, nMsg, ref sMsg, 200); returnStatus = sMsg; EventLog.WriteEntry(sSource, "Error in createSupplierInvoice() ADK_SUP_INV_HEAD_CURRENCY_CODE: " + sMsg, EventLogEntryType.Error, 0); masterClientLogMessage = masterClientLogMessage + "Error in createSupplierInvoice() ADK_SUP_INV_HEAD_CURRENCY_CODE: " + sMsg + "<br>"; }
-                else { createdData = createdData + " InvoiceCurrencyCode: " + InvoiceCurrencyCode.ToString(); }
+                else { createdData = createdData + " InvoiceCurrencyCode: " + InvoiceCurrencyCode; }
 
                 if (InvoiceCurrencyRate != "" && InvoiceCurrencyCode != "SEK" && InvoiceCurrencyCode != "")
                 {
@@ -91,16 +91,15 @@ namespace VismaIntegration
                 if (error.lRc != 0) { string sMsg = new string(' ', 200); int nMsg = 0; Api.AdkGetErrorText(ref error, nMsg, ref sMsg, 200); returnStatus = sMsg; EventLog.WriteEntry(sSource, "Error in createSupplierInvoice() ADK_SUP_INV_HEAD_TOTAL: " + sMsg, EventLogEntryType.Error, 0); masterClientLogMessage = masterClientLogMessage + "Error in createSupplierInvoice() ADK_SUP_INV_HEAD_TOTAL: " + sMsg + "<br>"; }
                 else { createdData = createdData + " InvoiceTotalAmount: " + InvoiceTotalAmount.ToString(); }
 
-                var isCertified = IsAttested;
-                error = Api.AdkSetBool(hInvoice, ADK_CONSTANTS.ADK_SUP_INV_HEAD_CERTIFIED, isCertified);
+                error = Api.AdkSetBool(hInvoice, ADK_CONSTANTS.ADK_SUP_INV_HEAD_CERTIFIED, IsAttested);
                 if (error.lRc != 0) { string sMsg = new string(' ', 200); int nMsg = 0; Api.AdkGetErrorText(ref error, nMsg, ref sMsg, 200); returnStatus = sMsg; EventLog.WriteEntry(sSource, "Error in createSupplierInvoice() ADK_SUP_INV_HEAD_CERTIFIED: " + sMsg, EventLogEntryType.Error, 0); masterClientLogMessage = masterClientLogMessage + "Error in createSupplierInvoice() ADK_SUP_INV_HEAD_CERTIFIED: " + sMsg + "<br>"; }
-                else { createdData = createdData + " isCertified: " + isCertified.ToString(); }
+                else { createdData = createdData + " isCertified: " + IsAttested.ToString(); }
 
                 if (DocLink != "")
                 {
                     error = Api.AdkSetStr(hInvoice, ADK_CONSTANTS.ADK_SUP_INV_HEAD_DOCUMENT, ref DocLink);
                     if (error.lRc != 0) { string sMsg = new string(' ', 200); int nMsg = 0; Api.AdkGetErrorText(ref error, nMsg, ref sMsg, 200); returnStatus = sMsg; EventLog.WriteEntry(sSource, "Error in createSupplierInvoice() ADK_SUP_INV_HEAD_DOCUMENT: " + sMsg, EventLogEntryType.Error, 0); masterClientLogMessage = masterClientLogMessage + "Error in createSupplierInvoice() ADK_SUP_INV_HEAD_DOCUMENT: " + sMsg + "<br>"; }
-                    else { createdData = createdData + " DocLink: " + DocLink.ToString(); }
+                    else { createdData = createdData + " DocLink: " + DocLink; }
                 }
 
                 var nrows = lstAccountEntries.FindAll(entry => entry.AccNum != DefaultFreightAccountNo).Count;
@@ -108,7 +107,7 @@ namespace VismaIntegration
                 int rowIndex = 0;
                 double TotalFreightAmount = 0;
                 string HasAccrual = "N";
-                string hAcc = "";
+                string rowHasAccrual = "";
 
                 var Accrs = new List<Accrual>();
 
@@ -124,7 +123,7 @@ namespace VismaIntegration
                         masterClientLogMessage = masterClientLogMessage + "Checking for accrual. row.AccrStartMonth: " + row.AccrStartMonth;
                         if (row.AccrStartMonth != "" && row.AccrStartMonth != null && row.AccrStartMonth != "0" && row.AccrStartMonth.Length == 4)
                         {
-                            hAcc = "Y";
+                            rowHasAccrual = "Y";
                             HasAccrual = "Y";
 
                             // Build an object of type Accrual and add it to a list
@@ -140,9 +139,9 @@ namespace VismaIntegration
                         }
                         else
                         {
-                            hAcc = "N";
+                            rowHasAccrual = "N";
                         }
-                        masterClientLogMessage = masterClientLogMessage + " HasAccrual: " + hAcc + "<br>";
+                        masterClientLogMessage = masterClientLogMessage + " HasAccrual: " + rowHasAccrual + "<br>";
 
                         // Find pointers to row structure
                         int hRow = Api.AdkGetDataRow(hRowsInvoice, rowIndex);
@@ -157,7 +156,7 @@ namespace VismaIntegration
                             var resultUnit = row.ResultUnit;
                             error = Api.AdkSetStr(hRow, ADK_CONSTANTS.ADK_OOI_ROW_PROFIT_CENTRE, ref resultUnit);
                             if (error.lRc != 0) { string sMsg = new string(' ', 200); int nMsg = 0; Api.AdkGetErrorText(ref error, nMsg, ref sMsg, 200); returnStatus = sMsg; EventLog.WriteEntry(sSource, "Error in createSupplierInvoice() ADK_OOI_ROW_PROFIT_CENTRE: " + sMsg, EventLogEntryType.Error, 0); masterClientLogMessage = masterClientLogMessage + "Error in createSupplierInvoice() ADK_OOI_ROW_PROFIT_CENTRE: " + sMsg + "<br>"; }
-                            else { createdData = createdData + " resultUnit: " + resultUnit.ToString(); }
+                            else { createdData = createdData + " resultUnit: " + resultUnit; }
                         }
 
                         // Set project number
@@ -166,7 +165,7 @@ namespace VismaIntegration
                             var projectNum = row.ProjektNum;
                             error = Api.AdkSetStr(hRow, ADK_CONSTANTS.ADK_OOI_ROW_PROJECT, ref projectNum);
                             if (error.lRc != 0) { string sMsg = new string(' ', 200); int nMsg = 0; Api.AdkGetErrorText(ref error, nMsg, ref sMsg, 200); returnStatus = sMsg; EventLog.WriteEntry(sSource, "Error in createSupplierInvoice() ADK_OOI_ROW_PROJECT: " + sMsg, EventLogEntryType.Error, 0); masterClientLogMessage = masterClientLogMessage + "Error in createSupplierInvoice() ADK_OOI_ROW_PROJECT: " + sMsg + "<br>"; }
-                            else { createdData = createdData + " projectNum: " + projectNum.ToString(); }
+                            else { createdData = createdData + " projectNum: " + projectNum; }
                         }
 
                         // Set amount
@@ -235,7 +234,7 @@ namespace VismaIntegration
                                 var supplierArticleNumber = row.ArticleNumber;
                                 error = Api.AdkSetStr(hRow, ADK_CONSTANTS.ADK_OOI_ROW_SUPPLIER_ARTICLE_NUMBER, ref supplierArticleNumber);
                                 if (error.lRc != 0) { string sMsg = new string(' ', 200); int nMsg = 0; Api.AdkGetErrorText(ref error, nMsg, ref sMsg, 200); returnStatus = sMsg; masterClientLogMessage = masterClientLogMessage + "Error in createSupplierInvoice() ADK_OOI_ROW_SUPPLIER_ARTICLE_NUMBER: " + sMsg + "<br>"; }
-                                else { createdData = createdData + " supplierArticleNumber: " + supplierArticleNumber.ToString(); }
+                                else { createdData = createdData + " supplierArticleNumber: " + supplierArticleNumber; }
                             }
 
                             // Set article text
@@ -244,7 +243,7 @@ namespace VismaIntegration
                                 var articleText = row.ArticleName;
                                 error = Api.AdkSetStr(hRow, ADK_CONSTANTS.ADK_OOI_ROW_TEXT, ref articleText);
                                 if (error.lRc != 0) { string sMsg = new string(' ', 200); int nMsg = 0; Api.AdkGetErrorText(ref error, nMsg, ref sMsg, 200); returnStatus = sMsg; masterClientLogMessage = masterClientLogMessage + "Error in createSupplierInvoice() ADK_OOI_ROW_TEXT: " + sMsg + "<br>"; }
-                                else { createdData = createdData + " articleText: " + articleText.ToString(); }
+                                else { createdData = createdData + " articleText: " + articleText; }
                             }
 
                             // Set article unit number
@@ -253,7 +252,7 @@ namespace VismaIntegration
                                 var articleUnit = row.ArticleUnit;
                                 error = Api.AdkSetStr(hRow, ADK_CONSTANTS.ADK_OOI_ROW_UNIT, ref articleUnit);
                                 if (error.lRc != 0) { string sMsg = new string(' ', 200); int nMsg = 0; Api.AdkGetErrorText(ref error, nMsg, ref sMsg, 200); returnStatus = sMsg; masterClientLogMessage = masterClientLogMessage + "Error in createSupplierInvoice() ADK_OOI_ROW_UNIT: " + sMsg + "<br>"; }
-                                else { createdData = createdData + " articleUnit: " + articleUnit.ToString(); }
+                                else { createdData = createdData + " articleUnit: " + articleUnit; }
                             }
 
                             // Set article amount number
@@ -292,20 +291,20 @@ namespace VismaIntegration
 
                 // Get output number
                 double lopNummer = 0;
-                Api.ADKERROR sts = Api.AdkGetDouble(hInvoice, 0, ref lopNummer);
-                if (sts.lRc != 0)
+                Api.ADKERROR lopNummerError = Api.AdkGetDouble(hInvoice, 0, ref lopNummer);
+                if (lopNummerError.lRc != 0)
                 {
                     string sMsg = new string(' ', 200);
                     int nMsg = 0;
-                    Api.AdkGetErrorText(ref sts, nMsg, ref sMsg, 200);
+                    Api.AdkGetErrorText(ref lopNummerError, nMsg, ref sMsg, 200);
                     EventLog.WriteEntry(sSource, "Error in createSupplierInvoice() GET LOPNUMMER AdkGetDouble: " + sMsg, EventLogEntryType.Error, 0);
                     masterClientLogMessage = masterClientLogMessage + "Error in createSupplierInvoice() GET LOPNUMMER AdkGetDouble: " + sMsg + "<br>";
                 }
                 else
                 { createdData = createdData + " lopNummer: " + lopNummer.ToString(); }
 
-                var accrualSuccess = "0";
-                var accrualStatus = "";
+                var accrualError = "0";
+                var accrualErrorMessage = "";
                 if (HasAccrual == "Y")
                 {
                     try
@@ -314,14 +313,14 @@ namespace VismaIntegration
                         var accrSts = createAccrual(PathToVismaCommonFiles, PathToVismaCompany, lopNummer, Accrs, AccrualStartRowNumber);
                         if (accrSts != "OK")
                         {
-                            accrualSuccess = "1";
-                            accrualStatus = accrSts;
+                            accrualError = "1";
+                            accrualErrorMessage = accrSts;
                         }
                     }
                     catch (Exception accrEx)
                     {
-                        accrualSuccess = "1";
-                        accrualStatus = accrEx.Message;
+                        accrualError = "1";
+                        accrualErrorMessage = accrEx.Message;
                         masterClientLogMessage = masterClientLogMessage + "Error in createAccrual():" + accrEx.Message + "<br>";
                         if (masterClientLogMessage.Length > 255) { masterClientLogMessage = masterClientLogMessage.Substring(0, 254); }
                     }
@@ -333,7 +332,7 @@ namespace VismaIntegration
                     int nMsg = 0;
                     Api.AdkGetErrorText(ref error, nMsg, ref sMsg, 200);
                     returnStatus = sMsg;
-                    updateDocStatus(GUID, id, "ERROR", DateTime.Now.ToString() + ": " + returnStatus, "", accrualSuccess, accrualStatus);
+                    updateDocStatus(GUID, id, "ERROR", DateTime.Now.ToString() + ": " + returnStatus, "", accrualError, accrualErrorMessage);
                     EventLog.WriteEntry(sSource, "Error in createSupplierInvoice() ADKE_OK:" + sMsg, EventLogEntryType.Error, 0);
                     masterClientLogMessage = masterClientLogMessage + "Error in createSupplierInvoice() ADKE_OK:" + sMsg + "<br>";
 
@@ -342,7 +341,7 @@ namespace VismaIntegration
                 else 
                 {
                     returnStatus = "EXPORTED";
-                    updateDocStatus(GUID, id, "EXPORTED", "", lopNummer.ToString(), accrualSuccess, accrualStatus);
+                    updateDocStatus(GUID, id, "EXPORTED", "", lopNummer.ToString(), accrualError, accrualErrorMessage);
 
                     masterClientLogMessage = masterClientLogMessage + createdData + "<br>";
                 }
