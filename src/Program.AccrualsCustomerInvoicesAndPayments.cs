@@ -13,8 +13,8 @@ namespace VismaIntegration
 {
     public partial class Program
     {
-        // - Acrruals
-        public static String createAccrual(string PathToVismaCommonFiles, string PathToVismaCompany, double Lopnummer, List<VismaIntegration.Program.Accrual> lstAccrual, double StartRadNummer)
+        // - Accruals
+        public static String createAccrual(string PathToVismaCommonFiles, string PathToVismaCompany, double Lopnummer, List<Accrual> lstAccrual, double StartRadNummer)
         {
             const Int32 ADK_PERIODIC_ADJUSTMENT = 80;
             const Int32 ADK_PERIODIC_ADJUSTMENT_TEXT = 1;
@@ -42,16 +42,15 @@ namespace VismaIntegration
                 throw;
             }
             // Returns 'OK' if Error returns the error message itself in the var 'sPassedOrFailed'
-            String sResult = "";
             String sPassedOrFailed = "OK";
 
-            foreach (VismaIntegration.Program.Accrual OneAccrual in lstAccrual)
+            foreach (Accrual OneAccrual in lstAccrual)
             {
-                int lRow = Api.AdkCreateData(ADK_PERIODIC_ADJUSTMENT);
+                int iAccrual = Api.AdkCreateData(ADK_PERIODIC_ADJUSTMENT);
 
                 String sValueAccount = OneAccrual.AccrPerAccount;
                 // ADK_PERIODIC_ADJUSTMENT_ACCOUNT: The COA to which the accrual should be made
-                Api.ADKERROR rc = Api.AdkSetStr(lRow, ADK_PERIODIC_ADJUSTMENT_ACCOUNT, ref sValueAccount);
+                Api.ADKERROR rc = Api.AdkSetStr(iAccrual, ADK_PERIODIC_ADJUSTMENT_ACCOUNT, ref sValueAccount);
                 if (rc.lRc != 0)
                 {
                     String strErrorText = new String(' ', 200);
@@ -62,16 +61,16 @@ namespace VismaIntegration
                     masterClientLogMessage = masterClientLogMessage + "Error in createAccrual() ADK_PERIODIC_ADJUSTMENT_ACCOUNT: " + strErrorText + "<br>";
                 }
 
-                String sMM = "20" + OneAccrual.AccrStartMonth.Substring(0, 2);
-                String sYY = OneAccrual.AccrStartMonth.Substring(2, 2);
+                String sYear = "20" + OneAccrual.AccrStartMonth.Substring(0, 2);
+                String sMonth = OneAccrual.AccrStartMonth.Substring(2, 2);
 
-                String sDaysInMonth = DateTime.DaysInMonth(Convert.ToInt32(sMM), Convert.ToInt32(sYY.Replace("0", ""))).ToString();
+                String sDaysInMonth = DateTime.DaysInMonth(Convert.ToInt32(sYear), Convert.ToInt32(sMonth.Replace("0", ""))).ToString();
 
-                DateTime dt2 = new DateTime(Convert.ToInt32(sMM), Convert.ToInt32(sYY), Convert.ToInt32(sDaysInMonth));
+                DateTime dtLastDayOfMonth = new DateTime(Convert.ToInt32(sYear), Convert.ToInt32(sMonth), Convert.ToInt32(sDaysInMonth));
 
-                int iDate = Convert.ToInt32(dt2.ToOADate() + 2415019);
+                int iDate = Convert.ToInt32(dtLastDayOfMonth.ToOADate() + 2415019);
 
-                rc = Api.AdkSetDate(lRow, ADK_PERIODIC_ADJUSTMENT_ACC_DATE, iDate);
+                rc = Api.AdkSetDate(iAccrual, ADK_PERIODIC_ADJUSTMENT_ACC_DATE, iDate);
                 if (rc.lRc != 0)
                 {
                     String strErrorText = new String(' ', 200);
@@ -84,7 +83,7 @@ namespace VismaIntegration
 
                 Double dNumMonths = Convert.ToDouble(OneAccrual.AccrNumMonths);
 
-                rc = Api.AdkSetDouble(lRow, ADK_PERIODIC_ADJUSTMENT_NUMBER_OF_MONTHS, dNumMonths);
+                rc = Api.AdkSetDouble(iAccrual, ADK_PERIODIC_ADJUSTMENT_NUMBER_OF_MONTHS, dNumMonths);
                 if (rc.lRc != 0)
                 {
                     String strErrorText = new String(' ', 200);
@@ -97,7 +96,7 @@ namespace VismaIntegration
 
                 String sValueText = "Periodisering av levfaktura " + Lopnummer + " (via DocUp)";
                 // The text to be used in the accruals
-                rc = Api.AdkSetStr(lRow, ADK_PERIODIC_ADJUSTMENT_TEXT, ref sValueText);
+                rc = Api.AdkSetStr(iAccrual, ADK_PERIODIC_ADJUSTMENT_TEXT, ref sValueText);
                 if (rc.lRc != 0)
                 {
                     String strErrorText = new String(' ', 200);
@@ -109,7 +108,7 @@ namespace VismaIntegration
                 }
 
                 String sSerie = "A";
-                rc = Api.AdkSetStr(lRow, ADK_PERIODIC_ADJUSTMENT_VER_SERIE, ref sSerie);
+                rc = Api.AdkSetStr(iAccrual, ADK_PERIODIC_ADJUSTMENT_VER_SERIE, ref sSerie);
                 if (rc.lRc != 0)
                 {
                     String strErrorText = new String(' ', 200);
@@ -120,7 +119,7 @@ namespace VismaIntegration
                     masterClientLogMessage = masterClientLogMessage + "Error in createAccrual() ADK_PERIODIC_ADJUSTMENT_VER_SERIE: " + strErrorText + "<br>";
                 }
 
-                rc = Api.AdkSetDouble(lRow, ADK_PERIODIC_ADJUSTMENT_TYPE, 6);
+                rc = Api.AdkSetDouble(iAccrual, ADK_PERIODIC_ADJUSTMENT_TYPE, 6);
                 if (rc.lRc != 0)
                 {
                     String strErrorText = new String(' ', 200);
@@ -131,7 +130,7 @@ namespace VismaIntegration
                     masterClientLogMessage = masterClientLogMessage + "Error in createAccrual() ADK_PERIODIC_ADJUSTMENT_TYPE: " + strErrorText + "<br>";
                 }
 
-                rc = Api.AdkSetDouble(lRow, ADK_PERIODIC_ADJUSTMENT_CONNECTED_DOCUMENT, (Double)Lopnummer);
+                rc = Api.AdkSetDouble(iAccrual, ADK_PERIODIC_ADJUSTMENT_CONNECTED_DOCUMENT, Lopnummer);
                 if (rc.lRc != 0)
                 {
                     String strErrorText = new String(' ', 200);
@@ -142,9 +141,9 @@ namespace VismaIntegration
                     masterClientLogMessage = masterClientLogMessage + "Error in createAccrual() ADK_PERIODIC_ADJUSTMENT_CONNECTED_DOCUMENT: " + strErrorText + "<br>";
                 }
 
-                Double dRowNum = Convert.ToDouble(StartRadNummer + Convert.ToDouble(OneAccrual.InvoiceRowNumber));
+                Double dRowNum = StartRadNummer + OneAccrual.InvoiceRowNumber;
 
-                rc = Api.AdkSetDouble(lRow, ADK_PERIODIC_ADJUSTMENT_CONNECTED_ROW_NO, dRowNum);
+                rc = Api.AdkSetDouble(iAccrual, ADK_PERIODIC_ADJUSTMENT_CONNECTED_ROW_NO, dRowNum);
                 if (rc.lRc != 0)
                 {
                     String strErrorText = new String(' ', 200);
@@ -156,7 +155,7 @@ namespace VismaIntegration
                 }
                 // When all the properties are set, the struct is ready for insert
 
-                rc = Api.AdkAdd(lRow);
+                rc = Api.AdkAdd(iAccrual);
                 if (rc.lRc != 0)
                 {
                     String strErrorText = new String(' ', 200);
@@ -167,7 +166,7 @@ namespace VismaIntegration
                     masterClientLogMessage = masterClientLogMessage + "Error in createAccrual() AdkAdd: " + strErrorText + "<br>";
                     sPassedOrFailed = strErrorText;
                 }
-                rc = Api.AdkDeleteStruct(lRow);
+                rc = Api.AdkDeleteStruct(iAccrual);
                 if (rc.lRc != 0)
                 {
                     String strErrorText = new String(' ', 200);
@@ -192,7 +191,7 @@ namespace VismaIntegration
 
             return sPassedOrFailed;
         }
-        // - /Acrruals        
+        // - /Accruals        
         public static void checkForNewCustomerInvoices(String GUID, string PathToVismaCommonFiles, string PathToVismaCompany, string BridgeVersion)
         {
             Console.WriteLine("checkForNewCustomerInvoices() START: " + PathToVismaCompany);
@@ -259,36 +258,36 @@ namespace VismaIntegration
                         }
                         if (customerinvoiceelementtagname.Name == "CustomerInvoiceArticleRows")
                         {
-                            foreach (XmlElement ChildNode in customerinvoiceelementtagname.ChildNodes)
+                            foreach (XmlElement articleRow in customerinvoiceelementtagname.ChildNodes)
                             {
-                                if (ChildNode.Name == "CustomerInvoiceArticleRow")
+                                if (articleRow.Name == "CustomerInvoiceArticleRow")
                                 {
                                     CustomerInvoiceArticleRow ciar = new CustomerInvoiceArticleRow();
-                                    foreach (XmlElement ChildNode1 in ChildNode.ChildNodes)
+                                    foreach (XmlElement articleRowField in articleRow.ChildNodes)
                                     {
-                                        if (ChildNode1.Name == "ArticleNumber")
+                                        if (articleRowField.Name == "ArticleNumber")
                                         {
-                                            ciar.ArticleNumber = ChildNode1.InnerText;
+                                            ciar.ArticleNumber = articleRowField.InnerText;
                                         }
-                                        if (ChildNode1.Name == "UnitsOrdered")
+                                        if (articleRowField.Name == "UnitsOrdered")
                                         {
-                                            ciar.UnitsOrdered = ChildNode1.InnerText;
+                                            ciar.UnitsOrdered = articleRowField.InnerText;
                                         }
-                                        if (ChildNode1.Name == "UnitsDelivered")
+                                        if (articleRowField.Name == "UnitsDelivered")
                                         {
-                                            ciar.UnitsDelivered = ChildNode1.InnerText;
+                                            ciar.UnitsDelivered = articleRowField.InnerText;
                                         }
-                                        if (ChildNode1.Name == "UnitPrice")
+                                        if (articleRowField.Name == "UnitPrice")
                                         {
-                                            ciar.UnitPrice = ChildNode1.InnerText;
+                                            ciar.UnitPrice = articleRowField.InnerText;
                                         }
-                                        if (ChildNode1.Name == "DiscountPercentage")
+                                        if (articleRowField.Name == "DiscountPercentage")
                                         {
-                                            ciar.DiscountPercentage = ChildNode1.InnerText;
+                                            ciar.DiscountPercentage = articleRowField.InnerText;
                                         }
-                                        if (ChildNode1.Name == "Description")
+                                        if (articleRowField.Name == "Description")
                                         {
-                                            ciar.Description = ChildNode1.InnerText;
+                                            ciar.Description = articleRowField.InnerText;
                                         }
                                     }
                                     listCustomerInvoiceArticleRows.Add(ciar);
@@ -302,7 +301,7 @@ namespace VismaIntegration
                         try
                         {
                             Console.WriteLine("About to start createCustomerInvoice()");
-                            String sResult = createCustomerInvoice(GUID, PathToVismaCommonFiles, PathToVismaCompany, id, docType, CustomerNumber, Comment, YourOrderNumber, YourReferenceName, listCustomerInvoiceArticleRows);
+                            createCustomerInvoice(GUID, PathToVismaCommonFiles, PathToVismaCompany, id, docType, CustomerNumber, Comment, YourOrderNumber, YourReferenceName, listCustomerInvoiceArticleRows);
                         }
                         catch (Exception ex)
                         {
@@ -363,7 +362,7 @@ namespace VismaIntegration
             const Int32 ADK_AR_B_TEXT = 14;
             const Int32 ADK_AR_B_ROW_TYPE = 19;
 
-            int iRow;
+            int iHead;
             String sResult = "";
 
             String sOk;
@@ -382,7 +381,7 @@ namespace VismaIntegration
 
             }
             // Constructing header-struct
-            iRow = Api.AdkCreateData(ADK_AR_H);
+            iHead = Api.AdkCreateData(ADK_AR_H);
             try
             {
                 if (docType == "CustomerCreditNote")
@@ -395,11 +394,11 @@ namespace VismaIntegration
                 }
 
             
-                Api.ADKERROR rc = Api.AdkSetStr(iRow, ADK_AR_H_INV_CRE_TYPE, ref docType);
-                rc = Api.AdkSetStr(iRow, ADK_AR_H_CUST_NO, ref CustomerNumber);
-                rc = Api.AdkSetStr(iRow, ADK_AR_H_COMMENT, ref Comment);
-                rc = Api.AdkSetStr(iRow, ADK_AR_H_YOUR_ORDER_NO, ref YourOrderNumber);
-                rc = Api.AdkSetStr(iRow, ADK_AR_H_YOUR_REFERENCE, ref YourReferenceName);
+                Api.ADKERROR rc = Api.AdkSetStr(iHead, ADK_AR_H_INV_CRE_TYPE, ref docType);
+                rc = Api.AdkSetStr(iHead, ADK_AR_H_CUST_NO, ref CustomerNumber);
+                rc = Api.AdkSetStr(iHead, ADK_AR_H_COMMENT, ref Comment);
+                rc = Api.AdkSetStr(iHead, ADK_AR_H_YOUR_ORDER_NO, ref YourOrderNumber);
+                rc = Api.AdkSetStr(iHead, ADK_AR_H_YOUR_REFERENCE, ref YourReferenceName);
 
                 int iNumberOfTextRows = 0;
                 foreach(CustomerInvoiceArticleRow ciar in listCustomerInvoiceArticleRows)
@@ -419,14 +418,14 @@ namespace VismaIntegration
                 foreach (CustomerInvoiceArticleRow ciar in listCustomerInvoiceArticleRows)
                 {
                     // Row datastructure
-                    Int32 iStruckDim1;
+                    Int32 iRowStruct;
 
-                    iStruckDim1 = Api.AdkGetDataRow(iDataRows, iRowIdx);
+                    iRowStruct = Api.AdkGetDataRow(iDataRows, iRowIdx);
 
-                    String sValue = ciar.ArticleNumber;
+                    String sArticleNumber = ciar.ArticleNumber;
 
                     // The artikelnummer
-                    rc = Api.AdkSetStr(iStruckDim1, ADK_AR_B_ART_NO, ref sValue);
+                    rc = Api.AdkSetStr(iRowStruct, ADK_AR_B_ART_NO, ref sArticleNumber);
                     if (rc.lRc != 0)
                     {
                         String strErrorText = new String(' ', 200);
@@ -436,12 +435,12 @@ namespace VismaIntegration
                         Console.WriteLine("1: " + strErrorText);
                     }
 
-                    Double dValue = 0;
+                    Double dUnitsDelivered = 0;
                     if ((ciar.UnitsDelivered != null) && (ciar.UnitsDelivered != ""))
                     {
-                        dValue = Convert.ToDouble(ciar.UnitsDelivered.Replace(".", ","), CultureInfo.GetCultureInfo("sv-SE"));
+                        dUnitsDelivered = Convert.ToDouble(ciar.UnitsDelivered.Replace(".", ","), CultureInfo.GetCultureInfo("sv-SE"));
                     }
-                    rc = Api.AdkSetDouble(iStruckDim1, ADK_AR_B_QUANTITY, dValue);
+                    rc = Api.AdkSetDouble(iRowStruct, ADK_AR_B_QUANTITY, dUnitsDelivered);
                     if (rc.lRc != 0)
                     {
                         String strErrorText = new String(' ', 200);
@@ -451,13 +450,13 @@ namespace VismaIntegration
                         Console.WriteLine("1: " + strErrorText);
                     }
 
-                    Double dValue1 = 0;
+                    Double dUnitsOrdered = 0;
                     if ((ciar.UnitsOrdered != null) && (ciar.UnitsOrdered != ""))
                     {
-                        dValue1 = Convert.ToDouble(ciar.UnitsOrdered.Replace(".", ","), CultureInfo.GetCultureInfo("sv-SE"));
+                        dUnitsOrdered = Convert.ToDouble(ciar.UnitsOrdered.Replace(".", ","), CultureInfo.GetCultureInfo("sv-SE"));
                     }
                 
-                    rc = Api.AdkSetDouble(iStruckDim1, ADK_AR_B_DEL_QUANTITY, dValue1);
+                    rc = Api.AdkSetDouble(iRowStruct, ADK_AR_B_DEL_QUANTITY, dUnitsOrdered);
                     if (rc.lRc != 0)
                     {
                         String strErrorText = new String(' ', 200);
@@ -469,9 +468,9 @@ namespace VismaIntegration
 
                     if ((ciar.UnitPrice != "") && (ciar.UnitPrice != null))
                     {
-                        Double dValue2 = Convert.ToDouble(ciar.UnitPrice.Replace(".", ","), CultureInfo.GetCultureInfo("sv-SE"));
+                        Double dUnitPrice = Convert.ToDouble(ciar.UnitPrice.Replace(".", ","), CultureInfo.GetCultureInfo("sv-SE"));
 
-                        rc = Api.AdkSetDouble(iStruckDim1, ADK_AR_B_PRICE, dValue2);
+                        rc = Api.AdkSetDouble(iRowStruct, ADK_AR_B_PRICE, dUnitPrice);
                         if (rc.lRc != 0)
                         {
                             String strErrorText = new String(' ', 200);
@@ -484,9 +483,9 @@ namespace VismaIntegration
 
                     if ((ciar.DiscountPercentage != "") && (ciar.DiscountPercentage != null))
                     {
-                        Double dValue3 = Convert.ToDouble(ciar.DiscountPercentage.Replace(".", ","), CultureInfo.GetCultureInfo("sv-SE"));
+                        Double dDiscount = Convert.ToDouble(ciar.DiscountPercentage.Replace(".", ","), CultureInfo.GetCultureInfo("sv-SE"));
 
-                        rc = Api.AdkSetDouble(iStruckDim1, ADK_AR_B_DISCOUNT, dValue3);
+                        rc = Api.AdkSetDouble(iRowStruct, ADK_AR_B_DISCOUNT, dDiscount);
                         if (rc.lRc != 0)
                         {
                             String strErrorText = new String(' ', 200);
@@ -496,7 +495,7 @@ namespace VismaIntegration
                             Console.WriteLine("1: " + strErrorText);
                         }
 
-                        rc = Api.AdkSetBool(iStruckDim1, ADK_AR_B_NO_DISCOUNT, 0);
+                        rc = Api.AdkSetBool(iRowStruct, ADK_AR_B_NO_DISCOUNT, 0);
 
                         if (rc.lRc != 0)
                         {
@@ -511,11 +510,11 @@ namespace VismaIntegration
                     iRowIdx++;
                     if ((ciar.Description != "") && (ciar.Description != null))
                     {
-                        iStruckDim1 = Api.AdkGetDataRow(iDataRows, iRowIdx);
+                        iRowStruct = Api.AdkGetDataRow(iDataRows, iRowIdx);
 
-                        String sDescriptionValue = "T";
+                        String sRowType = "T";
 
-                        rc = Api.AdkSetStr(iStruckDim1, ADK_AR_B_ROW_TYPE, ref sDescriptionValue);
+                        rc = Api.AdkSetStr(iRowStruct, ADK_AR_B_ROW_TYPE, ref sRowType);
                         if (rc.lRc != 0)
                         {
                             String strErrorText = new String(' ', 200);
@@ -525,9 +524,9 @@ namespace VismaIntegration
                             Console.WriteLine("1: " + strErrorText);
                         }
                     
-                        String sDescriptionValue1 = ciar.Description;
+                        String sDescription = ciar.Description;
 
-                        rc = Api.AdkSetStr(iStruckDim1, ADK_AR_B_TEXT, ref sDescriptionValue1);
+                        rc = Api.AdkSetStr(iRowStruct, ADK_AR_B_TEXT, ref sDescription);
                         if (rc.lRc != 0)
                         {
                             String strErrorText = new String(' ', 200);
@@ -543,7 +542,7 @@ namespace VismaIntegration
                 }
 
                 // Setting the iDataRows-struct into the header
-                rc = Api.AdkSetData(iRow, ADK_AR_H_LIST_B, iDataRows);
+                rc = Api.AdkSetData(iHead, ADK_AR_H_LIST_B, iDataRows);
                 if (rc.lRc != 0)
                 {
                     String strErrorText = new String(' ', 200);
@@ -557,7 +556,7 @@ namespace VismaIntegration
                     Console.WriteLine("OK 2");
                 }
                 // Set total number of Rows
-                rc = Api.AdkSetDouble(iRow, ADK_AR_H_NO_OF_B, (Double)NumRows);
+                rc = Api.AdkSetDouble(iHead, ADK_AR_H_NO_OF_B, NumRows);
                 if (rc.lRc != 0)
                 {
                     String strErrorText = new String(' ', 200);
@@ -573,7 +572,7 @@ namespace VismaIntegration
 
                 try
                 {
-                    rc = Api.AdkAdd(iRow);
+                    rc = Api.AdkAdd(iHead);
 
                     if (rc.lRc != 0)
                     {
@@ -595,9 +594,9 @@ namespace VismaIntegration
                     return sResult;
                 }
 
-                Double pHandledNo = 0;
+                Double dInvoiceNumber = 0;
 
-                Api.ADKERROR rc1 = Api.AdkGetDouble(iRow, 0, ref pHandledNo);
+                Api.ADKERROR rc1 = Api.AdkGetDouble(iHead, 0, ref dInvoiceNumber);
 
                 if (rc1.lRc != 0)
                 {
@@ -620,12 +619,12 @@ namespace VismaIntegration
                 else
                 {
                     sResult = "EXPORTED";
-                    updateCustomerInvoiceStatus(GUID, id, "EXPORTED", "", pHandledNo.ToString());
+                    updateCustomerInvoiceStatus(GUID, id, "EXPORTED", "", dInvoiceNumber.ToString());
                 }
             }
             finally
             {
-                Api.AdkDeleteStruct(iRow);
+                Api.AdkDeleteStruct(iHead);
             
                 // Close the company
                 Console.WriteLine("About to Api.AdkClose");
@@ -665,17 +664,17 @@ namespace VismaIntegration
             System.Net.ServicePointManager.Expect100Continue = true;
 
             byte[] data = System.Text.Encoding.UTF8.GetBytes(sXMLOutput);
-            WebRequest req2 = WebRequest.Create(apiUrl + "client/updateCustomerInvoicesStatus/" + GUID);
-            req2.Credentials = new NetworkCredential(un, pw);
-            req2.Method = "POST";
-            req2.ContentLength = data.Length;
-            req2.ContentType = "application/x-www-form-urlencoded";
-            Stream stream = req2.GetRequestStream();
+            WebRequest request = WebRequest.Create(apiUrl + "client/updateCustomerInvoicesStatus/" + GUID);
+            request.Credentials = new NetworkCredential(un, pw);
+            request.Method = "POST";
+            request.ContentLength = data.Length;
+            request.ContentType = "application/x-www-form-urlencoded";
+            Stream stream = request.GetRequestStream();
             stream.Write(data, 0, data.Length);
             stream.Close();
-            WebResponse resp2 = req2.GetResponse();
-            resp2.Close();
-            resp2.Dispose();
+            WebResponse response = request.GetResponse();
+            response.Close();
+            response.Dispose();
         }
         public static int updateSupplierInvoicePayment(String GUID, string PathToVismaCommonFiles, string PathToVismaCompany)
         {
@@ -728,22 +727,22 @@ namespace VismaIntegration
                 System.Net.ServicePointManager.Expect100Continue = true;
 
                 byte[] data = System.Text.Encoding.UTF8.GetBytes(sXMLOutput);
-                WebRequest req2 = WebRequest.Create(apiUrl + "client/updateSupplierInvoicePaymentInfo/" + GUID);
-                req2.Credentials = new NetworkCredential(un, pw);
-                req2.Method = "POST";
-                req2.ContentLength = data.Length;
-                req2.ContentType = "application/x-www-form-urlencoded";
-                Stream stream = req2.GetRequestStream();
+                WebRequest request = WebRequest.Create(apiUrl + "client/updateSupplierInvoicePaymentInfo/" + GUID);
+                request.Credentials = new NetworkCredential(un, pw);
+                request.Method = "POST";
+                request.ContentLength = data.Length;
+                request.ContentType = "application/x-www-form-urlencoded";
+                Stream stream = request.GetRequestStream();
                 stream.Write(data, 0, data.Length);
                 stream.Close();
-                WebResponse resp2 = req2.GetResponse();
+                WebResponse response = request.GetResponse();
 
-                StreamReader sr = new StreamReader(resp2.GetResponseStream());
-                string obj = sr.ReadToEnd();
-                System.Console.WriteLine(obj);
+                StreamReader reader = new StreamReader(response.GetResponseStream());
+                string responseText = reader.ReadToEnd();
+                System.Console.WriteLine(responseText);
 
-                resp2.Close();
-                resp2.Dispose();
+                response.Close();
+                response.Dispose();
             }
 
             // Close the company
