@@ -14,8 +14,8 @@ namespace VismaIntegration
             //  Open Visma Database
             try
             {
-                String ErrorTexts = openVisma(PathToVismaCommonFiles, PathToVismaCompany);
-                if (ErrorTexts != "SUCCESS") throw new Exception(ErrorTexts);
+                String strOpen = openVisma(PathToVismaCommonFiles, PathToVismaCompany);
+                if (strOpen != "SUCCESS") throw new Exception(strOpen);
             }
             catch (Exception Ex)
             {
@@ -216,8 +216,8 @@ namespace VismaIntegration
             //  Open Visma Database
             try
             {
-                String ErrorTexts = openVisma(PathToVismaCommonFiles, PathToVismaCompany);
-                if (ErrorTexts != "SUCCESS") throw new Exception(ErrorTexts);
+                String strOpen = openVisma(PathToVismaCommonFiles, PathToVismaCompany);
+                if (strOpen != "SUCCESS") throw new Exception(strOpen);
             }
             catch (Exception Ex)
             {
@@ -227,11 +227,11 @@ namespace VismaIntegration
             //  Create HTTP-POST data
             Api.ADKERROR adkerror;
 
-            int projectdbStruct = Api.AdkCreateData(25);
-            adkerror = Api.AdkFirst(projectdbStruct);
+            int resultUnitStruct = Api.AdkCreateData(25);
+            adkerror = Api.AdkFirst(resultUnitStruct);
             Boolean hasFirstResultUnit = adkerror.lRc == 0;
             string ADK_DB_CODE_OF_PROFIT_CENTRE = new string(' ', 6);
-            adkerror = Api.AdkGetStr(projectdbStruct, 1, ref ADK_DB_CODE_OF_PROFIT_CENTRE, 6);
+            adkerror = Api.AdkGetStr(resultUnitStruct, 1, ref ADK_DB_CODE_OF_PROFIT_CENTRE, 6);
             if (adkerror.lRc != 0)
             {
                 string szErrorText = new string(' ', 200);
@@ -240,7 +240,7 @@ namespace VismaIntegration
                 System.Diagnostics.EventLog.WriteEntry(sSource, "syncResultUnits() ADK_CODE_OF_PROFIT_CENTRE_CODE error: " + szErrorText, System.Diagnostics.EventLogEntryType.Error, 0);
             }
             string ADK_CODE_OF_PROFIT_CENTRE_NAME = new string(' ', 20);
-            adkerror = Api.AdkGetStr(projectdbStruct, 2, ref ADK_CODE_OF_PROFIT_CENTRE_NAME, 20);
+            adkerror = Api.AdkGetStr(resultUnitStruct, 2, ref ADK_CODE_OF_PROFIT_CENTRE_NAME, 20);
             if (adkerror.lRc != 0)
             {
                 string szErrorText = new string(' ', 200);
@@ -262,13 +262,13 @@ namespace VismaIntegration
             }
 
 
-            string OLD_ADK_CODE_OF_PROFIT_CENTRE_NAME = ADK_DB_CODE_OF_PROFIT_CENTRE;
+            string OLD_ADK_DB_CODE_OF_PROFIT_CENTRE = ADK_DB_CODE_OF_PROFIT_CENTRE;
             Boolean exitNextLoop = false;
             do
             {
-                adkerror = Api.AdkNext(projectdbStruct);
+                adkerror = Api.AdkNext(resultUnitStruct);
                 ADK_DB_CODE_OF_PROFIT_CENTRE = new string(' ', 6);
-                adkerror = Api.AdkGetStr(projectdbStruct, 1, ref ADK_DB_CODE_OF_PROFIT_CENTRE, 6);
+                adkerror = Api.AdkGetStr(resultUnitStruct, 1, ref ADK_DB_CODE_OF_PROFIT_CENTRE, 6);
                 if (adkerror.lRc != 0)
                 {
                     string szErrorText = new string(' ', 200);
@@ -277,7 +277,7 @@ namespace VismaIntegration
                     System.Diagnostics.EventLog.WriteEntry(sSource, "syncResultUnits() Loop ADK_DB_CODE_OF_PROFIT_CENTRE error: " + szErrorText, System.Diagnostics.EventLogEntryType.Error, 0);
                 }
                 ADK_CODE_OF_PROFIT_CENTRE_NAME = new string(' ', 20);
-                adkerror = Api.AdkGetStr(projectdbStruct, 2, ref ADK_CODE_OF_PROFIT_CENTRE_NAME, 20);
+                adkerror = Api.AdkGetStr(resultUnitStruct, 2, ref ADK_CODE_OF_PROFIT_CENTRE_NAME, 20);
                 if (adkerror.lRc != 0)
                 {
                     string szErrorText = new string(' ', 200);
@@ -286,7 +286,7 @@ namespace VismaIntegration
                     System.Diagnostics.EventLog.WriteEntry(sSource, "syncResultUnits() Loop ADK_CODE_OF_PROFIT_CENTRE_NAME error: " + szErrorText, System.Diagnostics.EventLogEntryType.Error, 0);
                 }
 
-                if (OLD_ADK_CODE_OF_PROFIT_CENTRE_NAME == ADK_DB_CODE_OF_PROFIT_CENTRE)
+                if (OLD_ADK_DB_CODE_OF_PROFIT_CENTRE == ADK_DB_CODE_OF_PROFIT_CENTRE)
                 {
                     exitNextLoop = true;
                 }
@@ -299,13 +299,13 @@ namespace VismaIntegration
                     RecordCount++;
                 }
 
-                OLD_ADK_CODE_OF_PROFIT_CENTRE_NAME = ADK_DB_CODE_OF_PROFIT_CENTRE;
+                OLD_ADK_DB_CODE_OF_PROFIT_CENTRE = ADK_DB_CODE_OF_PROFIT_CENTRE;
 
             } while (!exitNextLoop);
 
             sXML += "</ArrayOfResultUnit>";
 
-            adkerror = Api.AdkDeleteStruct(projectdbStruct);
+            adkerror = Api.AdkDeleteStruct(resultUnitStruct);
             if (adkerror.lRc != 0)
             {
                 string szErrorText = new string(' ', 200);
