@@ -36,30 +36,30 @@ namespace VismaIntegration
             xmlDoc.Load(dataStream);
             XmlElement root = xmlDoc.DocumentElement;
             //GUID exsisterar i webbtjänsten 
-            List<Invoice> invoice = new List<Invoice>();
-            foreach (XmlElement childNode in root.ChildNodes)
+            List<Invoice> invoices = new List<Invoice>();
+            foreach (XmlElement invoiceElement in root.ChildNodes)
             {
                 string ID = "";
                 string AccountingSystemID = "";
 
                 try
                 {
-                    foreach (XmlElement childNode2 in childNode.ChildNodes) // Payments noder
+                    foreach (XmlElement invoiceField in invoiceElement.ChildNodes) // Payments noder
                     {
 
-                        if (childNode2.Name == "ID")
+                        if (invoiceField.Name == "ID")
                         {
-                            ID = childNode2.InnerText;
+                            ID = invoiceField.InnerText;
                         }
-                        if (childNode2.Name == "AccountingSystemID")
+                        if (invoiceField.Name == "AccountingSystemID")
                         {
-                            AccountingSystemID = childNode2.InnerText;
+                            AccountingSystemID = invoiceField.InnerText;
                         }
                     }
                     Invoice i = new Invoice();
                     i.ID = ID;
                     i.AccountingSystemID = AccountingSystemID;
-                    invoice.Add(i);
+                    invoices.Add(i);
 
 
                 }
@@ -73,7 +73,7 @@ namespace VismaIntegration
             response.Close();
             response.Dispose();
 
-            return invoice;
+            return invoices;
 
         }
 
@@ -86,7 +86,7 @@ namespace VismaIntegration
         public static List<Invoice> searchForSupplierInvoices(List<Invoice> arrayOfIds, string PathToVismaCommonFiles, string PathToVismaCompany)
         {
             //--Sök efter aktuell leverantörsfaktura i Visma.
-            int h_PURSEDGER = Api.AdkCreateData(8);
+            int h_PURSEDGER = Api.AdkCreateData((int)NUMSTRUCT.SUP_INV_HEAD_STRUCTNO);
             Api.ADKERROR adkErr = Api.AdkSetSortOrder(h_PURSEDGER, Api.ADK_SORT_ORDER.ADK_SORT_PS_YEAR_YEARID_BUNT_SERIE_LEDG_LOPNR);
             if ((adkErr.lRc != 0))
             {
@@ -97,9 +97,9 @@ namespace VismaIntegration
             }
 
 
-            foreach (Invoice invoce in arrayOfIds)
+            foreach (Invoice invoice in arrayOfIds)
             {
-                double ledg_lopnr = Convert.ToDouble(invoce.AccountingSystemID); //Datatyp double (64) = decimal
+                double ledg_lopnr = Convert.ToDouble(invoice.AccountingSystemID); //Datatyp double (64) = decimal
 
 
                 adkErr = Api.AdkSetDouble(h_PURSEDGER, 0, ledg_lopnr); //Datatyp double (64) = decimal
@@ -133,7 +133,7 @@ namespace VismaIntegration
                 }
                 //Läs av leverantörsfakturans kredit/fakturatyp (fak/kreditnota) i Visma
                 string debet_typ = new string(' ', 1);
-                adkErr = Api.AdkGetStr(h_PURSEDGER, 12, ref debet_typ, 1);  //Datatyp string (2)
+                adkErr = Api.AdkGetStr(h_PURSEDGER, ADK_CONSTANTS.ADK_SUP_INV_HEAD_TYPE_OF_INVOICE, ref debet_typ, 1);  //Datatyp string (2)
                 if ((adkErr.lRc != 0))
                 {
                     String szTxt = new String(' ', 200);
@@ -143,7 +143,7 @@ namespace VismaIntegration
                 }
                 //Läs av leverantörsfakturans/kreditens bruttobelopp i Visma
                 double brutto = 0;
-                adkErr = Api.AdkGetDouble(h_PURSEDGER, 13, ref brutto);
+                adkErr = Api.AdkGetDouble(h_PURSEDGER, ADK_CONSTANTS.ADK_SUP_INV_HEAD_TOTAL, ref brutto);
                 if ((adkErr.lRc != 0))
                 {
                     String szTxt = new String(' ', 200);
@@ -176,10 +176,10 @@ namespace VismaIntegration
                 }
 
                 //Populera array med Visma ID, betalningsstatus och restbelopp
-                invoce.AccountingSystemID = fakturanummer.ToString();
-                invoce.PaymentStatus = "";
-                invoce.Balance = rest.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                invoce.PaymentDate = paymentDate;
+                invoice.AccountingSystemID = fakturanummer.ToString();
+                invoice.PaymentStatus = "";
+                invoice.Balance = rest.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                invoice.PaymentDate = paymentDate;
 
 
             }
@@ -248,13 +248,12 @@ namespace VismaIntegration
         }
 
         // Söker current artikelnummer i Visma. UPD: Ändrade databasen som skulle användas till ADK_DB_ARTICLE istället för ADK_DB_ARTSUPNO och det funkade fullt. Det är inte längre möjligt att få en felaktig träff på en artikel som saknar artikelnummer!
-        public static string searchForArticle(string articleNmber)
+        public static string searchForArticle(string articleNumber)
         {
-            string any = "";
+            string foundArticleNumber = "";
 
-            int h = Api.AdkCreateData(1);
-            string tmp = articleNmber;
-            Api.ADKERROR adkErr = Api.AdkSetStr(h, 0, ref tmp);
+            int h = Api.AdkCreateData((int)ADK_SYSDEF.ADK_ARTICLE);
+            Api.ADKERROR adkErr = Api.AdkSetStr(h, (int)ADK_FIELDDEF.ADK_ARTICLE_NUMBER, ref articleNumber);
             if ((adkErr.lRc != 0))
             {
                 string szTxt = new string(' ', 200);
@@ -275,7 +274,7 @@ namespace VismaIntegration
             {
                 string currentArticleNumber = new String(' ', 16);
 
-                adkErr = Api.AdkGetStr(h, 0, ref currentArticleNumber, 16);
+                adkErr = Api.AdkGetStr(h, (int)ADK_FIELDDEF.ADK_ARTICLE_NUMBER, ref currentArticleNumber, 16);
                 if ((adkErr.lRc != 0))
                 {
                     String szTxt = new String(' ', 200);
@@ -284,20 +283,19 @@ namespace VismaIntegration
                     Console.WriteLine("ERROR: " + szTxt);
                 }
 
-                any = currentArticleNumber;
+                foundArticleNumber = currentArticleNumber;
             }
             Api.AdkDeleteStruct(h);
-            return any;
+            return foundArticleNumber;
         }
 
         //Kollar om leverantörens artikelnummer redan är angivet för artikeln
-        public static string searchForArticleSupplierArtNo(string supNumber, string articleNmber)
+        public static string searchForArticleSupplierArtNo(string supNumber, string articleNumber)
         {
-            string any = "";
+            string foundArticleNumber = "";
 
             int h = Api.AdkCreateData(38);
-            string tmp = articleNmber;
-            Api.ADKERROR adkErr = Api.AdkSetStr(h, 0, ref tmp);
+            Api.ADKERROR adkErr = Api.AdkSetStr(h, 0, ref articleNumber);
             if ((adkErr.lRc != 0))
             {
                 string szTxt = new string(' ', 200);
@@ -335,11 +333,11 @@ namespace VismaIntegration
                     Api.AdkGetErrorText(ref adkErr, iMsgNumArs, ref szTxt, 200);
                     Console.WriteLine("ERROR: " + szTxt);
                 }
-                any = currentArticleNumber;
+                foundArticleNumber = currentArticleNumber;
 
             }
             Api.AdkDeleteStruct(h);
-            return any;
+            return foundArticleNumber;
         }
 
         //--------------------
@@ -353,32 +351,32 @@ namespace VismaIntegration
         {
 
 
-            int h_newArticle = Api.AdkCreateData(1);
+            int h_newArticle = Api.AdkCreateData((int)ADK_SYSDEF.ADK_ARTICLE);
 
-            Api.ADKERROR adkErr3 = Api.AdkSetStr(h_newArticle, 0, ref artNumber); //En variabels referens skickas med till API:et och det är API:et som sätter dess värde
-            if ((adkErr3.lRc != 0))
+            Api.ADKERROR adkErr = Api.AdkSetStr(h_newArticle, (int)ADK_FIELDDEF.ADK_ARTICLE_NUMBER, ref artNumber); //En variabels referens skickas med till API:et och det är API:et som sätter dess värde
+            if ((adkErr.lRc != 0))
             {
                 string szTxt = new string(' ', 200);
                 int iMsgNumArs = 0;
-                Api.AdkGetErrorText(ref adkErr3, iMsgNumArs, ref szTxt, 200);
+                Api.AdkGetErrorText(ref adkErr, iMsgNumArs, ref szTxt, 200);
                 Console.WriteLine("ERROR: " + szTxt);
             }
 
-            Api.ADKERROR adkErr4 = Api.AdkSetStr(h_newArticle, 1, ref artName);
-            if ((adkErr4.lRc != 0))
+            adkErr = Api.AdkSetStr(h_newArticle, (int)ADK_FIELDDEF.ADK_ARTICLE_NAME, ref artName);
+            if ((adkErr.lRc != 0))
             {
                 string szTxt = new string(' ', 200);
                 int iMsgNumArs = 0;
-                Api.AdkGetErrorText(ref adkErr4, iMsgNumArs, ref szTxt, 200);
+                Api.AdkGetErrorText(ref adkErr, iMsgNumArs, ref szTxt, 200);
                 Console.WriteLine("ERROR: " + szTxt);
             }
 
-            Api.ADKERROR adkErrNew = Api.AdkAdd(h_newArticle);
-            if ((adkErrNew.lRc != 0))
+            adkErr = Api.AdkAdd(h_newArticle);
+            if ((adkErr.lRc != 0))
             {
                 string szTxt = new string(' ', 200);
                 int iMsgNumArs = 0;
-                Api.AdkGetErrorText(ref adkErrNew, iMsgNumArs, ref szTxt, 200);
+                Api.AdkGetErrorText(ref adkErr, iMsgNumArs, ref szTxt, 200);
                 Console.WriteLine("ERROR: " + szTxt);
             }
 
@@ -390,48 +388,48 @@ namespace VismaIntegration
         public static void updateArticleSetSupplierArtNumber(string supNumber, string artNumber)
         {
 
-            int h_newArticle = Api.AdkCreateData(38);
+            int h_newSupplierArticle = Api.AdkCreateData(38);
 
             //Metoden skickar med artikelnumret och leverantörens artikelnummer. 
-            Api.ADKERROR adkErr3 = Api.AdkSetStr(h_newArticle, 0, ref artNumber); //Skickar med artikelnumret som index 0 och sätter custNO
-            if ((adkErr3.lRc != 0))
+            Api.ADKERROR adkErr = Api.AdkSetStr(h_newSupplierArticle, 0, ref artNumber); //Skickar med artikelnumret som index 0 och sätter custNO
+            if ((adkErr.lRc != 0))
             {
                 string szTxt = new string(' ', 200);
                 int iMsgNumArs = 0;
-                Api.AdkGetErrorText(ref adkErr3, iMsgNumArs, ref szTxt, 200);
+                Api.AdkGetErrorText(ref adkErr, iMsgNumArs, ref szTxt, 200);
                 Console.WriteLine("ERROR: " + szTxt);
             }
 
-            Api.ADKERROR adkErr4 = Api.AdkSetStr(h_newArticle, 1, ref supNumber); //Skickar med leverantörens artikelnumret som index 1  och sätter supNo
-            if ((adkErr4.lRc != 0))
+            adkErr = Api.AdkSetStr(h_newSupplierArticle, 1, ref supNumber); //Skickar med leverantörens artikelnumret som index 1  och sätter supNo
+            if ((adkErr.lRc != 0))
             {
                 string szTxt = new string(' ', 200);
                 int iMsgNumArs = 0;
-                Api.AdkGetErrorText(ref adkErr4, iMsgNumArs, ref szTxt, 200);
+                Api.AdkGetErrorText(ref adkErr, iMsgNumArs, ref szTxt, 200);
                 Console.WriteLine("ERROR: " + szTxt);
             }
 
-            Api.ADKERROR adkErr5 = Api.AdkSetStr(h_newArticle, 4, ref artNumber); //Skickar med artikelnumret som index 4
-            if ((adkErr5.lRc != 0))
+            adkErr = Api.AdkSetStr(h_newSupplierArticle, 4, ref artNumber); //Skickar med artikelnumret som index 4
+            if ((adkErr.lRc != 0))
             {
                 string szTxt = new string(' ', 200);
                 int iMsgNumArs = 0;
-                Api.AdkGetErrorText(ref adkErr5, iMsgNumArs, ref szTxt, 200);
+                Api.AdkGetErrorText(ref adkErr, iMsgNumArs, ref szTxt, 200);
                 Console.WriteLine("ERROR: " + szTxt);
             }
 
             //Utför add/append(ADK_ADD) med den data man gjort SET
-            Api.ADKERROR adkErrNew = Api.AdkAdd(h_newArticle);
-            if ((adkErrNew.lRc != 0))
+            adkErr = Api.AdkAdd(h_newSupplierArticle);
+            if ((adkErr.lRc != 0))
             {
                 string szTxt = new string(' ', 200);
                 int iMsgNumArs = 0;
-                Api.AdkGetErrorText(ref adkErrNew, iMsgNumArs, ref szTxt, 200);
+                Api.AdkGetErrorText(ref adkErr, iMsgNumArs, ref szTxt, 200);
                 Console.WriteLine("ERROR: " + szTxt);
             }
 
             //Remove a struct
-            Api.AdkDeleteStruct(h_newArticle);
+            Api.AdkDeleteStruct(h_newSupplierArticle);
         }
 
 
@@ -461,52 +459,52 @@ namespace VismaIntegration
                 xmlDoc.Load(dataStream);
                 XmlElement root = xmlDoc.DocumentElement;
 
-                foreach (XmlElement childNode1 in root.ChildNodes)
+                foreach (XmlElement registersElement in root.ChildNodes)
                 {
-                    foreach (XmlElement childNode2 in childNode1.ChildNodes)
+                    foreach (XmlElement registerField in registersElement.ChildNodes)
                     {
-                        if (childNode2.Name == "Suppliers")
+                        if (registerField.Name == "Suppliers")
                         {
-                            regToSync.SUPPLIERS = childNode2.InnerText;
+                            regToSync.SUPPLIERS = registerField.InnerText;
 
                         }
-                        if (childNode2.Name == "ChartOfAccounts")
+                        if (registerField.Name == "ChartOfAccounts")
                         {
-                            regToSync.CHARTOFACCOUNTS = childNode2.InnerText;
+                            regToSync.CHARTOFACCOUNTS = registerField.InnerText;
                         }
-                        if (childNode2.Name == "Currency")
+                        if (registerField.Name == "Currency")
                         {
-                            regToSync.CURRENCY = childNode2.InnerText;
+                            regToSync.CURRENCY = registerField.InnerText;
                         }
-                        if (childNode2.Name == "Projects")
+                        if (registerField.Name == "Projects")
                         {
-                            regToSync.PROJECTS = childNode2.InnerText;
+                            regToSync.PROJECTS = registerField.InnerText;
                         }
-                        if (childNode2.Name == "ResUnits")
+                        if (registerField.Name == "ResUnits")
                         {
-                            regToSync.RESULTUNITS = childNode2.InnerText;
+                            regToSync.RESULTUNITS = registerField.InnerText;
                         }
-                        if (childNode2.Name == "Customers")
+                        if (registerField.Name == "Customers")
                         {
 
-                            regToSync.CUSTOMERS = childNode2.InnerText;
+                            regToSync.CUSTOMERS = registerField.InnerText;
                         }
 
-                        if (childNode2.Name == "Articles")
+                        if (registerField.Name == "Articles")
                         {
-                            regToSync.ARTICLES = childNode2.InnerText;
+                            regToSync.ARTICLES = registerField.InnerText;
                         }
-                        if (childNode2.Name == "SupInvPayments")
+                        if (registerField.Name == "SupInvPayments")
                         {
-                            regToSync.SUPINVPAYMENTS = childNode2.InnerText;
+                            regToSync.SUPINVPAYMENTS = registerField.InnerText;
                         }
-                        if (childNode2.Name == "CustomerInvoices")
+                        if (registerField.Name == "CustomerInvoices")
                         {
-                            regToSync.CUSTINVOICES = childNode2.InnerText;
+                            regToSync.CUSTINVOICES = registerField.InnerText;
                         }
-                        if (childNode2.Name == "SupplierInvoices")
+                        if (registerField.Name == "SupplierInvoices")
                         {
-                            regToSync.SUPINVOICES = childNode2.InnerText;
+                            regToSync.SUPINVOICES = registerField.InnerText;
                         }
 
                     }
@@ -636,9 +634,9 @@ namespace VismaIntegration
 
 
             //Använda metoden ADK_DB_YEAR(67) och nyckeln prtyp(0) .. (tänk på att datatyp char( (1)) ska man ha med "new string(' ', 1)" )
-            int h_USERDEFAULTS = Api.AdkCreateData(67);
+            int h_YEAR = Api.AdkCreateData(67);
 
-            Api.ADKERROR adkErr = Api.AdkFirst(h_USERDEFAULTS);
+            Api.ADKERROR adkErr = Api.AdkFirst(h_YEAR);
             if ((adkErr.lRc != 0))
             {
                 szTxt = new String(' ', 200);
@@ -647,11 +645,11 @@ namespace VismaIntegration
                 System.Diagnostics.EventLog.WriteEntry(sSource, "getChartOfAccounts() ADK_DB_ACCOUNT error: " + szTxt, System.Diagnostics.EventLogEntryType.Error, 0);
             }
 
-            string tmpString = new string(' ', 1);
+            string yearID = new string(' ', 1);
             //Variabler för att extrahera datumen från ADK_API DB.
-            int date1 = 0;
-            int date2 = 0;
-            adkErr = Api.AdkGetStr(h_USERDEFAULTS, 0, ref tmpString, 1);
+            int dateFrom = 0;
+            int dateTo = 0;
+            adkErr = Api.AdkGetStr(h_YEAR, 0, ref yearID, 1);
             if ((adkErr.lRc != 0))
             {
                 szTxt = new String(' ', 200);
@@ -660,7 +658,7 @@ namespace VismaIntegration
                 System.Diagnostics.EventLog.WriteEntry(sSource, "getChartOfAccounts() ADK_ACCOUNT_NUMBER error: " + szTxt, System.Diagnostics.EventLogEntryType.Error, 0);
             }
 
-            adkErr = Api.AdkGetDate(h_USERDEFAULTS, 1, ref date1);
+            adkErr = Api.AdkGetDate(h_YEAR, 1, ref dateFrom);
             if ((adkErr.lRc != 0))
             {
                 szTxt = new String(' ', 200);
@@ -669,7 +667,7 @@ namespace VismaIntegration
                 System.Diagnostics.EventLog.WriteEntry(sSource, "getChartOfAccounts() ADK_ACCOUNT_NUMBER error: " + szTxt, System.Diagnostics.EventLogEntryType.Error, 0);
             }
 
-            adkErr = Api.AdkGetDate(h_USERDEFAULTS, 2, ref date2);
+            adkErr = Api.AdkGetDate(h_YEAR, 2, ref dateTo);
             if ((adkErr.lRc != 0))
             {
                 szTxt = new String(' ', 200);
@@ -679,23 +677,23 @@ namespace VismaIntegration
             }
 
             //Create the booking year list with the first year
-            string bookingYearIDandDates = tmpString + "_" + DateTime.FromOADate(date1 - 2415019).ToString("yyyy-MM-dd") + "_" + DateTime.FromOADate(date2 - 2415019).ToString("yyyy-MM-dd");
+            string bookingYearIDandDates = yearID + "_" + DateTime.FromOADate(dateFrom - 2415019).ToString("yyyy-MM-dd") + "_" + DateTime.FromOADate(dateTo - 2415019).ToString("yyyy-MM-dd");
             bookingYear bookingYear = new bookingYear();
-            bookingYear.ID = tmpString;
-            bookingYear.yearFrom = DateTime.FromOADate(date1 - 2415019);
-            bookingYear.yearTo = DateTime.FromOADate(date2 - 2415019);
+            bookingYear.ID = yearID;
+            bookingYear.yearFrom = DateTime.FromOADate(dateFrom - 2415019);
+            bookingYear.yearTo = DateTime.FromOADate(dateTo - 2415019);
             bookingYears.Add(bookingYear);
 
             //Add next year untill file ends
             bool streamEnd = false; // Indicates whether the file is end.
-            string previousID = tmpString;
+            string previousID = yearID;
             do
             {
                 //Flytta till nästa rad i databasen
-                adkErr = Api.AdkNext(h_USERDEFAULTS);
+                adkErr = Api.AdkNext(h_YEAR);
 
-                tmpString = new string(' ', 1);
-                adkErr = Api.AdkGetStr(h_USERDEFAULTS, 0, ref tmpString, 1);
+                yearID = new string(' ', 1);
+                adkErr = Api.AdkGetStr(h_YEAR, 0, ref yearID, 1);
                 if ((adkErr.lRc != 0))
                 {
                     szTxt = new String(' ', 200);
@@ -704,8 +702,8 @@ namespace VismaIntegration
                     System.Diagnostics.EventLog.WriteEntry(sSource, "getChartOfAccounts() ADK_ACCOUNT_NUMBER error: " + szTxt, System.Diagnostics.EventLogEntryType.Error, 0);
                 }
 
-                date1 = 0;
-                adkErr = Api.AdkGetDate(h_USERDEFAULTS, 1, ref date1);
+                dateFrom = 0;
+                adkErr = Api.AdkGetDate(h_YEAR, 1, ref dateFrom);
                 if ((adkErr.lRc != 0))
                 {
                     szTxt = new String(' ', 200);
@@ -714,8 +712,8 @@ namespace VismaIntegration
                     System.Diagnostics.EventLog.WriteEntry(sSource, "getChartOfAccounts() ADK_ACCOUNT_NUMBER error: " + szTxt, System.Diagnostics.EventLogEntryType.Error, 0);
                 }
 
-                date2 = 0;
-                adkErr = Api.AdkGetDate(h_USERDEFAULTS, 2, ref date2);
+                dateTo = 0;
+                adkErr = Api.AdkGetDate(h_YEAR, 2, ref dateTo);
                 if ((adkErr.lRc != 0))
                 {
                     szTxt = new String(' ', 200);
@@ -725,21 +723,21 @@ namespace VismaIntegration
                 }
 
                 ////Avslutar om inmatad data är samma som förra
-                if (previousID == tmpString)
+                if (previousID == yearID)
                 {
                     streamEnd = true;
                 }
                 else
                 {
                     //Add the next year to the booking year list
-                    bookingYearIDandDates = bookingYearIDandDates + "|" + tmpString + "_" + DateTime.FromOADate(date1 - 2415019).ToString("yyyy-MM-dd") + "_" + DateTime.FromOADate(date2 - 2415019).ToString("yyyy-MM-dd");
+                    bookingYearIDandDates = bookingYearIDandDates + "|" + yearID + "_" + DateTime.FromOADate(dateFrom - 2415019).ToString("yyyy-MM-dd") + "_" + DateTime.FromOADate(dateTo - 2415019).ToString("yyyy-MM-dd");
                     bookingYear = new bookingYear();
-                    bookingYear.ID = tmpString;
-                    bookingYear.yearFrom = DateTime.FromOADate(date1 - 2415019);
-                    bookingYear.yearTo = DateTime.FromOADate(date2 - 2415019);
+                    bookingYear.ID = yearID;
+                    bookingYear.yearFrom = DateTime.FromOADate(dateFrom - 2415019);
+                    bookingYear.yearTo = DateTime.FromOADate(dateTo - 2415019);
                     bookingYears.Add(bookingYear);
                 }
-                previousID = tmpString;
+                previousID = yearID;
 
 
             } while (!streamEnd);
