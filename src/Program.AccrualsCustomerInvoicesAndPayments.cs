@@ -258,36 +258,36 @@ namespace VismaIntegration
                         }
                         if (customerinvoiceelementtagname.Name == "CustomerInvoiceArticleRows")
                         {
-                            foreach (XmlElement articleRow in customerinvoiceelementtagname.ChildNodes)
+                            foreach (XmlElement ChildNode in customerinvoiceelementtagname.ChildNodes)
                             {
-                                if (articleRow.Name == "CustomerInvoiceArticleRow")
+                                if (ChildNode.Name == "CustomerInvoiceArticleRow")
                                 {
                                     CustomerInvoiceArticleRow ciar = new CustomerInvoiceArticleRow();
-                                    foreach (XmlElement articleRowField in articleRow.ChildNodes)
+                                    foreach (XmlElement ChildNode1 in ChildNode.ChildNodes)
                                     {
-                                        if (articleRowField.Name == "ArticleNumber")
+                                        if (ChildNode1.Name == "ArticleNumber")
                                         {
-                                            ciar.ArticleNumber = articleRowField.InnerText;
+                                            ciar.ArticleNumber = ChildNode1.InnerText;
                                         }
-                                        if (articleRowField.Name == "UnitsOrdered")
+                                        if (ChildNode1.Name == "UnitsOrdered")
                                         {
-                                            ciar.UnitsOrdered = articleRowField.InnerText;
+                                            ciar.UnitsOrdered = ChildNode1.InnerText;
                                         }
-                                        if (articleRowField.Name == "UnitsDelivered")
+                                        if (ChildNode1.Name == "UnitsDelivered")
                                         {
-                                            ciar.UnitsDelivered = articleRowField.InnerText;
+                                            ciar.UnitsDelivered = ChildNode1.InnerText;
                                         }
-                                        if (articleRowField.Name == "UnitPrice")
+                                        if (ChildNode1.Name == "UnitPrice")
                                         {
-                                            ciar.UnitPrice = articleRowField.InnerText;
+                                            ciar.UnitPrice = ChildNode1.InnerText;
                                         }
-                                        if (articleRowField.Name == "DiscountPercentage")
+                                        if (ChildNode1.Name == "DiscountPercentage")
                                         {
-                                            ciar.DiscountPercentage = articleRowField.InnerText;
+                                            ciar.DiscountPercentage = ChildNode1.InnerText;
                                         }
-                                        if (articleRowField.Name == "Description")
+                                        if (ChildNode1.Name == "Description")
                                         {
-                                            ciar.Description = articleRowField.InnerText;
+                                            ciar.Description = ChildNode1.InnerText;
                                         }
                                     }
                                     listCustomerInvoiceArticleRows.Add(ciar);

@@ -374,7 +374,7 @@ namespace VismaIntegration
             int suppliersFound = 0;
             int suppliersProcessed = 0;
 
-            string exportXML = "<ArrayOfSupplierForExportToERPSystem xmlns='https://api.erpcloud.example/api.svc/' xmlns:i='http://www.w3.org/2001/XMLSchema-instance'>";
+            string excportXML = "<ArrayOfSupplierForExportToERPSystem xmlns='https://api.erpcloud.example/api.svc/' xmlns:i='http://www.w3.org/2001/XMLSchema-instance'>";
 
             foreach (XmlElement xnode in xRoot)
             {
@@ -476,30 +476,30 @@ namespace VismaIntegration
 
                             if (responseWithNumber[0] == "EXPORTED")
                             {
-                                exportXML += "    <SupplierForExportToERPSystem>";
-                                exportXML += "        <ID>" + ID + "</ID>";
-                                exportXML += "        <Status>EXPORTED</Status>";
-                                exportXML += "        <Number>" + responseWithNumber[1] + "</Number>";
-                                exportXML += "        <ErrorMessage></ErrorMessage>";
-                                exportXML += "    </SupplierForExportToERPSystem>";
+                                excportXML += "    <SupplierForExportToERPSystem>";
+                                excportXML += "        <ID>" + ID + "</ID>";
+                                excportXML += "        <Status>EXPORTED</Status>";
+                                excportXML += "        <Number>" + responseWithNumber[1] + "</Number>";
+                                excportXML += "        <ErrorMessage></ErrorMessage>";
+                                excportXML += "    </SupplierForExportToERPSystem>";
                             }
                             else
                             {
-                                exportXML += "    <SupplierForExportToERPSystem>";
-                                exportXML += "        <ID>" + ID + "</ID>";
-                                exportXML += "        <Status>ERROR</Status>";
-                                exportXML += "        <ErrorMessage>" + System.Security.SecurityElement.Escape(createResponse) + "</ErrorMessage>";
-                                exportXML += "    </SupplierForExportToERPSystem>";
+                                excportXML += "    <SupplierForExportToERPSystem>";
+                                excportXML += "        <ID>" + ID + "</ID>";
+                                excportXML += "        <Status>ERROR</Status>";
+                                excportXML += "        <ErrorMessage>" + System.Security.SecurityElement.Escape(createResponse) + "</ErrorMessage>";
+                                excportXML += "    </SupplierForExportToERPSystem>";
                             }
 
                         }
                         catch (Exception ex)
                         {
-                            exportXML += "    <SupplierForExportToERPSystem>";
-                            exportXML += "        <ID>" + ID + "</ID>";
-                            exportXML += "        <Status>ERROR</Status>";
-                            exportXML += "        <ErrorMessage>" + System.Security.SecurityElement.Escape(ex.ToString()) + "</ErrorMessage>";
-                            exportXML += "    </SupplierForExportToERPSystem>";
+                            excportXML += "    <SupplierForExportToERPSystem>";
+                            excportXML += "        <ID>" + ID + "</ID>";
+                            excportXML += "        <Status>ERROR</Status>";
+                            excportXML += "        <ErrorMessage>" + System.Security.SecurityElement.Escape(ex.ToString()) + "</ErrorMessage>";
+                            excportXML += "    </SupplierForExportToERPSystem>";
                         }
                         suppliersProcessed++;
                     }
@@ -519,12 +519,12 @@ namespace VismaIntegration
 
 
 
-            exportXML += "</ArrayOfSupplierForExportToERPSystem>";
+            excportXML += "</ArrayOfSupplierForExportToERPSystem>";
 
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             ServicePointManager.Expect100Continue = true;
 
-            byte[] data = Encoding.UTF8.GetBytes(exportXML);
+            byte[] data = Encoding.UTF8.GetBytes(excportXML);
 
             WebRequest requestStatus = WebRequest.Create(apiUrl + "client/updateSupplierForExportToERPStatus/" + GUID);
             requestStatus.Credentials = new NetworkCredential(un, pw);

@@ -37,23 +37,23 @@ namespace VismaIntegration
             XmlElement root = xmlDoc.DocumentElement;
             //GUID exsisterar i webbtjänsten 
             List<Invoice> invoices = new List<Invoice>();
-            foreach (XmlElement invoiceElement in root.ChildNodes)
+            foreach (XmlElement childNode in root.ChildNodes)
             {
                 string ID = "";
                 string AccountingSystemID = "";
 
                 try
                 {
-                    foreach (XmlElement invoiceField in invoiceElement.ChildNodes) // Payments noder
+                    foreach (XmlElement childNode2 in childNode.ChildNodes) // Payments noder
                     {
 
-                        if (invoiceField.Name == "ID")
+                        if (childNode2.Name == "ID")
                         {
-                            ID = invoiceField.InnerText;
+                            ID = childNode2.InnerText;
                         }
-                        if (invoiceField.Name == "AccountingSystemID")
+                        if (childNode2.Name == "AccountingSystemID")
                         {
-                            AccountingSystemID = invoiceField.InnerText;
+                            AccountingSystemID = childNode2.InnerText;
                         }
                     }
                     Invoice i = new Invoice();
@@ -459,52 +459,52 @@ namespace VismaIntegration
                 xmlDoc.Load(dataStream);
                 XmlElement root = xmlDoc.DocumentElement;
 
-                foreach (XmlElement registersElement in root.ChildNodes)
+                foreach (XmlElement childNode1 in root.ChildNodes)
                 {
-                    foreach (XmlElement registerField in registersElement.ChildNodes)
+                    foreach (XmlElement childNode2 in childNode1.ChildNodes)
                     {
-                        if (registerField.Name == "Suppliers")
+                        if (childNode2.Name == "Suppliers")
                         {
-                            regToSync.SUPPLIERS = registerField.InnerText;
+                            regToSync.SUPPLIERS = childNode2.InnerText;
 
                         }
-                        if (registerField.Name == "ChartOfAccounts")
+                        if (childNode2.Name == "ChartOfAccounts")
                         {
-                            regToSync.CHARTOFACCOUNTS = registerField.InnerText;
+                            regToSync.CHARTOFACCOUNTS = childNode2.InnerText;
                         }
-                        if (registerField.Name == "Currency")
+                        if (childNode2.Name == "Currency")
                         {
-                            regToSync.CURRENCY = registerField.InnerText;
+                            regToSync.CURRENCY = childNode2.InnerText;
                         }
-                        if (registerField.Name == "Projects")
+                        if (childNode2.Name == "Projects")
                         {
-                            regToSync.PROJECTS = registerField.InnerText;
+                            regToSync.PROJECTS = childNode2.InnerText;
                         }
-                        if (registerField.Name == "ResUnits")
+                        if (childNode2.Name == "ResUnits")
                         {
-                            regToSync.RESULTUNITS = registerField.InnerText;
+                            regToSync.RESULTUNITS = childNode2.InnerText;
                         }
-                        if (registerField.Name == "Customers")
+                        if (childNode2.Name == "Customers")
                         {
 
-                            regToSync.CUSTOMERS = registerField.InnerText;
+                            regToSync.CUSTOMERS = childNode2.InnerText;
                         }
 
-                        if (registerField.Name == "Articles")
+                        if (childNode2.Name == "Articles")
                         {
-                            regToSync.ARTICLES = registerField.InnerText;
+                            regToSync.ARTICLES = childNode2.InnerText;
                         }
-                        if (registerField.Name == "SupInvPayments")
+                        if (childNode2.Name == "SupInvPayments")
                         {
-                            regToSync.SUPINVPAYMENTS = registerField.InnerText;
+                            regToSync.SUPINVPAYMENTS = childNode2.InnerText;
                         }
-                        if (registerField.Name == "CustomerInvoices")
+                        if (childNode2.Name == "CustomerInvoices")
                         {
-                            regToSync.CUSTINVOICES = registerField.InnerText;
+                            regToSync.CUSTINVOICES = childNode2.InnerText;
                         }
-                        if (registerField.Name == "SupplierInvoices")
+                        if (childNode2.Name == "SupplierInvoices")
                         {
-                            regToSync.SUPINVOICES = registerField.InnerText;
+                            regToSync.SUPINVOICES = childNode2.InnerText;
                         }
 
                     }
@@ -647,8 +647,8 @@ namespace VismaIntegration
 
             string yearID = new string(' ', 1);
             //Variabler för att extrahera datumen från ADK_API DB.
-            int dateFrom = 0;
-            int dateTo = 0;
+            int date1 = 0;
+            int date2 = 0;
             adkErr = Api.AdkGetStr(h_YEAR, 0, ref yearID, 1);
             if ((adkErr.lRc != 0))
             {
@@ -658,7 +658,7 @@ namespace VismaIntegration
                 System.Diagnostics.EventLog.WriteEntry(sSource, "getChartOfAccounts() ADK_ACCOUNT_NUMBER error: " + szTxt, System.Diagnostics.EventLogEntryType.Error, 0);
             }
 
-            adkErr = Api.AdkGetDate(h_YEAR, 1, ref dateFrom);
+            adkErr = Api.AdkGetDate(h_YEAR, 1, ref date1);
             if ((adkErr.lRc != 0))
             {
                 szTxt = new String(' ', 200);
@@ -667,7 +667,7 @@ namespace VismaIntegration
                 System.Diagnostics.EventLog.WriteEntry(sSource, "getChartOfAccounts() ADK_ACCOUNT_NUMBER error: " + szTxt, System.Diagnostics.EventLogEntryType.Error, 0);
             }
 
-            adkErr = Api.AdkGetDate(h_YEAR, 2, ref dateTo);
+            adkErr = Api.AdkGetDate(h_YEAR, 2, ref date2);
             if ((adkErr.lRc != 0))
             {
                 szTxt = new String(' ', 200);
@@ -677,11 +677,11 @@ namespace VismaIntegration
             }
 
             //Create the booking year list with the first year
-            string bookingYearIDandDates = yearID + "_" + DateTime.FromOADate(dateFrom - 2415019).ToString("yyyy-MM-dd") + "_" + DateTime.FromOADate(dateTo - 2415019).ToString("yyyy-MM-dd");
+            string bookingYearIDandDates = yearID + "_" + DateTime.FromOADate(date1 - 2415019).ToString("yyyy-MM-dd") + "_" + DateTime.FromOADate(date2 - 2415019).ToString("yyyy-MM-dd");
             bookingYear bookingYear = new bookingYear();
             bookingYear.ID = yearID;
-            bookingYear.yearFrom = DateTime.FromOADate(dateFrom - 2415019);
-            bookingYear.yearTo = DateTime.FromOADate(dateTo - 2415019);
+            bookingYear.yearFrom = DateTime.FromOADate(date1 - 2415019);
+            bookingYear.yearTo = DateTime.FromOADate(date2 - 2415019);
             bookingYears.Add(bookingYear);
 
             //Add next year untill file ends
@@ -702,8 +702,8 @@ namespace VismaIntegration
                     System.Diagnostics.EventLog.WriteEntry(sSource, "getChartOfAccounts() ADK_ACCOUNT_NUMBER error: " + szTxt, System.Diagnostics.EventLogEntryType.Error, 0);
                 }
 
-                dateFrom = 0;
-                adkErr = Api.AdkGetDate(h_YEAR, 1, ref dateFrom);
+                date1 = 0;
+                adkErr = Api.AdkGetDate(h_YEAR, 1, ref date1);
                 if ((adkErr.lRc != 0))
                 {
                     szTxt = new String(' ', 200);
@@ -712,8 +712,8 @@ namespace VismaIntegration
                     System.Diagnostics.EventLog.WriteEntry(sSource, "getChartOfAccounts() ADK_ACCOUNT_NUMBER error: " + szTxt, System.Diagnostics.EventLogEntryType.Error, 0);
                 }
 
-                dateTo = 0;
-                adkErr = Api.AdkGetDate(h_YEAR, 2, ref dateTo);
+                date2 = 0;
+                adkErr = Api.AdkGetDate(h_YEAR, 2, ref date2);
                 if ((adkErr.lRc != 0))
                 {
                     szTxt = new String(' ', 200);
@@ -730,11 +730,11 @@ namespace VismaIntegration
                 else
                 {
                     //Add the next year to the booking year list
-                    bookingYearIDandDates = bookingYearIDandDates + "|" + yearID + "_" + DateTime.FromOADate(dateFrom - 2415019).ToString("yyyy-MM-dd") + "_" + DateTime.FromOADate(dateTo - 2415019).ToString("yyyy-MM-dd");
+                    bookingYearIDandDates = bookingYearIDandDates + "|" + yearID + "_" + DateTime.FromOADate(date1 - 2415019).ToString("yyyy-MM-dd") + "_" + DateTime.FromOADate(date2 - 2415019).ToString("yyyy-MM-dd");
                     bookingYear = new bookingYear();
                     bookingYear.ID = yearID;
-                    bookingYear.yearFrom = DateTime.FromOADate(dateFrom - 2415019);
-                    bookingYear.yearTo = DateTime.FromOADate(dateTo - 2415019);
+                    bookingYear.yearFrom = DateTime.FromOADate(date1 - 2415019);
+                    bookingYear.yearTo = DateTime.FromOADate(date2 - 2415019);
                     bookingYears.Add(bookingYear);
                 }
                 previousID = yearID;

@@ -350,25 +350,25 @@ namespace VismaIntegration
 
                     List<AccountEntry> lAccountEntry = new List<AccountEntry>();
 
-                    foreach (XmlElement voucherField in voucherElement.ChildNodes)
+                    foreach (XmlElement accelem in voucherElement.ChildNodes)
                     {
-                        if (voucherField.Name == "ID")
-                            voucherId = voucherField.InnerText;
-                        if (voucherField.Name == "DocType")
-                            voucherDocType = voucherField.InnerText;
-                        if (voucherField.Name == "Status")
-                            voucherStatus = voucherField.InnerText;
-                        if (voucherField.Name == "SupplierNumber")
-                            voucherSuppliernum = voucherField.InnerText;
-                        if (voucherField.Name == "InvoiceDate")
-                            voucherDate = voucherField.InnerText;
-                        if (voucherField.Name == "InvoiceNumber")
-                            voucherInvoiceNumber = voucherField.InnerText;
+                        if (accelem.Name == "ID")
+                            voucherId = accelem.InnerText;
+                        if (accelem.Name == "DocType")
+                            voucherDocType = accelem.InnerText;
+                        if (accelem.Name == "Status")
+                            voucherStatus = accelem.InnerText;
+                        if (accelem.Name == "SupplierNumber")
+                            voucherSuppliernum = accelem.InnerText;
+                        if (accelem.Name == "InvoiceDate")
+                            voucherDate = accelem.InnerText;
+                        if (accelem.Name == "InvoiceNumber")
+                            voucherInvoiceNumber = accelem.InnerText;
 
-                        if (voucherField.Name == "AccountEntries")
+                        if (accelem.Name == "AccountEntries")
                         {
 
-                            foreach (XmlElement accountEntryElement in voucherField.ChildNodes)
+                            foreach (XmlElement accountEntryElement in accelem.ChildNodes)
                             {
                                 if (accountEntryElement.Name == "AccountEntry")
                                 {
