@@ -5,7 +5,7 @@ namespace VismaIntegration
     public partial class Program
     {
       
-        #region Configuraiton Variable 
+        #region Configuration Variables
         public static string un = "iERPIntegrationClnt";
         public static string pw = "<PASSWORD>";
         public static string sSource = "iERP Synchronization System";

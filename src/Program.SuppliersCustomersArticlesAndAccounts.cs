@@ -485,22 +485,22 @@ namespace VismaIntegration {
                 System.Net.ServicePointManager.Expect100Continue = true;
 
                 byte[] byteArray = Encoding.UTF8.GetBytes(VismaXML);
-                HttpWebRequest requestCustomers = (HttpWebRequest)WebRequest.Create(apiUrl + "client/addSuppliers/" + GUID);
-                requestCustomers.Credentials = new NetworkCredential(un, pw);
-                requestCustomers.Method = "POST";
-                requestCustomers.ContentLength = byteArray.Length;
-                requestCustomers.ContentType = "application/x-www-form-urlencoded";
+                WebRequest requestSuppliers = WebRequest.Create(apiUrl + "client/addSuppliers/" + GUID);
+                requestSuppliers.Credentials = new NetworkCredential(un, pw);
+                requestSuppliers.Method = "POST";
+                requestSuppliers.ContentLength = byteArray.Length;
+                requestSuppliers.ContentType = "application/x-www-form-urlencoded";
                 // get a reference to the request stream
-                Stream dataStreamCustomers = requestCustomers.GetRequestStream();
+                Stream dataStreamSuppliers = requestSuppliers.GetRequestStream();
                 // send the data
-                dataStreamCustomers.Write(byteArray, 0, byteArray.Length);
+                dataStreamSuppliers.Write(byteArray, 0, byteArray.Length);
                 // close the stream
-                dataStreamCustomers.Close();
+                dataStreamSuppliers.Close();
                 // get the response
-                WebResponse responseCustomers = requestCustomers.GetResponse();
+                WebResponse responseSuppliers = requestSuppliers.GetResponse();
                 // close the response
-                responseCustomers.Close();
-                responseCustomers.Dispose();
+                responseSuppliers.Close();
+                responseSuppliers.Dispose();
             } finally {
                 try {
                     Api.AdkClose();
@@ -620,7 +620,7 @@ namespace VismaIntegration {
                 System.Net.ServicePointManager.Expect100Continue = true;
 
                 byte[] byteArray = Encoding.UTF8.GetBytes(VismaXML);
-                HttpWebRequest requestCustomers = (HttpWebRequest)WebRequest.Create(apiUrl + "client/addCustomers/" + GUID);
+                WebRequest requestCustomers = WebRequest.Create(apiUrl + "client/addCustomers/" + GUID);
                 requestCustomers.Credentials = new NetworkCredential(un, pw);
                 requestCustomers.Method = "POST";
                 requestCustomers.ContentLength = byteArray.Length;
@@ -755,7 +755,7 @@ namespace VismaIntegration {
                 System.Net.ServicePointManager.Expect100Continue = true;
 
                 byte[] byteArray = Encoding.UTF8.GetBytes(VismaXML);
-                HttpWebRequest requestArticles = (HttpWebRequest)WebRequest.Create(apiUrl + "client/addArticles/" + GUID);
+                WebRequest requestArticles = WebRequest.Create(apiUrl + "client/addArticles/" + GUID);
                 requestArticles.Credentials = new NetworkCredential(un, pw);
                 requestArticles.Method = "POST";
                 requestArticles.ContentLength = byteArray.Length;
@@ -890,7 +890,7 @@ namespace VismaIntegration {
                 System.Net.ServicePointManager.Expect100Continue = true;
 
                 byte[] byteArray = Encoding.UTF8.GetBytes(VismaXML);
-                HttpWebRequest requestAccounts = (HttpWebRequest)WebRequest.Create(apiUrl + "client/addChartOfAccounts/" + GUID);
+                WebRequest requestAccounts = WebRequest.Create(apiUrl + "client/addChartOfAccounts/" + GUID);
                 requestAccounts.Credentials = new NetworkCredential(un, pw);
                 requestAccounts.Method = "POST";
                 requestAccounts.ContentLength = byteArray.Length;

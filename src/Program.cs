@@ -180,8 +180,8 @@ namespace VismaIntegration
 
                     var doc = new XmlDocument();
                     doc.XmlResolver = null;
-                    Stream streamt = response.GetResponseStream();
-                    doc.Load(streamt);
+                    Stream stream = response.GetResponseStream();
+                    doc.Load(stream);
                     var documentElement = doc.DocumentElement;
 
                     foreach ( XmlElement element in documentElement.ChildNodes )
@@ -220,7 +220,7 @@ namespace VismaIntegration
                         }
                         Console.WriteLine("Entering company " + GUID);
                         masterClientLogMessage += "<br>" + "GUID: " + GUID + " PathToVismaComFiles: " + PathToVismaCommonFiles + " PathToVismaComp: " + PathToVismaCompany + " IsUsgArtKont: " + IsUsgArtKont + " AddMissAr: " + AddMissArt + "<br> ";
-                        string syncArt = "false";
+                        string vismaOpened = "false";
                         int sessionID = 0;
 
                         int nVariant = 0;
@@ -243,7 +243,7 @@ namespace VismaIntegration
                             string strOpen = openVisma( PathToVismaCommonFiles, PathToVismaCompany );
                             if ( strOpen == "SUCCESS" )
                             {
-                                syncArt = "true";
+                                vismaOpened = "true";
                                 masterClientLogMessage += "Test of Visma connection was successful.<br> ";
                                 Console.WriteLine( "Test of Visma connection was successful.<br>" );
 
@@ -272,7 +272,7 @@ namespace VismaIntegration
                             masterClientLogMessage += "Test of Visma connection failed with exception: " + e + ".<br> ";
                         }
 
-                        if ( syncArt == "true" )
+                        if ( vismaOpened == "true" )
                         {
                             var UsgArt = "1";
                             var UsgCur = "1";
